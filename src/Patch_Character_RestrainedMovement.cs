@@ -19,7 +19,7 @@ namespace FennoTia
             __instance.m_rootMotion = UnityEngine.Vector3.zero;
             var body = __instance.m_body;
             // Kinematic bodies are not driven by velocity and are left alone.
-            if (body != null && !body.isKinematic) body.linearVelocity = Rules.EntangleRules.RestrainedVelocity(body.linearVelocity);
+            if (body != null && !body.isKinematic) body.linearVelocity = Spells.EntangleRules.RestrainedVelocity(body.linearVelocity);
         }
     }
 }

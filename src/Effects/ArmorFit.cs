@@ -52,7 +52,7 @@ namespace FennoTia.Effects
         {
             if (player == null) return 1f;
             ClassDef def = ClassData.Get(CharacterApi.ClassOf(player));
-            bool caster = def != null && def.Caster != CombatLane.None;
+            bool caster = def != null && def.Caster != CasterType.None;
             // Falls back to the default values when Init has not bound the entries yet.
             return CalibratedMultiplier(caster, CharacterApi.IsArmorProficient(player),
                 ProficientBonus?.Value ?? 0.10f, NonProficientPenalty?.Value ?? 0.30f);
@@ -69,7 +69,7 @@ namespace FennoTia.Effects
             // For browsing other characters, assume proficient armor
             ClassDef def = ClassData.Get(record.Class);
             // Other characters' gear is unknown, so the proficient case is used.
-            return CalibratedMultiplier(def != null && def.Caster != CombatLane.None, true,
+            return CalibratedMultiplier(def != null && def.Caster != CasterType.None, true,
                 ProficientBonus?.Value ?? 0.10f, NonProficientPenalty?.Value ?? 0.30f);
         }
     }

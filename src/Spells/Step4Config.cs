@@ -20,7 +20,7 @@ namespace FennoTia.Spells
                 Entries[pair.Key] = TWConfig.Bind("Spells", pair.Key, pair.Value,
                     pair.Key == "SpiritualWeaponStagger"
                         ? "Positive values enable an explicit stagger on unlocked Spiritual Weapon hits; zero disables it."
-                        : "Spell tuning: " + pair.Key + ".", new AcceptableValueRange<float>(0f, 10000f), adminOnly: true);
+                        : "Spell tuning: " + pair.Key + ".", new AcceptableValueRange<float>(0f, 10000f), synced: true);
             }
         }
 
