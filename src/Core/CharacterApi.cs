@@ -77,7 +77,7 @@ namespace FennoTia.Core
             return Math.Max(0, maxUses - used);
         }
 
-        public static int HighestSlotLevel(CharacterRecord r) => r == null ? 0 : SlotTables.HighestSlotLevel(r.Class, r.Level);
+        public static int HighestSlotLevel(CharacterRecord r) => SpellPoints.HighestSpellLevel(r);
 
         public static void MarkDirty() => CharacterStore.MarkDirty();
 

@@ -64,7 +64,7 @@ namespace FennoTia.Core
             if (_initialised) return;
             _initialised = true;
 
-            MaxLevel = TWConfig.Bind(S, "MaxLevel", 20, "Highest character level.", new AcceptableValueRange<int>(1, 20), true);
+            MaxLevel = TWConfig.Bind(S, "MaxLevel", RulesParams.MaxLevel, "Highest character level.", new AcceptableValueRange<int>(1, 20), true);
             XpScale = TWConfig.Bind(S, "XpScale", 1f, "Multiplier on all kill XP.", new AcceptableValueRange<float>(0f, 100f), true);
             BiomeXpPerIndex = TWConfig.Bind(S, "BiomeXpPerIndex", 0.1f,
                 "Extra kill XP per biome step past the Meadows (Black Forest 1 ... Deep North 7), as a fraction of the kill's XP.",
@@ -142,6 +142,7 @@ namespace FennoTia.Core
 
             Scaling.Init();
             Downed.Init();
+            FennoTia.Effects.ArmorFit.Init();
 
             Apply();
             TWConfig.File.SettingChanged += (sender, args) => Apply();

@@ -123,6 +123,7 @@ namespace FennoTia.Core
     }
 
     [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
+    [HarmonyPriority(Priority.Last)]
     internal static class Patch_DamagePipeline_Final
     {
         // A hit that another prefix cancelled (e.g. on a downed player) is left alone.

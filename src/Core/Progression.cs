@@ -111,7 +111,7 @@ namespace FennoTia.Core
         internal static void LevelUp(CharacterRecord r, int oldLevel, int newLevel)
         {
             r.Level = newLevel;
-            r.PendingAsi += DndMath.AsiCount(newLevel) - DndMath.AsiCount(oldLevel);
+            r.PendingAsi += 2 * (DndMath.AsiCount(newLevel) - DndMath.AsiCount(oldLevel));
             PickCount picks = SpellPickData.GrantUpTo(r, newLevel);
             TWLog.Info("[Core] level up " + oldLevel + " -> " + newLevel + " (" + r.Class + "), picks " + picks + ", ability points " + r.PendingAsi);
             Player p = Player.m_localPlayer;

@@ -88,6 +88,7 @@ namespace FennoTia.Core
                 SpellPoints.Refill(r);
                 if (r.SlotsUsed != null) Array.Clear(r.SlotsUsed, 0, r.SlotsUsed.Length);
                 r.FeatureUses?.Clear();
+                r.Counters?.Remove("sorcery_spent");
                 CharacterApi.MarkDirty();
                 p.Message(MessageHud.MessageType.TopLeft, "Long rest: spell points and features restored.");
                 TWLog.Info("[Core] long rest: spell points and feature uses restored");

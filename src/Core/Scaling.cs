@@ -63,11 +63,7 @@ namespace FennoTia.Core
         }
 
         /// <summary>The skill factor: Floor at skill 0, 1 at skill 100.</summary>
-        public static float Factor(float skillLevel)
-        {
-            float t = Mathf.Clamp01(skillLevel / 100f);
-            return Floor + (1f - Floor) * t;
-        }
+        public static float Factor(float skillLevel) => Spells.SpellPower.SkillFactor(skillLevel, Floor);
 
         /// <summary>A factor with the random spread applied.</summary>
         public static float Spread(float factor)

@@ -459,9 +459,13 @@ public class Player : Humanoid
     }
 
     /// <summary>Foods burn down; the totals set the max health, stamina and eitr.</summary>
+    private float _foodUpdateTimer;
+
     public void UpdateFood(float dt, bool forceUpdate)
     {
-        bool changed = forceUpdate;
+        _foodUpdateTimer += dt;
+        bool changed = forceUpdate || _foodUpdateTimer >= 1f;
+        if (_foodUpdateTimer >= 1f) _foodUpdateTimer = 0f;
         foreach (Food food in m_foods.ToArray())
         {
             food.m_time -= dt;

@@ -1,0 +1,142 @@
+// The plug-in's start as FennoTiaPlugin.Awake and CoreModule.Init do it (the parts that compile), run once on the
+// stand-ins, then a world and the local player. Engine and game state are static, so the tests run one at a time and
+// each makes the character and creatures it needs.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using FennoTia.Core;
+using FennoTia.Effects;
+using FennoTia.Rules;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Icewindheim.Tests;
+
+internal static class CoreHost
+{
+    public const float Frame = 1f / 30f;
+    /// <summary>The line of the legacy config file written before the start.</summary>
+    public const string LegacyLine = "TraderDiscountLimit = 0.2";
+
+    private static readonly Lazy<bool> Started = new Lazy<bool>(Start);
+
+    public static bool LegacyCopied { get; private set; }
+
+    public static void Ensure() => _ = Started.Value;
+
+    /// <summary>The living local player (after a death, frames run until the game respawns it).</summary>
+    public static Player Local
+    {
+        get
+        {
+            Ensure();
+            for (int i = 0; i < 400 && Player.m_localPlayer == null; i++) EngineLoop.Step(Frame);
+            return Player.m_localPlayer;
+        }
+    }
+
+    private static bool Start()
+    {
+        string root = Path.Combine(Path.GetTempPath(), "icewindheim-tests-" + Guid.NewGuid().ToString("N"));
+        AppDomain.CurrentDomain.ProcessExit += (sender, args) =>
+        {
+            try { Directory.Delete(root, true); }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+        };
+        Paths.SetRoot(root);
+        Game.Boot();
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, ConfigFileMigration.LegacyFileName), "[Core]\n" + LegacyLine + "\n");
+        // BepInEx binds the plug-in's config file before Awake; Awake copies the legacy file in and reloads.
+        var config = new ConfigFile(Path.Combine(Paths.ConfigPath, ConfigFileMigration.FileName), false);
+        LegacyCopied = ConfigFileMigration.CopyLegacy(Paths.ConfigPath);
+        if (LegacyCopied) config.Reload();
+        TWLog.Source = new ManualLogSource("Icewindheim");
+        TWConfig.File = config;
+        Faith.Register();
+
+        CoreConfig.Init();
+        StatEffects.Register();
+        DamagePipeline.OnCharacterDied += Progression.OnCharacterDied;
+        Progression.RegisterCredit();
+        Commands.Register();
+        CoreRunner.Create();
+
+        var harmony = new Harmony("telrivik.icewindheim");
+        foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(CoreConfig).Assembly))
+        {
+            try { harmony.CreateClassProcessor(type).Patch(); }
+            catch (Exception e) { TWLog.Error("[Tests] patch class " + type.FullName + " failed: " + e.Message); }
+        }
+
+        Game.StartWorld(false);
+        Game.SpawnLocalPlayer("Tester");
+        EngineLoop.Run(0.2f, Frame);
+        return true;
+    }
+
+    /// <summary>A new confirmed character for the local player, as the sheet makes one: a fresh record from the
+    /// store, filled in and confirmed. One frame lets the runner publish it and grant its spell picks.</summary>
+    public static CharacterRecord NewCharacter(ClassId cls, RaceId race = RaceId.Human, int level = 1, int[] stats = null)
+    {
+        Player p = Local;
+        p.UnequipAllItems();
+        p.GetInventory().RemoveAll();
+        p.m_customData.Remove(CharacterStore.SaveKey);
+        CharacterStore.Load(p);
+        CharacterRecord r = CharacterApi.Local;
+        r.Class = cls;
+        r.Race = race;
+        r.Level = level;
+        r.Xp = DndMath.XpForLevel(level);
+        if (stats != null) r.BaseStats = stats;
+        r.Confirmed = true;
+        CharacterApi.MarkDirty();
+        EngineLoop.Step(Frame);
+        return r;
+    }
+
+    /// <summary>A creature from its ZNetScene prefab, three metres in front of the local player.</summary>
+    public static Character Spawn(string prefab, int level = 1)
+    {
+        Player p = Local;
+        GameObject go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab),
+            p.transform.position + p.transform.forward * 3f, Quaternion.identity);
+        Character c = go.GetComponent<Character>();
+        if (level > 1) c.SetLevel(level);
+        return c;
+    }
+
+    public static HitData Hit(float slash, Character attacker = null)
+    {
+        var hit = new HitData();
+        hit.m_damage.m_slash = slash;
+        if (attacker != null) hit.SetAttacker(attacker);
+        return hit;
+    }
+
+    /// <summary>An item of a vanilla prefab, as the inventory holds one.</summary>
+    public static ItemDrop.ItemData Item(string prefab)
+    {
+        GameObject go = ObjectDB.instance.GetItemPrefab(prefab);
+        ItemDrop.ItemData item = go.GetComponent<ItemDrop>().m_itemData.Clone();
+        item.m_dropPrefab = go;
+        return item;
+    }
+
+    /// <summary>Runs a console line (cheats allowed) and returns the console's last line.</summary>
+    public static string Run(string line)
+    {
+        Ensure();
+        Console.instance.TryRunCommand(line, false, true);
+        List<string> buffer = Console.instance.m_chatBuffer;
+        return buffer.Count > 0 ? buffer[buffer.Count - 1] : "";
+    }
+}
