@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's coroutines: Coroutine and the yield instructions (WaitForSeconds,
-// WaitForSecondsRealtime, WaitForEndOfFrame, WaitForFixedUpdate, WaitUntil, WaitWhile, CustomYieldInstruction),
-// and the scheduler the frame loop runs them by.
+// WaitForSecondsRealtime and its base CustomYieldInstruction), and the scheduler the frame loop runs them by.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -19,14 +18,6 @@ namespace UnityEngine
         {
             _seconds = seconds;
         }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
     }
 
     public abstract class CustomYieldInstruction : IEnumerator
@@ -67,24 +58,6 @@ namespace UnityEngine
         public override void Reset() { _until = -1.0; }
     }
 
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-
-        public WaitWhile(Func<bool> predicate) { _predicate = predicate; }
-
-        public override bool keepWaiting => _predicate();
-    }
-
     public sealed class Coroutine : YieldInstruction
     {
         private enum Wait
@@ -92,9 +65,7 @@ namespace UnityEngine
             Frame,
             ScaledTime,
             Custom,
-            Nested,
-            FixedUpdate,
-            EndOfFrame
+            Nested
         }
 
         private static readonly List<Coroutine> _running = new List<Coroutine>();
@@ -157,12 +128,6 @@ namespace UnityEngine
                         _wait = Wait.ScaledTime;
                         _until = Time.timeAsDouble + seconds._seconds;
                         return;
-                    case WaitForFixedUpdate _:
-                        _wait = Wait.FixedUpdate;
-                        return;
-                    case WaitForEndOfFrame _:
-                        _wait = Wait.EndOfFrame;
-                        return;
                     case CustomYieldInstruction custom:
                         _wait = Wait.Custom;
                         _custom = custom;
@@ -214,15 +179,6 @@ namespace UnityEngine
 
         private bool Alive => !_done && !_owner._destroyed && _owner._gameObject != null && _owner._gameObject.activeInHierarchy;
 
-        // After each fixed step.
-        internal static void RunFixed()
-        {
-            foreach (Coroutine co in _running.ToArray())
-            {
-                if (co.Alive && co._wait == Wait.FixedUpdate) co.Step();
-            }
-        }
-
         // After Update: the ones waiting a frame (from an earlier frame), for a time, or on a condition.
         internal static void RunAfterUpdate()
         {
@@ -254,14 +210,6 @@ namespace UnityEngine
                         if (!keep) co.Step();
                         break;
                 }
-            }
-        }
-
-        internal static void RunEndOfFrame()
-        {
-            foreach (Coroutine co in _running.ToArray())
-            {
-                if (co.Alive && co._wait == Wait.EndOfFrame) co.Step();
             }
         }
 

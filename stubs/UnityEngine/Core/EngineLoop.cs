@@ -1,6 +1,6 @@
 // Stand-in-only frame loop (the host example drives it): Step(dt) runs one frame as the Unity player does:
 // advance Time, Start for new behaviours, FixedUpdate in fixed steps each followed by Physics.Simulate,
-// Update, coroutines, LateUpdate, end-of-frame coroutines, then the pending destroys.
+// Update, coroutines, LateUpdate, then the pending destroys.
 using System;
 using System.Collections.Generic;
 
@@ -53,7 +53,6 @@ namespace UnityEngine
                         {
                             Debug.LogException(e);
                         }
-                        Coroutine.RunFixed();
                     }
                     finally
                     {
@@ -64,7 +63,6 @@ namespace UnityEngine
                 RunMessage(_updaters, b => b._update);
                 Coroutine.RunAfterUpdate();
                 RunMessage(_lateUpdaters, b => b._lateUpdate);
-                Coroutine.RunEndOfFrame();
                 Object.ProcessPendingDestroys();
                 Clean();
             }

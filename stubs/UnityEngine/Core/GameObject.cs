@@ -101,11 +101,6 @@ namespace UnityEngine
                 Debug.LogError("Can't add component '" + componentType.Name + "' to " + name + " because such a component is already added to the game object!");
                 return null;
             }
-            if (componentType.IsDefined(typeof(DisallowMultipleComponent), true) && FindComponent(componentType) != null)
-            {
-                Debug.LogError("Can't add component '" + componentType.Name + "' to " + name + " because it disallows multiple components of that type.");
-                return null;
-            }
             foreach (RequireComponent require in componentType.GetCustomAttributes<RequireComponent>(true))
             {
                 foreach (Type needed in require.Types)

@@ -15,7 +15,6 @@ namespace UnityEngine
 
         private int _instanceId;
         private string _name = "";
-        private HideFlags _hideFlags;
         internal bool _destroyed;
         private bool _destroyQueued;
 
@@ -28,12 +27,6 @@ namespace UnityEngine
         {
             get { return GetName(); }
             set { SetName(value); }
-        }
-
-        public HideFlags hideFlags
-        {
-            get { return _hideFlags; }
-            set { _hideFlags = value; }
         }
 
         internal virtual string GetName() { return _name; }
@@ -87,7 +80,6 @@ namespace UnityEngine
         internal void CopyObjectState(Object source)
         {
             _name = source._name;
-            _hideFlags = source._hideFlags;
         }
 
         // ---- Destroy

@@ -72,7 +72,6 @@ namespace UnityEngine
             go._activeSelf = source._activeSelf;
             go.layer = source.layer;
             go.tag = source.tag;
-            go.hideFlags = source.hideFlags;
             map[source] = go;
             foreach (Component c in source._components)
             {
@@ -105,7 +104,6 @@ namespace UnityEngine
 
         private static void CopyComponent(Component source, Component copy, Dictionary<object, object> map)
         {
-            copy.hideFlags = source.hideFlags;
             if (source is Behaviour sb) ((Behaviour)copy)._enabled = sb._enabled;
             CopyFields(source, copy, source.GetType(), map);
         }

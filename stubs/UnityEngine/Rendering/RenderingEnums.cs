@@ -59,15 +59,6 @@ namespace UnityEngine
         BGRA32 = 14
     }
 
-    public enum RenderTextureFormat
-    {
-        ARGB32 = 0,
-        Depth = 1,
-        ARGBHalf = 2,
-        Default = 7,
-        ARGBFloat = 11
-    }
-
     public enum FilterMode
     {
         Point = 0,

@@ -383,35 +383,17 @@ namespace UnityEngine
         private static readonly List<RenderTexture> Free = new List<RenderTexture>();
 
         private int _depth;
-        private RenderTextureFormat _format;
 
         public static RenderTexture active;
 
         public RenderTexture(int width, int height, int depth)
-            : this(width, height, depth, RenderTextureFormat.Default)
-        {
-        }
-
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
             _depth = depth;
-            _format = format;
-            _eightBit = format != RenderTextureFormat.ARGBHalf && format != RenderTextureFormat.ARGBFloat;
             Allocate(width, height);
         }
 
-        public static RenderTexture GetTemporary(int width, int height)
-        {
-            return GetTemporary(width, height, 0, RenderTextureFormat.Default);
-        }
-
+        // A released target of the same size is handed out again (its old content kept, as in Unity).
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer)
-        {
-            return GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default);
-        }
-
-        // A released target of the same size and format is handed out again (its old content kept, as in Unity).
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
             for (int i = 0; i < Free.Count; i++)
             {
@@ -421,13 +403,13 @@ namespace UnityEngine
                     Free.RemoveAt(i--);
                     continue;
                 }
-                if (rt._width == width && rt._height == height && rt._depth == depthBuffer && rt._format == format)
+                if (rt._width == width && rt._height == height && rt._depth == depthBuffer)
                 {
                     Free.RemoveAt(i);
                     return rt;
                 }
             }
-            RenderTexture made = new RenderTexture(width, height, depthBuffer, format);
+            RenderTexture made = new RenderTexture(width, height, depthBuffer);
             made.name = "TempBuffer " + width + "x" + height;
             return made;
         }
