@@ -271,49 +271,9 @@ namespace UnityEngine
             Store.Colors[nameID] = value;
         }
 
-        public Color GetColor(string name)
-        {
-            return GetColor(Shader.PropertyToID(name));
-        }
-
-        public Color GetColor(int nameID)
-        {
-            return Store.Colors.TryGetValue(nameID, out Color c) ? c : new Color(0f, 0f, 0f, 0f);
-        }
-
-        public void SetFloat(string name, float value)
-        {
-            SetFloat(Shader.PropertyToID(name), value);
-        }
-
         public void SetFloat(int nameID, float value)
         {
             Store.Floats[nameID] = value;
-        }
-
-        public float GetFloat(string name)
-        {
-            return GetFloat(Shader.PropertyToID(name));
-        }
-
-        public float GetFloat(int nameID)
-        {
-            return Store.Floats.TryGetValue(nameID, out float f) ? f : 0f;
-        }
-
-        public void SetTexture(string name, Texture value)
-        {
-            SetTexture(Shader.PropertyToID(name), value);
-        }
-
-        public void SetTexture(int nameID, Texture value)
-        {
-            Store.Textures[nameID] = value;
-        }
-
-        public Texture GetTexture(string name)
-        {
-            return Store.Textures.TryGetValue(Shader.PropertyToID(name), out Texture t) ? t : null;
         }
     }
 }
