@@ -51,7 +51,7 @@ namespace FennoTia
             Init("UI", UiModule.Init);
             Init("Bestiary", BestiaryModule.Init);
 
-            // Using PluginGuid as the Harmony id lets UnpatchSelf in OnDestroy remove only this
+            // Using PluginGuid as the Harmony id lets UnpatchAll(_harmony.Id) in OnDestroy remove only this
             // plugin's patches.
             _harmony = new Harmony(PluginGuid);
             PatchEachClass(_harmony, typeof(FennoTiaPlugin).Assembly);
@@ -121,7 +121,7 @@ namespace FennoTia
 
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(_harmony.Id);
         }
     }
 }

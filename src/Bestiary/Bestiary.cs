@@ -650,7 +650,7 @@ internal static class DropRules
             // prints " @50%" and 0.125 prints " @12.5%".
             if (d.m_chance < 0.9999f)
             {
-                sb.Append(" @").Append((d.m_chance * 100f).ToString("0.#")).Append('%');
+                sb.Append(" @").Append((d.m_chance * 100f).ToString("0.#", CultureInfo.InvariantCulture)).Append('%');
             }
         }
 

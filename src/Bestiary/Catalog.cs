@@ -71,7 +71,7 @@ namespace FennoTia.Bestiary
                 Id = "Goblin", DisplayName = "Goblin", Base = "Goblin", Cr = 0.25f, Health = 40f, DamageScale = 0.19f, Scale = 0.8f,
                 Tint = new Color(0.75f, 1f, 0.7f), Group = "TW_Goblins", LeaderGroup = true, Customize = Variants.Goblin,
                 VanillaNote = "Fuling: 175 HP, weapons 85 blunt/slash/pierce",
-                Mechanic = "Nimble Escape: 30% to dash ~3 m back after landing a melee hit. A natural spawn brings 1-3 more (rarely led by a bugbear).",
+                Mechanic = "Nimble Escape: 30% to dash ~3 m back after landing a melee hit. A natural spawn brings 1-4 more (rarely led by a bugbear).",
                 Drops = new DropSpec[] { new DropSpec("Coins", 1, 6, 0.6f), new DropSpec("Flint", 1, 2, 0.3f), new DropSpec("LeatherScraps", 1, 2, 0.4f) },
                 Spawns = new[] { new SpawnRule { Tag = "BlackForest", Biome = BlackForest, Max = 5, Interval = 4500f, Chance = 3f, Distance = 60f, MinAltitude = 2f } }
             });

@@ -96,8 +96,19 @@ namespace FennoTia.Bestiary
             {
                 // Skipping registered defs and existing prefab names keeps a repeated run from
                 // adding duplicates.
-                if (def.Registered || RegistrationGuard.PrefabExists(def.Prefab))
+                if (def.Registered)
                     continue;
+                if (RegistrationGuard.PrefabExists(def.Prefab))
+                {
+                    // Registered earlier (an earlier pass or another path): adopt it, so it is
+                    // listed as registered and its spawns are tuned.
+                    def.Registered = true;
+                    def.PrefabObject = PrefabManager.Instance.GetPrefab(def.Prefab);
+                    CustomCreature existing = CreatureManager.Instance.GetCreature(def.Prefab);
+                    if (existing != null)
+                        SpawnTuning.Track(def, existing.Spawns);
+                    continue;
+                }
 
                 try
                 {
@@ -174,7 +185,8 @@ namespace FennoTia.Bestiary
             def.PrefabObject = prefab;
             SpawnTuning.Track(def, creature.Spawns);
             TWLog.Info(string.Format("[Bestiary] {0}: HP {1:0}, damage x{2:0.##}, CR {3}, spawn rules {4}",
-                def.Prefab, def.Health, def.DamageScale, def.Cr, def.Spawns.Length));
+                def.Prefab, def.HealthCfg != null ? def.HealthCfg.Value : def.Health,
+                def.DamageCfg != null ? def.DamageCfg.Value : def.DamageScale, def.Cr, def.Spawns.Length));
             return true;
         }
 

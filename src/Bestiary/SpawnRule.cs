@@ -59,7 +59,7 @@ namespace FennoTia.Bestiary
             string time = Day && Night ? "day+night" : Day ? "day" : "night";
             string forest = InForest && OutsideForest ? "" : InForest ? ", forest only" : ", outside forest only";
             string group = GroupMax > 1 ? string.Format(", group {0}-{1}", GroupMin, GroupMax) : "";
-            return string.Format("{0} max {1}, every {2:0}s @ {3:0.#}%{4}, {5}{6}",
+            return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0} max {1}, every {2:0}s @ {3:0.#}%{4}, {5}{6}",
                 Biome, Max, Interval, Chance, group, time, forest);
         }
     }

@@ -23,7 +23,7 @@ namespace FennoTia.Core
 
         private void Update()
         {
-            // ServerCheck.Tick joins here once ServerCheck compiles (it needs the Spells and Bestiary classes).
+            Step("server check", ServerCheck.Tick);
             Step("xp rpc", Progression.EnsureRpc);
             Step("armor table", ArmorClassifier.LogTableOnce);
 

@@ -265,9 +265,9 @@ namespace FennoTia.Core
         private static void SpellsCheck(Report r)
         {
             var all = SpellEngine.All;
-            // Exactly 44 spells are expected. When the list is null, the count shows as 0 and the
+            // Exactly 50 spells are expected (the 44 core spells and the six level 4-5 ones). When the list is null, the count shows as 0 and the
             // section returns before the per-spell checks.
-            r.Check(all != null && all.Count == 44, $"{all?.Count ?? 0} spells");
+            r.Check(all != null && all.Count == 50, $"{all?.Count ?? 0} spells");
             if (all == null) return;
 
             int noIcon = 0;

@@ -10,6 +10,66 @@ using UnityEngine;
 
 namespace FennoTia.Features
 {
+    /// <summary>
+    /// The Ranger's animal companion: one of the player's tamed animals, bonded by looking at it and
+    /// pressing the tile. The bond (the animal's ZDOID and name) is kept in the character record;
+    /// pressing the tile at the bonded animal, or with no animal in view, calls it to follow or stay.
+    /// </summary>
+    internal static class Companion
+    {
+        private const string BondKey = "companion_bond", NameKey = "companion_name";
+        private const float Range = 30f;
+
+        internal static bool Bond(Player p, out string fail)
+        {
+            fail = null;
+            CharacterRecord r = CharacterApi.Local;
+            Character bonded = Bonded(r);
+            Character c = Targeting.UnderCrosshair(p, Range, x => x.IsTamed() && !x.IsPlayer());
+            if (c == null) c = bonded;
+            if (c == null)
+            {
+                fail = "Look at one of your tamed animals to bond with it.";
+                return false;
+            }
+            if (c != bonded)
+            {
+                ZDOID id = c.GetZDOID();
+                r.Choices[BondKey] = id.UserID + ":" + id.ID;
+                r.Choices[NameKey] = c.GetHoverName();
+                CharacterApi.MarkDirty();
+                FeatureUi.Toast("Bonded with " + c.GetHoverName() + ".");
+            }
+            Tameable tame = c.GetComponent<Tameable>();
+            if (tame != null) tame.Command(p, true);
+            return true;
+        }
+
+        /// <summary>The tile's text: the companion's name and health, "away" when it is not
+        /// nearby (or no longer alive), "none" before a bond.</summary>
+        internal static string StatusText()
+        {
+            CharacterRecord r = CharacterApi.Local;
+            string name = CharacterApi.GetChoice(r, NameKey);
+            if (name == null) return "none";
+            Character c = Bonded(r);
+            if (c == null) return name + " (away)";
+            return name + " " + Mathf.CeilToInt(c.GetHealth()) + "/" + Mathf.CeilToInt(c.GetMaxHealth());
+        }
+
+        /// <summary>The bonded animal when it is loaded and alive, else null.</summary>
+        private static Character Bonded(CharacterRecord r)
+        {
+            string key = CharacterApi.GetChoice(r, BondKey);
+            if (key == null || ZNetScene.instance == null) return null;
+            string[] parts = key.Split(':');
+            if (parts.Length != 2 || !long.TryParse(parts[0], out long user) || !uint.TryParse(parts[1], out uint id)) return null;
+            GameObject go = ZNetScene.instance.FindInstance(new ZDOID(user, id));
+            Character c = go != null ? go.GetComponent<Character>() : null;
+            return c != null && !c.IsDead() ? c : null;
+        }
+    }
+
     // Animal companion: bonds with one of your tamed animals.
     internal sealed class CompanionFeature : ActiveBase
     {

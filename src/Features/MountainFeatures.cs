@@ -26,7 +26,7 @@ internal static class MountainFeatures {
     }
     internal static bool PlayerSave(Player p, int dc, Stat stat) {
         if(p != Player.m_localPlayer) return false; var record = CharacterApi.Local; int mod = CharacterApi.Mod(record, stat) + DndMath.ProficiencyBonus(record != null ? record.Level : 1);
-        bool saved = DndMath.Saves(dc, mod, Random.value); if(!saved && CharacterApi.HasFeature(record, "indomitable") && CharacterApi.TrySpendFeature("indomitable", 1)) { saved = DndMath.Saves(dc, mod, Random.value); FeatureUi.Popup(p.GetTopPoint(), "Indomitable"); }
+        bool saved = DndMath.Saves(dc, mod, Random.value); if(!saved && CharacterApi.HasFeature(record, "indomitable") && CharacterApi.TrySpendFeature("indomitable", 1)) { saved = DndMath.Saves(dc, mod, Random.value); FeatureUi.Popup(p.GetTopPoint(), "Indomitable", true); }
         return saved;
     }
     internal static float AreaFraction(CharacterRecord r, bool saved) => CharacterApi.HasFeature(r, "evasion") ? (saved ? 0f : .5f) : (saved ? .5f : 1f);

@@ -144,8 +144,9 @@ namespace FennoTia.Features
 
         /// <summary>
         /// Runs on every character change, so the default is applied as soon as a record qualifies.
+        /// The race look settings (RaceLooks, RaceAppearance) are bound first.
         /// </summary>
-        internal static void Init() => CharacterApi.OnChanged += EnsureLocal;
+        internal static void Init() { RaceLooks.Init(); CharacterApi.OnChanged += EnsureLocal; }
 
         private static void EnsureLocal()
         {

@@ -36,13 +36,12 @@ public sealed class WildShapeDriver : MonoBehaviour
             // On the first local frame, clear any beast left on the replicated ZDO. Beast hit
             // points start at zero, so a leftover form would have no pool to absorb damage.
             if (!_localStarted) { _localStarted = true; Revert(); }
-            // Drop the shape on death, teleport, downing, or entering water in a form that cannot
-            // swim. An active form also ends when its time runs out or the wild_shape feature is
-            // gone.
-            if ((_p.IsDead() || _p.IsTeleporting() ||
+            // Drop an active shape on death, teleport, downing, or entering water in a form that
+            // cannot swim, and when its time runs out or the wild_shape feature is gone.
+            if (WildShape.Active(_p) && ((_p.IsDead() || _p.IsTeleporting() ||
                  WildShapeRules.EndsInWater(_p.IsSwimming(), WildShape.Find(_shown)?.Swim == true) ||
                  Downed.IsDowned(_p)) ||
-                (WildShape.Active(_p) && (Time.time >= _end || !CharacterApi.HasFeature(CharacterApi.Local, "wild_shape"))))
+                (Time.time >= _end || !CharacterApi.HasFeature(CharacterApi.Local, "wild_shape"))))
                 Revert();
             if (_flying) FlightTick();
             // Discovery runs at most once per second, not every frame.

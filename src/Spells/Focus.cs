@@ -7,6 +7,7 @@ using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 using FennoTia.Core;
+using FennoTia.Rules;
 using UnityEngine;
 
 namespace FennoTia.Spells

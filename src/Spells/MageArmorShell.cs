@@ -8,6 +8,131 @@ using UnityEngine.Rendering;
 namespace FennoTia.Spells
 {
     /// <summary>
+    /// The front end of the Mage Armor shell, in the way of ShieldBubble: the status effect announces,
+    /// hides and ends it through SpellFx (kind "shell"); each receiver spawns it on the caster through a
+    /// MageArmorShellDriver and SpellFx fades, ticks and disposes it.
+    ///
+    /// Missing art: the shell's shader "Icewindheim/MagicShell" comes with the plug-in's asset bundle, which
+    /// is not in the repository. ShellMaterial asks for it by name (Shader.Find); under the stand-in that is a
+    /// blank placeholder shader, so the material is a plain one and nothing is drawn.
+    /// </summary>
+    internal static class MageArmorShell
+    {
+        /// <summary>The render state of one shown shell.</summary>
+        internal sealed class State
+        {
+            /// <summary>The object SpellFx tracks; it hangs under the caster, so it goes with them.</summary>
+            public GameObject Marker;
+            public float Born;
+            /// <summary>NaN while not fading; otherwise the age at which the fade began.</summary>
+            public float FadeAge = float.NaN;
+            public float FadeSeconds;
+            public bool Fading { get { return !float.IsNaN(FadeAge); } }
+            /// <summary>Set by the driver when the fade has run out or a tick failed.</summary>
+            public bool Done;
+            /// <summary>The caster is the local player (for LocalOnly).</summary>
+            public bool Local;
+            public MageArmorShellDriver Driver;
+        }
+
+        private static readonly HashSet<string> Logged = new HashSet<string>();
+        private static Material _material;
+
+        internal static bool Enabled => SpellCfg.MageArmorShell != null && SpellCfg.MageArmorShell.Value;
+        internal static bool LocalOnly => SpellCfg.MageArmorShellLocalOnly != null && SpellCfg.MageArmorShellLocalOnly.Value;
+        internal static float Opacity =>
+            SpellCfg.MageArmorShellOpacity != null ? SpellCfg.MageArmorShellOpacity.Value : MageArmorShellRules.DefaultOpacity;
+        internal static string HelmMode =>
+            SpellCfg.MageArmorHelm != null && SpellCfg.MageArmorHelm.Value != null ? SpellCfg.MageArmorHelm.Value : MageArmorHelmRules.Replace;
+        internal static string HelmPrefabName =>
+            SpellCfg.MageArmorHelmPrefab != null && !string.IsNullOrEmpty(SpellCfg.MageArmorHelmPrefab.Value)
+                ? SpellCfg.MageArmorHelmPrefab.Value : "HelmetDrake";
+
+        /// <summary>One key per wearer, shared by Announce, Hide and Ended.</summary>
+        internal static string Key(Character c) { return "magearmorshell" + c.GetZDOID(); }
+
+        /// <summary>Shows (or keeps showing) the wearer's shell for everyone; each viewer decides by its own
+        /// settings whether it is drawn.</summary>
+        internal static void Announce(Character c)
+        {
+            if (c == null) return;
+            SpellFx.Shell(Key(c), MageArmorShellRules.Lifetime, c.GetZDOID());
+        }
+
+        /// <summary>The worn armour no longer allows the spell: the shell fades out.</summary>
+        internal static void Hide(Character c)
+        {
+            if (c == null) return;
+            SpellFx.Stop(Key(c), MageArmorShellRules.FadeOutSeconds);
+        }
+
+        /// <summary>The spell ended: the shell fades out.</summary>
+        internal static void Ended(Character c)
+        {
+            if (c == null) return;
+            SpellFx.Stop(Key(c), MageArmorShellRules.FadeOutSeconds);
+        }
+
+        /// <summary>Builds the shell on a receiving client; null when headless or there is no caster.</summary>
+        internal static State Spawn(Player caster, bool local)
+        {
+            if (caster == null || Headless.Active) return null;
+            MageArmorShellDriver driver = caster.GetComponent<MageArmorShellDriver>();
+            if (driver == null) driver = caster.gameObject.AddComponent<MageArmorShellDriver>();
+            var st = new State { Born = Time.time, Local = local, Driver = driver, Marker = new GameObject("TW_MageArmorShellMarker") };
+            st.Marker.transform.SetParent(caster.transform, false);
+            driver.Begin(st);
+            return st;
+        }
+
+        internal static void BeginFade(State st, float seconds)
+        {
+            // A second fade while already fading is ignored, so the first timing stands.
+            if (st == null || st.Fading) return;
+            st.FadeAge = Time.time - st.Born;
+            st.FadeSeconds = seconds;
+        }
+
+        internal static bool Alive(State st)
+        {
+            return st != null && !st.Done && st.Marker != null && st.Driver != null;
+        }
+
+        internal static void Dispose(State st)
+        {
+            if (st == null) return;
+            if (st.Driver != null) st.Driver.End(st);
+            st.Done = true;
+            if (st.Marker != null) UnityEngine.Object.Destroy(st.Marker);
+        }
+
+        /// <summary>The shared shell material, built once from the shell shader; null (logged once) when the
+        /// shader is missing or unusable here.</summary>
+        internal static Material ShellMaterial()
+        {
+            if (_material != null) return _material;
+            Shader shader = Shader.Find(MageArmorShellRules.ShaderName);
+            if (shader == null || !MageArmorShellRules.ShaderUsable(shader.name, shader.isSupported))
+            {
+                LogOnce("shader", "shader '" + MageArmorShellRules.ShaderName + "' is missing or unsupported; no shell.");
+                return null;
+            }
+            _material = new Material(shader) { name = MageArmorShellRules.MaterialName };
+            return _material;
+        }
+
+        internal static void LogOnce(string key, string message)
+        {
+            if (Logged.Add(key)) TWLog.Warn("[MageArmorShell] " + message);
+        }
+
+        internal static void Break(string where, Exception ex)
+        {
+            LogOnce("break:" + where, where + " failed: " + ex.Message);
+        }
+    }
+
+    /// <summary>
     /// Rules: the local-only switch (§16.9), the shader/opacity fallbacks
     /// (§16.11), the memory clamp (§16.12) and the part selection (§16.5).
     /// </summary>

@@ -156,7 +156,8 @@ namespace FennoTia.Spells
         {
             try
             {
-                if (c == null || !Enabled) return;
+                // Not gated on the caster's Enabled: each receiver checks its own (SpellFx "bubble").
+                if (c == null) return;
                 SpellFx.Bubble(Key(c), 20f, c.GetZDOID());
             }
             catch (Exception e) { TWLog.Debug("[ShieldBubble] announce failed: " + e.Message); }

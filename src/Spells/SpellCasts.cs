@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using FennoTia.Core;
 using FennoTia.Features;
+using FennoTia.Rules;
 using UnityEngine;
 
 namespace FennoTia.Spells
@@ -202,7 +203,7 @@ namespace FennoTia.Spells
 
             SaveResult result = SaveResult.NoSave;
             // A save is rolled only when the caller allows it and the spell defines one.
-            if (allowSave && c.S.Save != DndSave.None)
+            if (allowSave && c.S.Save != SaveType.None)
                 result = SpellMath.TargetSaves(c, t) ? SaveResult.Saved : SaveResult.Failed;
             if (result == SaveResult.Saved)
             {
@@ -1225,7 +1226,7 @@ namespace FennoTia.Spells
             string sfxKey = kind == "entangle" ? EntangleRules.Key(c.Nonce) : null;
             if (sfxKey != null) SpellFx.Roots(sfxKey, point, c.Radius, c.Duration, c.P.GetZDOID());
             // The zone's effect first moves 2 s after the cast.
-            SpellZones.Add(kind, c, point, c.Radius, c.Duration, sfxKey, dotOnly: false, fxStop: fx).NextFxMove = Time.time + 2f;
+            SpellZones.Add(kind, c, point, c.Radius, c.Duration, sfxKey, fxPrefab: fx).NextFxMove = Time.time + 2f;
             if (kind == "entangle")
                 TWLog.Info($"[Entangle] cast {c.Nonce}: level {c.R.Level}, DC {c.Dc}, centre {point}, radius {c.Radius:0.0}, duration {c.Duration:0.0}s, root {c.Dur(SpellCfg.RootSeconds.Value):0.0}s.");
             return true;
@@ -1240,7 +1241,7 @@ namespace FennoTia.Spells
             string key = "mb#" + c.Nonce;
             SpellFx.Loop(MoonbeamFx, key, point + Vector3.up * 0.2f, 2.4f, c.Duration, c.P.GetZDOID());
             if (aim.Target == null) return Fail("Moonbeam needs a target.");
-            var zone = SpellZones.Add("moonbeam", c, point, c.Radius, c.Duration, key, dotOnly: false, fxStop: MoonbeamFx);
+            var zone = SpellZones.Add("moonbeam", c, point, c.Radius, c.Duration, key, fxPrefab: MoonbeamFx);
             zone.FollowTarget = aim.Target;
             return true;
         }
@@ -1256,7 +1257,7 @@ namespace FennoTia.Spells
             SpellFx.Light(key, 5f, c.Duration, c.P.GetZDOID(), new Color(0.55f, 0.75f, 1f));
             SpellFx.OneShot(c.S.Vfx, c.P.transform.position + Vector3.up * 1.5f);
             // The zone's radius is the spell's range.
-            SpellZones.Add("spiritual_weapon", c, c.P.transform.position, c.Range, c.Duration, key, dotOnly: true);
+            SpellZones.Add("spiritual_weapon", c, c.P.transform.position, c.Range, c.Duration, key);
             return true;
         }
 

@@ -167,6 +167,8 @@ internal static class SpellCfg
         {
             // All four values and the revision are written back whether or not the migration
             // changed them.
+            // A level cap of 6 from before revision 1 becomes 9, so level 7+ content can be reached.
+            CoreConfig.MaxLevel.Value = FennoTia.Rules.MountainRules.MigrateCap(ConfigRevision.Value, CoreConfig.MaxLevel.Value);
             var m = Change4Migration.Apply(ConfigRevision.Value, StaminaBase.Value, MageArmorArmor.Value,
                                         MageArmorAnchors.Value, MageArmorCaps.Value);
             StaminaBase.Value = m.Stamina;

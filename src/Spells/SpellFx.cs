@@ -125,7 +125,7 @@ namespace FennoTia.Spells
         }
 
         /// <summary>Hail showering down around a point. count in dir.x, envelope in radius.</summary>
-        public static void Scatter(string prefab, Vector3 center, float radius, int count)
+        public static void Scatter(string prefab, Vector3 center, float radius, int count = 12)
         {
             if (string.IsNullOrEmpty(prefab)) return;
             Send("scatter|" + prefab + "|", center, new Vector3(count, 0f, 0f), radius, 0f, ZDOID.None);

@@ -265,18 +265,18 @@ namespace FennoTia.Spells
         }
 
         /// <summary>
-        /// dc defaults to 0. duration and dc are packed into the skill level, and itemLevel is
-        /// passed through unchanged. Dead or null targets are ignored, and failures are logged only
+        /// dc defaults to 0. duration and dc are packed into the skill level, and rolls (the item
+        /// level) is passed through unchanged. Dead or null targets are ignored, and failures are logged only
         /// at debug level.
         /// </summary>
-        public static void Apply(Character target, int hash, float duration, int dc = 0, int itemLevel = 0)
+        public static void Apply(Character target, int hash, float duration, int dc = 0, int rolls = 0)
         {
             if (target == null || target.IsDead()) return;
             try
             {
                 SEMan sem = target.GetSEMan();
                 if (sem == null) return;
-                sem.AddStatusEffect(hash, true, itemLevel, SpellMath.Pack(duration, dc));
+                sem.AddStatusEffect(hash, true, rolls, SpellMath.Pack(duration, dc));
             }
             catch (Exception e) { TWLog.Debug("[Spells] applying effect failed: " + e.Message); }
         }

@@ -18,7 +18,7 @@ namespace FennoTia.Spells
             // Acts only on a blow that would take the target to zero. Example: at 30 health, a 45
             // damage hit becomes 29 damage and leaves 1 health.
             if (target == null || damage < target.GetHealth() || target.IsDead()) return;
-            var se = target.GetSEMan()?.GetStatusEffect(WardHash) as FennoTia.SE_TW_DeathWard;
+            var se = target.GetSEMan()?.GetStatusEffect(WardHash) as SE_TW_DeathWard;
             if (se == null || se.IsDone()) return;
             // The ward is ended before the damage is cut, so it stops only one lethal hit.
             // Mathf.Max keeps the damage from going negative when health is below 1.
@@ -89,7 +89,7 @@ namespace FennoTia.Spells
                     else SpellCasts.Hurt(c, t, SpellMath.Damage(c, 0f), Vector3.down);
                 }
                 // Ice storm leaves a zone whose ticks slow enemies inside it.
-                if (c.S.Id == "ice_storm") SpellZones.Add(c.S.Id, c, pos, c.Radius, c.Duration);
+                if (c.S.Id == "ice_storm") SpellZones.Add(c.S.Id, c, pos, c.Radius, c.Duration, c.S.Id + "#" + c.Nonce);
             });
             return true;
         }

@@ -204,8 +204,8 @@ namespace FennoTia.Spells
                     if (s.Id == "sleep") v = SpellPower.SleepPool(s, SpellCfg.SleepHpPerPoolPoint.Value, SpellFocus.TierScale(Player.m_localPlayer, me, s, atLevel), Scaling.Factor(f));
                     sb.Append("  skill ").Append(((int)f).ToString().PadLeft(3)).Append(": ")
                       .Append(Mathf.RoundToInt(v)).Append(' ').Append(rt);
-                    // No DC is shown for spells whose save is STR.
-                    if (s.Save != DndStat.STR) sb.Append("   save DC ").Append(SpellEngine.SpellDcFor(confirmed ? me : null, f));
+                    // No DC is shown for spells without a save.
+                    if (s.Save != SaveType.None) sb.Append("   save DC ").Append(SpellEngine.SpellDcFor(confirmed ? me : null, f));
                     // The hit note appears only on the skill-100 row. AppendLine ends every row
                     // either way.
                     sb.AppendLine(f >= 100f ? note : "");
@@ -216,7 +216,7 @@ namespace FennoTia.Spells
             {
                 sb.Append("  no damage / healing value; duration x")
                   .Append(SpellPower.DurationFactor(0f).ToString("0.0")).Append(" at skill 0, x1.0 at skill 100")
-                  .Append(s.Save == DndStat.STR ? "" : "; save DC " + SpellEngine.SpellDcFor(confirmed ? me : null, 0f) + " / " + SpellEngine.SpellDcFor(confirmed ? me : null, 50f) + " / " + SpellEngine.SpellDcFor(confirmed ? me : null, 100f) + " at skill 0 / 50 / 100")
+                  .Append(s.Save == SaveType.None ? "" : "; save DC " + SpellEngine.SpellDcFor(confirmed ? me : null, 0f) + " / " + SpellEngine.SpellDcFor(confirmed ? me : null, 50f) + " / " + SpellEngine.SpellDcFor(confirmed ? me : null, 100f) + " at skill 0 / 50 / 100")
                   .AppendLine();
             }
             // TrimEnd drops the final line break.

@@ -4,6 +4,7 @@ using System.Linq;
 using HarmonyLib;
 using Jotunn.Entities;
 using Jotunn.Managers;
+using FennoTia.Rules;
 using UnityEngine;
 using Object = UnityEngine.Object;
 

@@ -56,6 +56,7 @@ public static class UiModule
     {
         SpellRadial.Destroy();
         CharacterSheet.Destroy();
+        WildShapePicker.Close();
     }
 
     private static void OnCharacterChanged()
@@ -123,9 +124,9 @@ public static class UiModule
             int spells = 0, cantrips = 0;
             // If SpendablePicks throws, both counts stay 0 and only the spell-pick reminder is
             // skipped.
-            try { SpellEngine.SpendablePicks(rec, out spells, out cantrips); } catch { }
+            try { SpellEngine.SpendablePicks(rec, out cantrips, out spells); } catch { }
             if (spells + cantrips > 0)
-                UiApi.Notify("Press " + UiInput.SheetKeyLabel() + " to learn " + SpellPickData.Describe(new PickCount(spells, cantrips)));
+                UiApi.Notify("Press " + UiInput.SheetKeyLabel() + " to learn " + SpellPickData.Describe(new PickCount(cantrips, spells)));
             TwHud.MarkDirty();
         }
         catch (Exception e) { TWLog.Error("[UI] level-up notice failed: " + e.Message); }

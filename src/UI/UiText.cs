@@ -5,6 +5,7 @@ using System.Text;
 using Jotunn.Managers;
 using FennoTia.Core;
 using FennoTia.Features;
+using FennoTia.Spells;
 using UnityEngine;
 using UnityEngine.UI;
 

@@ -60,9 +60,11 @@ namespace FennoTia.UI
 
         internal static void Close()
         {
-            if (_root == null)
+            // A root already destroyed with its canvas still lifts the input block.
+            if (ReferenceEquals(_root, null))
                 return;
-            UnityEngine.Object.Destroy(_root.gameObject);
+            if (_root != null)
+                UnityEngine.Object.Destroy(_root.gameObject);
             _root = null;
             GUIManager.BlockInput(false);
         }

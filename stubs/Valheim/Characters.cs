@@ -28,6 +28,8 @@ public class Character : MonoBehaviour, Hoverable
     private static readonly List<Character> AllCharacters = new List<Character>();
 
     public string m_name = "";
+    public string m_group = "";
+    public bool m_tamed;
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
     public float m_health = 10f;
@@ -37,6 +39,10 @@ public class Character : MonoBehaviour, Hoverable
     public float m_runSpeed = 7f;
     public float m_turnSpeed = 300f;
     public float m_jumpForce = 8f;
+    public float m_swimSpeed = 2f;
+    public float m_swimDepth = 1.4f;
+    public float m_flySlowSpeed = 5f;
+    public float m_flyFastSpeed = 12f;
     public Transform m_eye;
     public EffectList m_hitEffects = new EffectList();
     public EffectList m_deathEffects = new EffectList();
@@ -55,6 +61,12 @@ public class Character : MonoBehaviour, Hoverable
     [NonSerialized] public bool m_run;
     [NonSerialized] public bool m_walk;
     [NonSerialized] public Vector3 m_rootMotion = Vector3.zero;
+    [NonSerialized] public Vector3 m_pushForce = Vector3.zero;
+    [NonSerialized] public float m_staggerTimer;
+    [NonSerialized] public bool m_flying;
+    [NonSerialized] public float m_maxAirAltitude = -10000f;
+    [NonSerialized] public GameObject m_visual;
+    [NonSerialized] public Animator m_animator;
     public Action m_onDeath;
 
     public virtual void Awake()
@@ -65,11 +77,15 @@ public class Character : MonoBehaviour, Hoverable
         m_collider = GetComponent<CapsuleCollider>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_baseAI = GetComponent<BaseAI>();
+        Transform visual = transform.Find("Visual");
+        m_visual = visual != null ? visual.gameObject : null;
+        m_animator = GetComponentInChildren<Animator>();
         m_seman = new SEMan(this, m_nview);
         m_lookDir = transform.forward;
         if (m_nview == null || !m_nview.IsValid()) return;
         m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
         m_nview.Register<float, bool>("RPC_Heal", RPC_Heal);
+        m_nview.Register<Vector3>("RPC_Stagger", RPC_Stagger);
         m_nview.Register<int, bool, int, float>("RPC_AddStatusEffect", m_seman.RPC_AddStatusEffect);
         m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, m_level);
         if (m_nview.IsOwner() && m_nview.GetZDO().GetFloat(ZDOVars.s_maxHealth, -1f) < 0f) SetupMaxHealth();
@@ -87,6 +103,7 @@ public class Character : MonoBehaviour, Hoverable
         using (ZNet.OwnerScope(m_nview))
         {
             if (!m_nview.IsOwner()) return;
+            m_staggerTimer = Mathf.Max(0f, m_staggerTimer - Time.fixedDeltaTime);
             UpdateMotion(Time.fixedDeltaTime);
             CheckDeath();
         }
@@ -176,7 +193,9 @@ public class Character : MonoBehaviour, Hoverable
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
         m_lastHit = hit;
         ApplyDamage(hit, true, true, mod);
-        if (hit.m_statusEffectHash != 0 && !IsDead()) m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel);
+        if (hit.m_statusEffectHash == 0 || IsDead()) return;
+        StatusEffect se = m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel);
+        if (se != null && attacker != null) se.SetAttacker(attacker);
     }
 
     /// <summary>Lowers the health by the hit's total, shows it, then checks for death.</summary>
@@ -201,15 +220,21 @@ public class Character : MonoBehaviour, Hoverable
     public virtual void OnDeath()
     {
         m_isDead = true;
-        m_deathEffects.Create(transform.position, transform.rotation);
         CharacterDrop drop = GetComponent<CharacterDrop>();
+        foreach (GameObject go in m_deathEffects.Create(transform.position, transform.rotation))
+        {
+            Ragdoll ragdoll = go.GetComponent<Ragdoll>();
+            if (ragdoll == null) continue;
+            ragdoll.Setup(m_body != null ? m_body.linearVelocity : Vector3.zero, 0f, 0f, 0f, drop);
+            drop = null;
+        }
         if (drop != null) drop.OnDeath();
         m_onDeath?.Invoke();
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
 
-    public virtual HitData.DamageModifiers GetDamageModifiers()
+    public virtual HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         return m_damageModifiers;
     }
@@ -227,6 +252,32 @@ public class Character : MonoBehaviour, Hoverable
     public virtual bool IsDodgeInvincible()
     {
         return false;
+    }
+
+    /// <summary>A push away, in metres per second, that fades over the next steps (heavier bodies move less).</summary>
+    public void ApplyPushback(Vector3 dir, float pushForce)
+    {
+        float mass = m_body != null ? Mathf.Max(1f, m_body.mass) : 1f;
+        m_pushForce += dir.normalized * (pushForce / mass);
+    }
+
+    /// <summary>Staggers the character (on its owner): its attack stops and it stands still for a second.</summary>
+    public void Stagger(Vector3 forceDirection)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.InvokeRPC("RPC_Stagger", forceDirection);
+    }
+
+    public void RPC_Stagger(long sender, Vector3 forceDirection)
+    {
+        if (!m_nview.IsOwner() || IsDead()) return;
+        m_staggerTimer = 1f;
+        if (m_zanim != null) m_zanim.SetTrigger("stagger");
+        if (this is Humanoid humanoid) humanoid.m_currentAttack = null;
+    }
+
+    public bool IsStaggering()
+    {
+        return m_staggerTimer > 0f;
     }
 
     public void Heal(float hp, bool showText = true)
@@ -248,19 +299,23 @@ public class Character : MonoBehaviour, Hoverable
 
     // ---- movement
 
-    /// <summary>Moves by the move direction at the walk, jog or run speed (changed by status effects and, for a
-    /// player, equipment); root motion is added on top.</summary>
+    /// <summary>Moves by the move direction at the walk, jog or run speed (the swim speed in deep water; flying, also
+    /// up and down at the slow or, running, fast flight speed, without gravity), changed by status effects and, for a
+    /// player, equipment; root motion is added on top. Landing after a fall of more than 4 m hurts.</summary>
     public void UpdateMotion(float dt)
     {
-        Vector3 move = new Vector3(m_moveDir.x, 0f, m_moveDir.z);
+        Vector3 move = IsStaggering() ? Vector3.zero : m_flying ? m_moveDir : new Vector3(m_moveDir.x, 0f, m_moveDir.z);
         if (move.sqrMagnitude > 1f) move.Normalize();
-        float speed = m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed;
+        float speed = m_flying ? (m_run ? m_flyFastSpeed : m_flySlowSpeed)
+            : IsSwimming() ? m_swimSpeed : m_walk ? m_walkSpeed : m_run ? m_runSpeed : m_speed;
         m_seman.ApplyStatusEffectSpeedMods(ref speed, move);
         if (this is Player player) speed *= Mathf.Max(0f, 1f + player.GetEquipmentMovementModifier());
-        Vector3 velocity = move * speed;
+        Vector3 velocity = move * speed + m_pushForce;
+        m_pushForce *= Mathf.Clamp01(1f - 5f * dt);
         if (m_body != null && !m_body.isKinematic)
         {
-            m_body.linearVelocity = new Vector3(velocity.x, m_body.linearVelocity.y, velocity.z);
+            m_body.useGravity = !m_flying;
+            m_body.linearVelocity = new Vector3(velocity.x, m_flying ? velocity.y : m_body.linearVelocity.y, velocity.z);
         }
         else
         {
@@ -271,12 +326,37 @@ public class Character : MonoBehaviour, Hoverable
             transform.position += m_rootMotion;
             m_rootMotion = Vector3.zero;
         }
+        UpdateFall();
         Vector3 face = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
         if (face.sqrMagnitude < 0.0001f) face = move;
         if (face.sqrMagnitude > 0.0001f)
         {
             transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(face), m_turnSpeed * dt);
         }
+    }
+
+    /// <summary>In the air the highest altitude is kept; on landing, a fall of more than 4 m deals 100 damage per 16 m
+    /// beyond that.</summary>
+    private void UpdateFall()
+    {
+        float y = transform.position.y;
+        if (m_flying || IsSwimming() || !IsOnGround())
+        {
+            m_maxAirAltitude = m_flying || IsSwimming() ? y : Mathf.Max(m_maxAirAltitude, y);
+            return;
+        }
+        float fall = m_maxAirAltitude - y;
+        m_maxAirAltitude = y;
+        if (fall <= 4f) return;
+        var hit = new HitData(Mathf.Clamp01((fall - 4f) / 16f) * 100f) { m_point = transform.position, m_dir = Vector3.down };
+        hit.m_hitType = HitData.HitType.Fall;
+        Damage(hit);
+    }
+
+    /// <summary>In water deeper than the swim depth.</summary>
+    public bool IsSwimming()
+    {
+        return ZoneSystem.instance != null && ZoneSystem.instance.m_waterLevel - transform.position.y > m_swimDepth;
     }
 
     public void SetMoveDir(Vector3 dir)
@@ -326,10 +406,12 @@ public class Character : MonoBehaviour, Hoverable
         return 0f;
     }
 
-    /// <summary>The damage factor of a skill: half at level 0, full at 100 (1 for a character without skills).</summary>
+    /// <summary>The damage factor of a skill: half at level 0, full at 100; a creature without skills deals the
+    /// factor its ZDO holds (a summon's, set by its summoner), else 1.</summary>
     public float GetSkillFactor(Skills.SkillType skill)
     {
-        return IsPlayer() ? 0.5f + 0.5f * Mathf.Clamp01(GetSkillLevel(skill) / 100f) : 1f;
+        if (IsPlayer()) return 0.5f + 0.5f * Mathf.Clamp01(GetSkillLevel(skill) / 100f);
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_randomSkillFactor, 1f) : 1f;
     }
 
     // ---- queries
@@ -351,7 +433,13 @@ public class Character : MonoBehaviour, Hoverable
 
     public virtual bool IsTamed()
     {
-        return m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_tamed);
+        return m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetBool(ZDOVars.s_tamed, m_tamed) : m_tamed;
+    }
+
+    public void SetTamed(bool tamed)
+    {
+        m_tamed = tamed;
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_tamed, tamed);
     }
 
     public virtual bool IsPVPEnabled()
@@ -387,6 +475,23 @@ public class Character : MonoBehaviour, Hoverable
     public Vector3 GetCenterPoint()
     {
         return m_collider != null ? transform.TransformPoint(m_collider.center) : transform.position + Vector3.up;
+    }
+
+    public float GetRadius()
+    {
+        if (m_collider == null) return 0.5f;
+        Vector3 scale = transform.lossyScale;
+        return m_collider.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
+    }
+
+    public float GetHeight()
+    {
+        return m_collider != null ? m_collider.height : 2f;
+    }
+
+    public GameObject GetVisual()
+    {
+        return m_visual;
     }
 
     public Vector3 GetTopPoint()
@@ -477,8 +582,11 @@ public class ZSyncAnimation : MonoBehaviour
 /// <summary>Plain creature AI: who is an enemy (by faction), and whether it has been alerted.</summary>
 public class BaseAI : MonoBehaviour
 {
+    public float m_viewRange = 30f;
     [NonSerialized] public Character m_character;
     [NonSerialized] public bool m_alerted;
+
+    private static readonly int SightBlockers = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
 
     public virtual void Awake()
     {
@@ -496,18 +604,34 @@ public class BaseAI : MonoBehaviour
         m_alerted = alert;
     }
 
+    /// <summary>The creature it is after; plain AI hunts nothing.</summary>
+    public virtual Character GetTargetCreature()
+    {
+        return null;
+    }
+
+    /// <summary>Within view range, with nothing solid between its eyes and the target's centre.</summary>
+    public bool CanSeeTarget(Character target)
+    {
+        if (target == null || m_character == null) return false;
+        Vector3 eye = m_character.GetEyePoint();
+        Vector3 center = target.GetCenterPoint();
+        return Vector3.Distance(eye, center) <= m_viewRange && !Physics.Linecast(eye, center, SightBlockers);
+    }
+
     /// <summary>A hit from an enemy alerts the creature.</summary>
     public virtual void OnDamaged(float damage, Character attacker)
     {
         if (attacker != null && IsEnemy(m_character, attacker)) SetAlerted(true);
     }
 
-    /// <summary>Players are allies of each other (unless both have PvP on), of tamed creatures and of what they
-    /// spawned; the same faction never fights itself; players and their allies fight every other faction; the wild
-    /// factions leave each other alone.</summary>
+    /// <summary>Two of the same group are allies; players are allies of each other (unless both have PvP on), of tamed
+    /// creatures and of what they spawned; the same faction never fights itself; players and their allies fight every
+    /// other faction; the wild factions leave each other alone.</summary>
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b) return false;
+        if (!string.IsNullOrEmpty(a.m_group) && a.m_group == b.m_group) return false;
         if (a.IsPlayer() && b.IsPlayer()) return a.IsPVPEnabled() && b.IsPVPEnabled();
         bool aFriend = IsPlayerSide(a);
         bool bFriend = IsPlayerSide(b);
@@ -523,6 +647,38 @@ public class BaseAI : MonoBehaviour
     }
 }
 
+/// <summary>A hit zone of a character with its own damage modifiers.</summary>
+public class WeakSpot : MonoBehaviour
+{
+    public HitData.DamageModifiers m_damageModifiers;
+}
+
+/// <summary>The body a creature leaves when it dies (spawned by its death effects): it lies for m_ttl seconds, then
+/// is removed and the creature's drops fall where it lay.</summary>
+public class Ragdoll : MonoBehaviour
+{
+    public float m_ttl = 8f;
+    [NonSerialized] public Vector3 m_velocity;
+    [NonSerialized] public CharacterDrop m_drop;
+    private float _age;
+
+    public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop)
+    {
+        m_velocity = velocity;
+        m_drop = characterDrop;
+    }
+
+    public void Update()
+    {
+        _age += Time.deltaTime;
+        if (_age < m_ttl) return;
+        if (m_drop != null) CharacterDrop.DropItems(m_drop.GenerateDropList(), transform.position + Vector3.up * 0.75f, 0.5f);
+        m_drop = null;
+        if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
+}
+
 /// <summary>What a creature drops when it dies.</summary>
 public class CharacterDrop : MonoBehaviour
 {
@@ -535,6 +691,7 @@ public class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
+        public bool m_levelMultiplierNotAmount;
         public bool m_dontScale;
     }
 
@@ -555,17 +712,19 @@ public class CharacterDrop : MonoBehaviour
         DropItems(GenerateDropList(), center, 0.5f);
     }
 
-    /// <summary>Rolls each drop's chance and amount (times the level when it scales, one per player when asked).</summary>
+    /// <summary>Rolls each drop's chance and amount (times the level when it scales, or its chance times the level when
+    /// the level raises the chance instead; one per player when asked).</summary>
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         var list = new List<KeyValuePair<GameObject, int>>();
         int level = _character != null ? Mathf.Max(1, _character.GetLevel()) : 1;
         foreach (Drop drop in m_drops)
         {
-            if (drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance) continue;
+            float chance = drop.m_levelMultiplier && drop.m_levelMultiplierNotAmount ? drop.m_chance * level : drop.m_chance;
+            if (drop.m_prefab == null || UnityEngine.Random.value > chance) continue;
             int amount = drop.m_onePerPlayer ? Player.GetAllPlayers().Count
                 : UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax + 1);
-            if (drop.m_levelMultiplier && !drop.m_onePerPlayer) amount *= level;
+            if (drop.m_levelMultiplier && !drop.m_levelMultiplierNotAmount && !drop.m_onePerPlayer) amount *= level;
             if (amount > 0) list.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
         }
         return list;

@@ -142,13 +142,12 @@ public class Terminal : MonoBehaviour
             }
             args.Context?.AddString("Killing all the monsters: " + killed);
         }, true);
-        new ConsoleCommand("sleep", "sleeps until the next morning", args =>
+        new ConsoleCommand("sleep", "every player sleeps until the next morning", args =>
         {
-            Player p = Player.m_localPlayer;
-            if (p == null || EnvMan.instance == null) return;
-            p.SetSleeping(true);
+            if (Player.m_localPlayer == null || EnvMan.instance == null || ZRoutedRpc.instance == null) return;
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStart");
             EnvMan.instance.SkipToMorning();
-            p.SetSleeping(false);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStop");
             args.Context?.AddString("Slept until day " + EnvMan.instance.GetCurrentDay() + " morning");
         }, true);
         new ConsoleCommand("spawn", "spawn <prefab> [count] [level]: spawns in front of you", Spawn, true);

@@ -1,18 +1,65 @@
-// Stand-in for the game's Container (an object holding an inventory) and TombStone (the container a dead player's
-// items fall into, with its owner and time of death; taking all back removes it).
+// Stand-in for the game's Container (an object holding an inventory, filled from its drop table when it is first
+// made), DropTable (items rolled by weight) and TombStone (the container a dead player's items fall into, with its
+// owner and time of death; taking all back removes it).
 using System;
+using System.Collections.Generic;
 using UnityEngine;
+
+[Serializable]
+public class DropTable
+{
+    [Serializable]
+    public struct DropData
+    {
+        public GameObject m_item;
+        public int m_stackMin;
+        public int m_stackMax;
+        public float m_weight;
+    }
+
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
+    public float m_dropChance = 1f;
+
+    /// <summary>With the drop chance: m_dropMin..m_dropMax picks, each an entry by weight with a stack in its range.</summary>
+    public List<KeyValuePair<GameObject, int>> GetDropList()
+    {
+        var list = new List<KeyValuePair<GameObject, int>>();
+        if (m_drops.Count == 0 || UnityEngine.Random.value > m_dropChance) return list;
+        float total = 0f;
+        foreach (DropData d in m_drops) total += d.m_weight;
+        int picks = UnityEngine.Random.Range(m_dropMin, m_dropMax + 1);
+        for (int i = 0; i < picks; i++)
+        {
+            float roll = UnityEngine.Random.Range(0f, total);
+            foreach (DropData d in m_drops)
+            {
+                roll -= d.m_weight;
+                if (roll > 0f) continue;
+                list.Add(new KeyValuePair<GameObject, int>(d.m_item, UnityEngine.Random.Range(d.m_stackMin, d.m_stackMax + 1)));
+                break;
+            }
+        }
+        return list;
+    }
+}
 
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Container";
     public int m_width = 4;
     public int m_height = 2;
+    public DropTable m_defaultItems = new DropTable();
     [NonSerialized] public Inventory m_inventory;
+    public Action m_onTakeAllSuccess;
 
     private void Awake()
     {
         m_inventory = new Inventory(m_name, null, m_width, m_height);
+        ZNetView nview = GetComponent<ZNetView>();
+        if (nview == null || !nview.IsValid() || !nview.IsOwner()) return;
+        foreach (KeyValuePair<GameObject, int> drop in m_defaultItems.GetDropList()) m_inventory.AddItem(drop.Key, drop.Value);
     }
 
     public Inventory GetInventory()
@@ -24,6 +71,21 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (hold || InventoryGui.instance == null) return false;
         InventoryGui.instance.Show(this);
+        return true;
+    }
+
+    /// <summary>Moves every item that fits into the character's inventory; true (and m_onTakeAllSuccess) once the
+    /// container is empty.</summary>
+    public bool TakeAll(Humanoid character)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+        {
+            ItemDrop.ItemData moved = item.Clone();
+            if (character.GetInventory().AddItem(moved)) m_inventory.RemoveItem(item);
+            else item.m_stack = moved.m_stack;
+        }
+        if (m_inventory.NrOfItems() > 0) return false;
+        m_onTakeAllSuccess?.Invoke();
         return true;
     }
 
@@ -52,6 +114,7 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
     {
         m_nview = GetComponent<ZNetView>();
         m_container = GetComponent<Container>();
+        if (m_container != null) m_container.m_onTakeAllSuccess = OnTakeAllSuccess;
     }
 
     public void Setup(string ownerName, long ownerUID)
@@ -76,15 +139,7 @@ public class TombStone : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
         if (hold || m_container == null) return false;
-        Inventory inventory = m_container.GetInventory();
-        foreach (ItemDrop.ItemData item in inventory.GetAllItems().ToArray())
-        {
-            ItemDrop.ItemData moved = item.Clone();
-            if (character.GetInventory().AddItem(moved)) inventory.RemoveItem(item);
-            else item.m_stack = moved.m_stack;
-        }
-        if (inventory.NrOfItems() == 0) OnTakeAllSuccess();
-        else character.Message(MessageHud.MessageType.Center, "$msg_noroom");
+        if (!m_container.TakeAll(character)) character.Message(MessageHud.MessageType.Center, "$msg_noroom");
         return true;
     }
 

@@ -121,6 +121,24 @@ public class Game : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    /// <summary>The session's routed RPCs: every peer's player goes to sleep and wakes with the others.</summary>
+    private void Start()
+    {
+        if (ZRoutedRpc.instance == null) return;
+        ZRoutedRpc.instance.Register("SleepStart", SleepStart);
+        ZRoutedRpc.instance.Register("SleepStop", SleepStop);
+    }
+
+    private void SleepStart(long sender)
+    {
+        if (Player.m_localPlayer != null) Player.m_localPlayer.SetSleeping(true);
+    }
+
+    private void SleepStop(long sender)
+    {
+        if (Player.m_localPlayer != null) Player.m_localPlayer.SetSleeping(false);
+    }
+
     /// <summary>The profile of the current peer's player.</summary>
     public PlayerProfile GetPlayerProfile()
     {
@@ -143,6 +161,17 @@ public class Game : MonoBehaviour
             _respawns.Remove(due.Key);
             ZNet.instance.RunAs(due.Key, () => SpawnPlayer(GetSpawnPoint()));
         }
+    }
+
+    /// <summary>How many players are within 200 m of the point (at least 1): the difficulty creatures scale by.</summary>
+    public int GetPlayerDifficulty(Vector3 pos)
+    {
+        int count = 0;
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            if (player != null && Vector3.Distance(player.transform.position, pos) < 200f) count++;
+        }
+        return Mathf.Max(1, count);
     }
 
     public Vector3 GetSpawnPoint()
@@ -198,6 +227,8 @@ public class Game : MonoBehaviour
         TextInput.instance = main.AddComponent<TextInput>();
         StoreGui.instance = main.AddComponent<StoreGui>();
         TextViewer.instance = main.AddComponent<TextViewer>();
+        UnifiedPopup.instance = new GameObject("UnifiedPopup", typeof(RectTransform)).AddComponent<UnifiedPopup>();
+        DontDestroyOnLoad(UnifiedPopup.instance.gameObject);
         main.AddComponent<Console>();
         main.AddComponent<Chat>();
         var camera = new GameObject("GameCamera");
@@ -207,7 +238,7 @@ public class Game : MonoBehaviour
     }
 
     /// <summary>Stand-in only: starts a world: the network with its server peer (the local peer), ZDOs, RPCs, zones
-    /// with their flat ground, the environment clock at day 1, 06:00, and Game.</summary>
+    /// with their flat ground, the environment clock at day 1, 06:00, natural spawning, and Game.</summary>
     public static void StartWorld(bool dedicated)
     {
         Boot();
@@ -219,6 +250,7 @@ public class Game : MonoBehaviour
         ZoneSystem.instance = world.AddComponent<ZoneSystem>();
         ZoneSystem.instance.InstallGround();
         EnvMan.instance = world.AddComponent<EnvMan>();
+        world.AddComponent<SpawnSystem>();
         instance = world.AddComponent<Game>();
         net.m_netTime = EnvMan.instance.m_dayLengthSec * (1f + EnvMan.MorningFraction);
     }

@@ -1,9 +1,12 @@
 // Stand-in for the game's HUD and windows: MessageHud and DamageText print to standard output marked with where they
 // appear (e.g. "[MessageHud:Center] text"; with several peers the line names the peer's player); Hud, InventoryGui,
 // Menu, Minimap, TextInput, StoreGui, TextViewer, GameCamera and PlayerCustomizaton keep whether they are open (closed
-// unless opened), which the game asks before it takes input.
+// unless opened), which the game asks before it takes input. UnifiedPopup shows popups (a Yes/No question) one over
+// the other: each prints its text and hangs its buttons, clickable by their labels, under the popup canvas.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 internal static class HudOut
 {
@@ -314,5 +317,96 @@ public class PlayerCustomizaton : MonoBehaviour
     public static bool IsBarberGuiVisible()
     {
         return m_barberGuiVisible;
+    }
+}
+
+public delegate void PopupButtonCallback();
+
+public abstract class PopupBase
+{
+    public string header;
+    public string text;
+
+    /// <summary>The buttons: label and what a click does.</summary>
+    public abstract List<KeyValuePair<string, PopupButtonCallback>> Buttons();
+}
+
+public class YesNoPopup : PopupBase
+{
+    public readonly PopupButtonCallback yesCallback;
+    public readonly PopupButtonCallback noCallback;
+
+    public YesNoPopup(string header, string text, PopupButtonCallback yesCallback, PopupButtonCallback noCallback,
+        bool localizeText = true)
+    {
+        this.header = localizeText ? Localization.instance.Localize(header) : header;
+        this.text = localizeText ? Localization.instance.Localize(text) : text;
+        this.yesCallback = yesCallback;
+        this.noCallback = noCallback;
+    }
+
+    public override List<KeyValuePair<string, PopupButtonCallback>> Buttons()
+    {
+        return new List<KeyValuePair<string, PopupButtonCallback>>
+        {
+            new KeyValuePair<string, PopupButtonCallback>("Yes", yesCallback),
+            new KeyValuePair<string, PopupButtonCallback>("No", noCallback)
+        };
+    }
+}
+
+public class UnifiedPopup : MonoBehaviour
+{
+    public static UnifiedPopup instance;
+
+    private readonly Stack<KeyValuePair<PopupBase, GameObject>> _shown = new Stack<KeyValuePair<PopupBase, GameObject>>();
+
+    private void Awake()
+    {
+        gameObject.AddComponent<Canvas>();
+    }
+
+    private void OnDestroy()
+    {
+        if (instance == this) instance = null;
+    }
+
+    public static bool IsVisible()
+    {
+        return instance != null && instance._shown.Count > 0;
+    }
+
+    /// <summary>Shows the popup over the others: its text is printed and its buttons hang under the canvas.</summary>
+    public static void Push(PopupBase popup)
+    {
+        if (instance == null) return;
+        var root = new GameObject("Popup", typeof(RectTransform));
+        root.transform.SetParent(instance.transform, false);
+        var label = new GameObject("Text", typeof(RectTransform)).AddComponent<Text>();
+        label.transform.SetParent(root.transform, false);
+        label.text = popup.header + ": " + popup.text;
+        var names = new List<string>();
+        foreach (KeyValuePair<string, PopupButtonCallback> b in popup.Buttons())
+        {
+            var go = new GameObject(b.Key, typeof(RectTransform));
+            go.transform.SetParent(root.transform, false);
+            PopupButtonCallback callback = b.Value;
+            go.AddComponent<Button>().onClick.AddListener(() => callback?.Invoke());
+            var text = new GameObject("Text", typeof(RectTransform)).AddComponent<Text>();
+            text.transform.SetParent(go.transform, false);
+            text.text = b.Key;
+            names.Add("[" + b.Key + "]");
+        }
+        if (instance._shown.Count > 0) instance._shown.Peek().Value.SetActive(false);
+        instance._shown.Push(new KeyValuePair<PopupBase, GameObject>(popup, root));
+        HudOut.Print("Popup", label.text + " " + string.Join(" ", names));
+    }
+
+    /// <summary>Closes the top popup; the one under it shows again.</summary>
+    public static void Pop()
+    {
+        if (instance == null || instance._shown.Count == 0) return;
+        Destroy(instance._shown.Pop().Value);
+        if (instance._shown.Count > 0) instance._shown.Peek().Value.SetActive(true);
     }
 }

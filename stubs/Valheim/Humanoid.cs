@@ -7,6 +7,10 @@ using UnityEngine;
 public class Humanoid : Character
 {
     public ItemDrop m_unarmedWeapon;
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
 
     [NonSerialized] public Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
     [NonSerialized] public ItemDrop.ItemData m_rightItem;
@@ -18,6 +22,8 @@ public class Humanoid : Character
     [NonSerialized] public ItemDrop.ItemData m_utilityItem;
     [NonSerialized] public ItemDrop.ItemData m_ammoItem;
     [NonSerialized] public Attack m_currentAttack;
+    [NonSerialized] public bool m_currentAttackIsSecondary;
+    [NonSerialized] public VisEquipment m_visEquipment;
     [NonSerialized] public bool m_blocking;
     [NonSerialized] public List<StatusEffect> m_equipmentStatusEffects = new List<StatusEffect>();
 
@@ -26,6 +32,31 @@ public class Humanoid : Character
         base.Awake();
         m_inventory = new Inventory("Inventory", null, 8, 4);
         m_equipmentStatusEffects = new List<StatusEffect>();
+        m_visEquipment = GetComponent<VisEquipment>();
+        if (!IsPlayer() && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) GiveDefaultItems();
+    }
+
+    public ItemDrop.ItemData LeftItem => m_leftItem;
+    public ItemDrop.ItemData RightItem => m_rightItem;
+
+    /// <summary>A creature's gear: all its default items, and one of each random list, put in its inventory and
+    /// worn.</summary>
+    public void GiveDefaultItems()
+    {
+        foreach (GameObject item in m_defaultItems) GiveDefaultItem(item);
+        foreach (GameObject[] set in new[] { m_randomWeapon, m_randomArmor, m_randomShield })
+        {
+            if (set != null && set.Length > 0) GiveDefaultItem(set[UnityEngine.Random.Range(0, set.Length)]);
+        }
+    }
+
+    private void GiveDefaultItem(GameObject prefab)
+    {
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        if (m_inventory.AddItem(item) && item.IsEquipable()) EquipItem(item, false);
     }
 
     public override void Update()
@@ -103,6 +134,7 @@ public class Humanoid : Character
         }
         item.m_equipped = true;
         UpdateEquipmentStatusEffects();
+        if (m_visEquipment != null) m_visEquipment.UpdateEquipmentVisuals();
         if (triggerEquipEffects) m_inventory.Changed();
         return true;
     }
@@ -120,6 +152,7 @@ public class Humanoid : Character
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
         UpdateEquipmentStatusEffects();
+        if (m_visEquipment != null) m_visEquipment.UpdateEquipmentVisuals();
         if (triggerEquipEffects) m_inventory.Changed();
     }
 
@@ -187,7 +220,7 @@ public class Humanoid : Character
         m_equipmentStatusEffects = wanted;
     }
 
-    public override HitData.DamageModifiers GetDamageModifiers()
+    public override HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
     {
         HitData.DamageModifiers mods = m_damageModifiers;
         foreach (ItemDrop.ItemData item in GetEquipped()) mods.Apply(item.m_shared.m_damageModifiers);
@@ -252,6 +285,7 @@ public class Humanoid : Character
         Attack copy = attack.Clone();
         if (!copy.Start(this, weapon)) return false;
         m_currentAttack = copy;
+        m_currentAttackIsSecondary = secondaryAttack;
         return true;
     }
 
@@ -277,6 +311,11 @@ public class Attack
     public float m_damageMultiplier = 1f;
     public float m_raiseSkillAmount = 1f;
     public float m_duration = 0.8f;
+    public float m_attackEitr;
+    public GameObject m_attackProjectile;
+    public float m_projectileVel = 10f;
+    public GameObject m_spawnOnTrigger;
+    public GameObject m_spawnOnHit;
 
     [NonSerialized] public Humanoid m_character;
     [NonSerialized] public ItemDrop.ItemData m_weapon;
@@ -312,8 +351,15 @@ public class Attack
             }
             character.UseStamina(stamina);
         }
+        if (m_attackEitr > 0f && character is Player player)
+        {
+            if (player.m_eitr < m_attackEitr) return false;
+            player.m_eitr -= m_attackEitr;
+        }
         if (character.m_zanim != null) character.m_zanim.SetTrigger(m_attackAnimation);
-        DoMeleeAttack();
+        if (m_spawnOnTrigger != null) UnityEngine.Object.Instantiate(m_spawnOnTrigger, character.transform.position, character.transform.rotation);
+        if (m_attackProjectile != null) FireProjectile();
+        else DoMeleeAttack();
         return true;
     }
 
@@ -325,6 +371,41 @@ public class Attack
     public bool IsDone()
     {
         return m_time >= m_duration;
+    }
+
+    /// <summary>The weapon's hit without a target: its damage, skill, push and status, from the attacker.</summary>
+    private HitData NewHit(Skills.SkillType skill)
+    {
+        var hit = new HitData();
+        hit.m_damage = m_weapon.GetDamage();
+        hit.m_damage.Modify(m_damageMultiplier * m_character.GetSkillFactor(skill));
+        hit.m_skill = skill;
+        hit.m_skillLevel = m_character.GetSkillLevel(skill);
+        hit.m_toolTier = (short)m_weapon.m_shared.m_toolTier;
+        hit.m_pushForce = m_weapon.m_shared.m_attackForce;
+        hit.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
+        hit.m_itemLevel = m_weapon.m_quality;
+        hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
+        StatusEffect se = m_weapon.m_shared.m_attackStatusEffect;
+        if (se != null && UnityEngine.Random.value <= m_weapon.m_shared.m_attackStatusEffectChance) hit.m_statusEffectHash = se.NameHash();
+        hit.SetAttacker(m_character);
+        return hit;
+    }
+
+    /// <summary>Launches the attack's projectile from the attacker's eyes along its look direction.</summary>
+    private void FireProjectile()
+    {
+        Skills.SkillType skill = m_weapon.m_shared.m_skillType;
+        Vector3 dir = m_character.GetLookDir().normalized;
+        Vector3 from = m_character.GetEyePoint() + dir * 0.5f;
+        GameObject go = UnityEngine.Object.Instantiate(m_attackProjectile, from, Quaternion.LookRotation(dir));
+        Projectile projectile = go.GetComponent<Projectile>();
+        HitData hit = NewHit(skill);
+        hit.m_dir = dir;
+        hit.m_ranged = true;
+        m_character.GetSEMan().ModifyAttack(skill, ref hit);
+        if (projectile != null) projectile.Setup(m_character, dir * m_projectileVel, -1f, hit, m_weapon, null);
+        m_character.RaiseSkill(skill, m_raiseSkillAmount);
     }
 
     private void DoMeleeAttack()
@@ -343,21 +424,14 @@ public class Attack
             Vector3 flat = new Vector3(to.x, 0f, to.z);
             if (flat.magnitude - radius > m_attackRange) continue;
             if (flat.sqrMagnitude > 0.0001f && Vector3.Angle(forward, flat) > m_attackAngle * 0.5f) continue;
-            var hit = new HitData();
-            hit.m_damage = m_weapon.GetDamage();
-            hit.m_damage.Modify(m_damageMultiplier * m_character.GetSkillFactor(skill));
+            HitData hit = NewHit(skill);
             hit.m_point = target.GetCenterPoint();
             hit.m_dir = flat.sqrMagnitude > 0.0001f ? flat.normalized : forward;
-            hit.m_skill = skill;
-            hit.m_skillLevel = m_character.GetSkillLevel(skill);
-            hit.m_toolTier = (short)m_weapon.m_shared.m_toolTier;
-            hit.m_pushForce = m_weapon.m_shared.m_attackForce;
-            hit.m_backstabBonus = m_weapon.m_shared.m_backstabBonus;
-            hit.m_itemLevel = m_weapon.m_quality;
-            hit.m_hitType = m_character.IsPlayer() ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit;
-            hit.SetAttacker(m_character);
             m_character.GetSEMan().ModifyAttack(skill, ref hit);
             target.Damage(hit);
+            m_weapon.m_shared.m_hitEffect.Create(hit.m_point, Quaternion.identity);
+            GameObject spawn = m_spawnOnHit != null ? m_spawnOnHit : m_weapon.m_shared.m_spawnOnHit;
+            if (spawn != null) UnityEngine.Object.Instantiate(spawn, hit.m_point, Quaternion.identity);
             hits++;
         }
         if (hits > 0) m_character.RaiseSkill(skill, m_raiseSkillAmount);

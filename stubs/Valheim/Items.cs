@@ -94,6 +94,16 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_durabilityPerLevel = 50f;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
+            public float m_aiAttackRange = 2f;
+            public float m_aiAttackRangeMin;
+            public StatusEffect m_attackStatusEffect;
+            public float m_attackStatusEffectChance = 1f;
+            public StatusEffect m_consumeStatusEffect;
+            public EffectList m_hitEffect = new EffectList();
+            public EffectList m_hitTerrainEffect = new EffectList();
+            public GameObject m_spawnOnHit;
+            public GameObject m_spawnOnHitTerrain;
+            public Material m_armorMaterial;
         }
 
         public int m_stack = 1;
@@ -195,9 +205,15 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             return GetTooltip(this, m_quality, false, m_worldLevel, stackOverride);
         }
 
+        /// <summary>The full tooltip (the game's short form passes through to it).</summary>
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel, int stackOverride)
+        {
+            return GetTooltip(item, qualityLevel, crafting, worldLevel, stackOverride, false);
+        }
+
         /// <summary>The item's tooltip: its description, then its values line by line, localized.</summary>
         public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, float worldLevel,
-            int stackOverride = -1, bool compact = false)
+            int stackOverride, bool compact)
         {
             SharedData s = item.m_shared;
             var sb = new StringBuilder();
@@ -280,6 +296,18 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         if (prefab != null) m_itemData.m_dropPrefab = prefab;
     }
 
+    /// <summary>Drops a copy of the item into the world (amount > 0 sets its stack).</summary>
+    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
+    {
+        GameObject go = Instantiate(item.m_dropPrefab, position, rotation);
+        ItemDrop drop = go.GetComponent<ItemDrop>();
+        drop.m_itemData = item.Clone();
+        drop.m_itemData.m_equipped = false;
+        drop.m_itemData.m_dropPrefab = item.m_dropPrefab;
+        if (amount > 0) drop.m_itemData.m_stack = amount;
+        return drop;
+    }
+
     public void SetStack(int stack)
     {
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
@@ -359,6 +387,36 @@ public class Inventory
         }
         Changed();
         return true;
+    }
+
+    public int GetWidth()
+    {
+        return m_width;
+    }
+
+    public int GetHeight()
+    {
+        return m_height;
+    }
+
+    /// <summary>One stack of the item prefab by name, made as given; the item added, or null when it is unknown or
+    /// does not fit.</summary>
+    public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
+        bool pickedUp = false)
+    {
+        GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
+        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        if (drop == null) return null;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_dropPrefab = prefab;
+        item.m_stack = Mathf.Min(stack, Mathf.Max(1, item.m_shared.m_maxStackSize));
+        item.m_quality = quality;
+        item.m_variant = variant;
+        item.m_crafterID = crafterID;
+        item.m_crafterName = crafterName;
+        item.m_durability = item.GetMaxDurability();
+        item.m_equipped = false;
+        return AddItem(item) ? item : null;
     }
 
     /// <summary>Adds an amount of the prefab's item (one stack or more).</summary>
@@ -460,7 +518,7 @@ public class Inventory
         return false;
     }
 
-    /// <summary>Items by prefab name, so a load rebuilds them from ObjectDB.</summary>
+    /// <summary>Items by prefab name (with their custom data), so a load rebuilds them from ObjectDB.</summary>
     public void Save(ZPackage pkg)
     {
         var items = m_inventory.FindAll(i => i.m_dropPrefab != null);
@@ -474,6 +532,12 @@ public class Inventory
             pkg.Write(item.m_equipped);
             pkg.Write(item.m_gridPos.x);
             pkg.Write(item.m_gridPos.y);
+            pkg.Write(item.m_customData.Count);
+            foreach (KeyValuePair<string, string> kv in item.m_customData)
+            {
+                pkg.Write(kv.Key);
+                pkg.Write(kv.Value);
+            }
         }
     }
 
@@ -489,6 +553,9 @@ public class Inventory
             float durability = pkg.ReadSingle();
             bool equipped = pkg.ReadBool();
             var pos = new Vector2i(pkg.ReadInt(), pkg.ReadInt());
+            var customData = new Dictionary<string, string>();
+            int customCount = pkg.ReadInt();
+            for (int c = 0; c < customCount; c++) customData[pkg.ReadString()] = pkg.ReadString();
             GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
             ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
             if (drop == null) continue;
@@ -499,6 +566,7 @@ public class Inventory
             item.m_durability = durability;
             item.m_equipped = equipped;
             item.m_gridPos = pos;
+            item.m_customData = customData;
             m_inventory.Add(item);
         }
         Changed();
@@ -510,6 +578,14 @@ public class Recipe : ScriptableObject
     public ItemDrop m_item;
     public int m_amount = 1;
     public bool m_enabled = true;
+    public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+
+    /// <summary>The station level crafting (quality 1) or upgrading to the quality needs: one more per quality.</summary>
+    public int GetRequiredStationLevel(int quality)
+    {
+        return Mathf.Max(1, m_minStationLevel) + (quality - 1);
+    }
 }
 
 public class Trader : MonoBehaviour

@@ -157,6 +157,9 @@ public static partial class ZDOVars
     public static readonly int s_owner = "owner".GetStableHashCode();
     public static readonly int s_ownerName = "ownerName".GetStableHashCode();
     public static readonly int s_timeOfDeath = "timeOfDeath".GetStableHashCode();
+    public static readonly int s_maxInstances = "MaxInstances".GetStableHashCode();
+    public static readonly int s_randomSkillFactor = "RandomSkillFactor".GetStableHashCode();
+    public static readonly int s_scaleHash = "scale".GetStableHashCode();
 }
 
 /// <summary>All ZDOs of the world by id. There is one for all peers, as they share this process.</summary>
@@ -283,6 +286,8 @@ public class ZRoutedRpc
     public void Register<T, U>(string name, Action<long, T, U> f) { _functions[name.GetStableHashCode()] = new RpcMethod(f); }
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) { _functions[name.GetStableHashCode()] = new RpcMethod(f); }
     public void Register<T, U, V, B>(string name, Action<long, T, U, V, B> f) { _functions[name.GetStableHashCode()] = new RpcMethod(f); }
+    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) { _functions[name.GetStableHashCode()] = new RpcMethod(f); }
+    public void Register<T, U, V, B, K, M>(string name, Action<long, T, U, V, B, K, M> f) { _functions[name.GetStableHashCode()] = new RpcMethod(f); }
 
     /// <summary>Calls the method on the server peer.</summary>
     public void InvokeRoutedRPC(string methodName, params object[] parameters)
@@ -334,6 +339,7 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     public bool m_persistent = true;
+    public bool m_syncInitialScale;
     public ZDO m_zdo;
     private Dictionary<int, RpcMethod> _functions = new Dictionary<int, RpcMethod>();
 
@@ -343,6 +349,7 @@ public class ZNetView : MonoBehaviour
         m_zdo = null;
         if (m_forceDisableInit || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position);
+        if (m_syncInitialScale) m_zdo.Set(ZDOVars.s_scaleHash, transform.localScale);
         ZNetScene.instance?.AddInstance(m_zdo, this);
     }
 

@@ -63,6 +63,12 @@ public class Player : Humanoid
     [NonSerialized] public string m_guardianPower = "";
     [NonSerialized] public StatusEffect m_guardianSE;
     [NonSerialized] public float m_guardianPowerCooldown;
+    [NonSerialized] public bool m_intro;
+    [NonSerialized] public bool m_teleporting;
+    [NonSerialized] public Vector3 m_skinColor = Vector3.one;
+    private Vector3 _teleportPos;
+    private Quaternion _teleportRot;
+    private float _teleportTimer;
     private float _dodgeTimer;
     private Vector3 _dodgeDir;
     private float _staminaRegenTimer;
@@ -139,6 +145,7 @@ public class Player : Humanoid
             float dt = Time.deltaTime;
             UpdateFood(dt, false);
             UpdateStats(dt);
+            UpdateTeleport(dt);
             m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
             if (this == m_localPlayer && ZNet.IsLocalPeerCurrent() && !IsDead()) UpdateInput(dt);
         }
@@ -213,7 +220,7 @@ public class Player : Humanoid
         bool blocked = (Chat.instance != null && Chat.instance.HasFocus()) || Console.IsVisible() || TextInput.IsVisible()
             || StoreGui.IsVisible() || InventoryGui.IsVisible() || Menu.IsVisible() || Minimap.IsOpen()
             || (TextViewer.instance != null && TextViewer.instance.IsVisible()) || PlayerCustomizaton.IsBarberGuiVisible()
-            || GameCamera.InFreeFly();
+            || GameCamera.InFreeFly() || UnifiedPopup.IsVisible();
         return !blocked && !m_sleeping;
     }
 
@@ -266,6 +273,7 @@ public class Player : Humanoid
     {
         if (m_inDodge || InAttack() || !IsOnGround()) return;
         float cost = m_dodgeStaminaUsage * (1f + GetEquipmentDodgeStaminaModifier());
+        m_seman.ModifyDodgeStaminaUsage(m_dodgeStaminaUsage, ref cost);
         if (!HaveStamina(cost))
         {
             Message(MessageHud.MessageType.Center, "$msg_nostamina");
@@ -449,12 +457,21 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>Eats a food (when there is room for it) and takes its consume effect (unless that is already on).</summary>
     public override bool ConsumeItem(Inventory inventory, ItemDrop.ItemData item)
     {
         ItemDrop.ItemData.SharedData s = item.m_shared;
-        if (s.m_food <= 0f && s.m_foodStamina <= 0f && s.m_foodEitr <= 0f) return false;
-        if (!EatFood(item)) return false;
+        bool food = s.m_food > 0f || s.m_foodStamina > 0f || s.m_foodEitr > 0f;
+        StatusEffect effect = s.m_consumeStatusEffect;
+        if (!food && effect == null) return false;
+        if (effect != null && m_seman.HaveStatusEffect(effect.NameHash()))
+        {
+            Message(MessageHud.MessageType.Center, "$msg_cantconsume");
+            return false;
+        }
+        if (food && !EatFood(item)) return false;
         inventory.RemoveOneItem(item);
+        if (effect != null) m_seman.AddStatusEffect(effect, true);
         return true;
     }
 
@@ -486,7 +503,12 @@ public class Player : Humanoid
     {
         if (IsDead()) return;
         if (_staminaRegenTimer > 0f) _staminaRegenTimer -= dt;
-        else if (m_stamina < m_maxStamina) m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * dt);
+        else if (m_stamina < m_maxStamina)
+        {
+            float staminaRegen = m_staminaRegen;
+            m_seman.ModifyStaminaRegen(ref staminaRegen);
+            m_stamina = Mathf.Min(m_maxStamina, m_stamina + staminaRegen * dt);
+        }
         _healthRegenTimer += dt;
         if (_healthRegenTimer < m_healthRegenInterval) return;
         _healthRegenTimer = 0f;
@@ -505,6 +527,11 @@ public class Player : Humanoid
         if (stamina <= 0f) return;
         m_stamina = Mathf.Max(0f, m_stamina - stamina);
         _staminaRegenTimer = m_staminaRegenDelay;
+    }
+
+    public void AddStamina(float v)
+    {
+        m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
     }
 
     public float GetStamina()
@@ -564,6 +591,7 @@ public class Player : Humanoid
         {
             if (item != null) armor += item.GetArmor();
         }
+        m_seman.ModifyArmorMods(ref armor);
         return armor;
     }
 
@@ -670,11 +698,100 @@ public class Player : Humanoid
 
     // ---- teleport and death
 
-    public void TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    /// <summary>Builds the piece at the point: its resources are taken from the inventory (nothing is built when any
+    /// is short).</summary>
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot)
     {
-        transform.position = pos;
-        transform.rotation = rot;
+        if (piece == null) return false;
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            if (req.m_resItem != null && m_inventory.CountItems(req.m_resItem.m_itemData.m_shared.m_name) < req.m_amount) return false;
+        }
+        foreach (Piece.Requirement req in piece.m_resources)
+        {
+            int left = req.m_resItem != null ? req.m_amount : 0;
+            foreach (ItemDrop.ItemData item in m_inventory.GetAllItems().ToArray())
+            {
+                if (left <= 0) break;
+                if (item.m_shared.m_name != req.m_resItem.m_itemData.m_shared.m_name) continue;
+                int take = Mathf.Min(left, item.m_stack);
+                m_inventory.RemoveItem(item, take);
+                left -= take;
+            }
+        }
+        Instantiate(piece.gameObject, pos, rot);
+        return true;
+    }
+
+    /// <summary>Moves the player; a distant teleport takes two seconds (the world loading there), during which the
+    /// player is teleporting. False while a teleport is under way.</summary>
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        if (m_teleporting) return false;
+        _teleportPos = pos;
+        _teleportRot = rot;
+        if (distantTeleport)
+        {
+            m_teleporting = true;
+            _teleportTimer = 2f;
+            return true;
+        }
+        FinishTeleport();
+        return true;
+    }
+
+    private void UpdateTeleport(float dt)
+    {
+        if (!m_teleporting) return;
+        _teleportTimer -= dt;
+        if (_teleportTimer <= 0f) FinishTeleport();
+    }
+
+    private void FinishTeleport()
+    {
+        transform.position = _teleportPos;
+        transform.rotation = _teleportRot;
         if (m_body != null) m_body.linearVelocity = Vector3.zero;
+        m_maxAirAltitude = _teleportPos.y;
+        m_teleporting = false;
+    }
+
+    public bool IsTeleporting()
+    {
+        return m_teleporting;
+    }
+
+    public bool InIntro()
+    {
+        return m_intro;
+    }
+
+    public bool InCutscene()
+    {
+        return InIntro();
+    }
+
+    public bool IsCrouching()
+    {
+        return m_crouchToggled && !IsSwimming() && !m_flying;
+    }
+
+    /// <summary>The skin colour, on the model and in the ZDO.</summary>
+    public void SetSkinColor(Vector3 color)
+    {
+        m_skinColor = color;
+        if (m_visEquipment != null) m_visEquipment.SetSkinColor(color);
+    }
+
+    /// <summary>The model's level-of-detail group takes every renderer now under the visual (worn items included).</summary>
+    public void UpdateLodgroup()
+    {
+        LODGroup lodGroup = m_visual != null ? m_visual.GetComponentInChildren<LODGroup>() : null;
+        if (lodGroup == null) return;
+        LOD[] lods = lodGroup.GetLODs();
+        if (lods.Length == 0) return;
+        lods[0].renderers = m_visual.GetComponentsInChildren<Renderer>();
+        lodGroup.SetLODs(lods);
     }
 
     /// <summary>A player's death: skills drop, the inventory goes into a tombstone, the profile keeps the rest, and the

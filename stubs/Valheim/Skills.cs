@@ -83,7 +83,7 @@ public class Skills : MonoBehaviour
 
     public float m_DeathLowerFactor = 0.05f;
     public List<SkillDef> m_skills = new List<SkillDef>();
-    private Dictionary<SkillType, Skill> _skillData = new Dictionary<SkillType, Skill>();
+    public Dictionary<SkillType, Skill> m_skillData = new Dictionary<SkillType, Skill>();
     private Player _player;
 
     /// <summary>Stand-in only (Jotunn's SkillManager calls it): a mod's skill, known to every player's Skills.</summary>
@@ -102,7 +102,7 @@ public class Skills : MonoBehaviour
     private void Awake()
     {
         _player = GetComponent<Player>();
-        _skillData = new Dictionary<SkillType, Skill>();
+        m_skillData = new Dictionary<SkillType, Skill>();
         if (m_skills.Count == 0)
         {
             foreach (SkillType t in Enum.GetValues(typeof(SkillType)))
@@ -115,12 +115,12 @@ public class Skills : MonoBehaviour
     /// <summary>The skill entry, made on first use; null for a type that is neither vanilla nor registered.</summary>
     public Skill GetSkill(SkillType skillType)
     {
-        if (_skillData.TryGetValue(skillType, out Skill skill)) return skill;
+        if (m_skillData.TryGetValue(skillType, out Skill skill)) return skill;
         SkillDef def = m_skills.Find(d => d.m_skill == skillType);
         if (def == null) CustomDefs.TryGetValue(skillType, out def);
         if (def == null) return null;
         skill = new Skill(def);
-        _skillData[skillType] = skill;
+        m_skillData[skillType] = skill;
         return skill;
     }
 
@@ -138,7 +138,7 @@ public class Skills : MonoBehaviour
 
     public List<Skill> GetSkillList()
     {
-        return new List<Skill>(_skillData.Values);
+        return new List<Skill>(m_skillData.Values);
     }
 
     public void OnDeath()
@@ -148,7 +148,7 @@ public class Skills : MonoBehaviour
 
     public void LowerAllSkills(float factor)
     {
-        foreach (Skill skill in _skillData.Values)
+        foreach (Skill skill in m_skillData.Values)
         {
             skill.m_level -= skill.m_level * factor;
             skill.m_accumulator = 0f;
@@ -157,8 +157,8 @@ public class Skills : MonoBehaviour
 
     public void Save(ZPackage pkg)
     {
-        pkg.Write(_skillData.Count);
-        foreach (KeyValuePair<SkillType, Skill> kv in _skillData)
+        pkg.Write(m_skillData.Count);
+        foreach (KeyValuePair<SkillType, Skill> kv in m_skillData)
         {
             pkg.Write((int)kv.Key);
             pkg.Write(kv.Value.m_level);

@@ -110,10 +110,96 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
     {
     }
+
+    public virtual void ModifyStaminaRegen(ref float staminaRegen)
+    {
+    }
+
+    public virtual void ModifyDodgeStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    {
+    }
+
+    /// <summary>Called on the player's effects with its body armour.</summary>
+    public virtual void ModifyArmorMods(ref float armor)
+    {
+    }
+
+    /// <summary>The character whose hit brought the effect.</summary>
+    public virtual void SetAttacker(Character attacker)
+    {
+    }
+
+    public virtual string GetTooltipString()
+    {
+        return m_tooltip;
+    }
+}
+
+/// <summary>An effect with plain stats: health over time, healed (or, negative, dealt) in steps over its duration.</summary>
+public class SE_Stats : StatusEffect
+{
+    public float m_healthOverTime;
+    public float m_healthOverTimeDuration;
+    public float m_healthOverTimeInterval = 5f;
+
+    [NonSerialized] public float m_healthOverTimeTimer;
+    [NonSerialized] public float m_healthOverTimeTicks;
+    [NonSerialized] public float m_healthOverTimeTickHP;
+
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+        if (m_healthOverTime != 0f && m_healthOverTimeInterval > 0f)
+        {
+            float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : m_ttl;
+            m_healthOverTimeTicks = duration / m_healthOverTimeInterval;
+            m_healthOverTimeTickHP = m_healthOverTimeTicks > 0f ? m_healthOverTime / m_healthOverTimeTicks : 0f;
+        }
+    }
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        if (m_healthOverTimeTicks <= 0f) return;
+        m_healthOverTimeTimer += dt;
+        if (m_healthOverTimeTimer < m_healthOverTimeInterval) return;
+        m_healthOverTimeTimer = 0f;
+        m_healthOverTimeTicks -= 1f;
+        if (m_healthOverTimeTickHP > 0f) m_character.Heal(m_healthOverTimeTickHP, true);
+        else m_character.Damage(new HitData(-m_healthOverTimeTickHP) { m_point = m_character.GetTopPoint() });
+    }
+}
+
+/// <summary>A shield: absorbs hits until its absorb budget is spent.</summary>
+public class SE_Shield : StatusEffect
+{
+    public float m_absorbDamage = 100f;
+    public EffectList m_hitEffects = new EffectList();
+    public EffectList m_breakEffects = new EffectList();
+
+    [NonSerialized] public float m_damage;
+
+    public override void OnDamaged(HitData hit, Character attacker)
+    {
+        float total = hit.GetTotalDamage();
+        m_damage += total;
+        hit.ApplyModifier(0f);
+        m_hitEffects.Create(hit.m_point, Quaternion.identity);
+    }
+
+    public override bool IsDone()
+    {
+        if (m_damage < m_absorbDamage) return base.IsDone();
+        if (m_character != null) m_breakEffects.Create(m_character.GetCenterPoint(), m_character.transform.rotation);
+        return true;
+    }
 }
 
 public class SEMan
 {
+    public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
+    public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
+
     public readonly Character m_character;
     public readonly ZNetView m_nview;
     public readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
@@ -220,6 +306,21 @@ public class SEMan
     public void OnDamaged(HitData hit, Character attacker)
     {
         foreach (StatusEffect se in m_statusEffects.ToArray()) se.OnDamaged(hit, attacker);
+    }
+
+    public void ModifyStaminaRegen(ref float staminaRegen)
+    {
+        foreach (StatusEffect se in m_statusEffects.ToArray()) se.ModifyStaminaRegen(ref staminaRegen);
+    }
+
+    public void ModifyDodgeStaminaUsage(float baseStaminaUse, ref float staminaUse)
+    {
+        foreach (StatusEffect se in m_statusEffects.ToArray()) se.ModifyDodgeStaminaUsage(baseStaminaUse, ref staminaUse);
+    }
+
+    public void ModifyArmorMods(ref float armor)
+    {
+        foreach (StatusEffect se in m_statusEffects.ToArray()) se.ModifyArmorMods(ref armor);
     }
 
     public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)

@@ -1,22 +1,32 @@
 // Stand-in for the game's built-in content: reads vanilla.json (embedded in this assembly) and builds each listed prefab
 // as a plain GameObject with the components the plug-in looks for, kept under an inactive holder (so prefabs never wake)
-// and registered in ZNetScene, and items also in ObjectDB. The file's "words" are the English texts of $tokens.
-// Prefab kinds: "player", "tombstone", "item", "creature"; an entry gives its name, kind and the few values read.
+// and registered in ZNetScene, and items also in ObjectDB; a creature's "spawn" joins the game's natural spawn list.
+// The file's "words" are the English texts of $tokens.
+// Prefab kinds: "effect" (particles, a light when asked; removed after its time), "projectile", "status" (a status
+// effect in ObjectDB), "item", "player", "tombstone", "creature", "piece" (a wall, a chest with its loot, a sapling, a
+// pickable bush); an entry gives its name, kind and the few values read. Models are blank: a "Visual" child with the
+// named bones, renderers and an animator with the named parameters; equipable items get an "attach" child (hands,
+// helmet) or "attach_skin" (body) with a blank mesh. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.Json;
 using UnityEngine;
 
 internal static class VanillaContent
 {
     private static GameObject _holder;
+    private static SpawnSystemList _spawns;
 
     public static void Load(ZNetScene scene, ObjectDB db)
     {
         _holder = new GameObject("_VanillaPrefabs");
         UnityEngine.Object.DontDestroyOnLoad(_holder);
         _holder.SetActive(false);
+        var spawns = new GameObject("_VanillaSpawns");
+        UnityEngine.Object.DontDestroyOnLoad(spawns);
+        _spawns = spawns.AddComponent<SpawnSystemList>();
         using (Stream stream = typeof(VanillaContent).Assembly.GetManifestResourceStream("vanilla.json"))
         using (JsonDocument doc = JsonDocument.Parse(stream, new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip }))
         {
@@ -26,15 +36,26 @@ internal static class VanillaContent
                 foreach (JsonProperty w in words.EnumerateObject()) Localization.instance.AddWord(w.Name, w.Value.GetString());
             }
             var entries = new List<JsonElement>(root.GetProperty("prefabs").EnumerateArray());
-            // Items first: creatures and the player refer to them.
-            entries.Sort((a, b) => (Str(a, "kind", "") == "item" ? 0 : 1).CompareTo(Str(b, "kind", "") == "item" ? 0 : 1));
+            // Effects, projectiles and status effects first, then items: the rest refer to them.
+            var order = new List<string> { "effect", "projectile", "status", "item", "ragdoll" };
+            int Rank(JsonElement e) { int i = order.IndexOf(Str(e, "kind", "")); return i < 0 ? order.Count : i; }
+            entries = entries.OrderBy(Rank).ToList();
             foreach (JsonElement e in entries)
             {
                 string name = e.GetProperty("name").GetString();
                 string kind = Str(e, "kind", "");
+                if (kind == "status")
+                {
+                    db.m_StatusEffects.Add(MakeStatus(name, e, scene));
+                    continue;
+                }
                 GameObject prefab = kind switch
                 {
-                    "item" => MakeItem(name, e),
+                    "effect" => MakeEffect(name, e),
+                    "projectile" => MakeProjectile(name, e, scene),
+                    "piece" => MakePiece(name, e, scene),
+                    "ragdoll" => MakeRagdoll(name, e),
+                    "item" => MakeItem(name, e, scene, db),
                     "player" => MakePlayer(name, e, scene),
                     "tombstone" => MakeTombstone(name, e),
                     "creature" => MakeCreature(name, e, scene),
@@ -119,7 +140,7 @@ internal static class VanillaContent
         return list;
     }
 
-    private static Attack MakeAttack(JsonElement e, string key)
+    private static Attack MakeAttack(JsonElement e, string key, ZNetScene scene)
     {
         var attack = new Attack();
         if (!e.TryGetProperty(key, out JsonElement a)) return attack;
@@ -129,12 +150,233 @@ internal static class VanillaContent
         attack.m_attackAngle = Num(a, "angle", attack.m_attackAngle);
         attack.m_damageMultiplier = Num(a, "multiplier", attack.m_damageMultiplier);
         attack.m_duration = Num(a, "duration", attack.m_duration);
+        attack.m_attackProjectile = Prefab(scene, a, "projectile");
+        attack.m_projectileVel = Num(a, "velocity", attack.m_projectileVel);
+        attack.m_attackEitr = Num(a, "eitr", 0f);
         return attack;
+    }
+
+    private static GameObject Prefab(ZNetScene scene, JsonElement e, string key)
+    {
+        string name = Str(e, key, null);
+        if (name == null) return null;
+        return scene.GetPrefab(name) ?? throw new InvalidDataException("vanilla.json: unknown prefab " + name);
+    }
+
+    private static EffectList Effects(ZNetScene scene, JsonElement e, string key)
+    {
+        GameObject prefab = Prefab(scene, e, key);
+        var list = new EffectList();
+        if (prefab != null) list.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = prefab } };
+        return list;
+    }
+
+    private static Material NewMaterial(string name, params string[] textures)
+    {
+        var material = new Material(Shader.Find("Standard")) { name = name };
+        foreach (string t in textures) material.SetTexture(t, new Texture2D(1, 1) { name = name + t });
+        return material;
+    }
+
+    private static Mesh _blankMesh;
+
+    private static Mesh BlankMesh()
+    {
+        if (_blankMesh != null) return _blankMesh;
+        GameObject cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        _blankMesh = cube.GetComponent<MeshFilter>().sharedMesh;
+        UnityEngine.Object.DestroyImmediate(cube);
+        return _blankMesh;
+    }
+
+    /// <summary>A child with a blank mesh: a MeshFilter and MeshRenderer, or a SkinnedMeshRenderer.</summary>
+    private static GameObject MeshChild(Transform parent, string name, bool skinned)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        Mesh mesh = BlankMesh();
+        if (skinned)
+        {
+            go.AddComponent<SkinnedMeshRenderer>().sharedMesh = mesh;
+        }
+        else
+        {
+            go.AddComponent<MeshFilter>().sharedMesh = mesh;
+            go.AddComponent<MeshRenderer>().sharedMaterial = NewMaterial(name);
+        }
+        return go;
+    }
+
+    /// <summary>The model: a "Visual" child holding the bone chain (each bone under the previous), the renderers
+    /// named, and an Animator whose controller declares the parameters ("name:Type").</summary>
+    private static GameObject MakeVisual(GameObject go, JsonElement e)
+    {
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        Transform parent = visual.transform;
+        if (e.TryGetProperty("bones", out JsonElement bones))
+        {
+            foreach (JsonElement b in bones.EnumerateArray())
+            {
+                var bone = new GameObject(b.GetString());
+                bone.transform.SetParent(parent, false);
+                bone.transform.localPosition = new Vector3(0f, parent == visual.transform ? 0.9f : 0.2f, 0f);
+                parent = bone.transform;
+            }
+        }
+        if (e.TryGetProperty("renderers", out JsonElement renderers))
+        {
+            foreach (JsonElement r in renderers.EnumerateArray())
+            {
+                GameObject body = MeshChild(visual.transform, r.GetString(), true);
+                SkinnedMeshRenderer skin = body.GetComponent<SkinnedMeshRenderer>();
+                skin.sharedMaterial = NewMaterial(r.GetString(), "_MainTex");
+                skin.rootBone = visual.transform.childCount > 0 ? visual.transform.GetChild(0) : visual.transform;
+            }
+        }
+        var controller = new RuntimeAnimatorController { name = go.name + "_controller" };
+        if (e.TryGetProperty("animator", out JsonElement parameters))
+        {
+            controller.parameters = parameters.EnumerateArray().Select(p =>
+            {
+                string[] parts = p.GetString().Split(':');
+                return new AnimatorControllerParameter
+                {
+                    name = parts[0],
+                    type = System.Enum.Parse<AnimatorControllerParameterType>(parts[1], true)
+                };
+            }).ToArray();
+        }
+        visual.AddComponent<Animator>().runtimeAnimatorController = controller;
+        return visual;
+    }
+
+    private static GameObject[] Prefabs(ZNetScene scene, JsonElement e, string key)
+    {
+        if (!e.TryGetProperty(key, out JsonElement names)) return new GameObject[0];
+        return names.EnumerateArray().Select(i => scene.GetPrefab(i.GetString())
+            ?? throw new InvalidDataException("vanilla.json: unknown prefab " + i.GetString())).ToArray();
+    }
+
+    private static Transform FindBone(GameObject go, string name)
+    {
+        return name == null ? null : Utils.FindChild(go.transform, name);
     }
 
     // ---- kinds
 
-    private static GameObject MakeItem(string name, JsonElement e)
+    private static GameObject MakeEffect(string name, JsonElement e)
+    {
+        GameObject go = NewPrefab(name, "effect");
+        ParticleSystem ps = go.AddComponent<ParticleSystem>();
+        ParticleSystem.MainModule main = ps.main;
+        main.duration = Num(e, "duration", 1f);
+        main.startLifetime = Num(e, "lifetime", 1f);
+        go.GetComponent<ParticleSystemRenderer>().sharedMaterial = NewMaterial(name + "_mat", "_MainTex");
+        if (Flag(e, "light", false)) go.AddComponent<Light>().color = Color.white;
+        go.AddComponent<TimedDestruction>().m_timeout = Num(e, "ttl", 2f);
+        return go;
+    }
+
+    private static GameObject MakeProjectile(string name, JsonElement e, ZNetScene scene)
+    {
+        GameObject go = NewPrefab(name, "effect");
+        Projectile p = go.AddComponent<Projectile>();
+        p.m_ttl = Num(e, "ttl", p.m_ttl);
+        p.m_aoe = Num(e, "aoe", 0f);
+        p.m_gravity = Num(e, "gravity", 0f);
+        p.m_rayRadius = Num(e, "radius", 0f);
+        p.m_spawnOnHit = Prefab(scene, e, "spawnOnHit");
+        p.m_hitEffects = Effects(scene, e, "hitEffect");
+        go.AddComponent<ParticleSystem>().GetComponent<ParticleSystemRenderer>().sharedMaterial = NewMaterial(name + "_mat");
+        if (Flag(e, "light", false)) go.AddComponent<Light>().color = new Color(1f, 0.6f, 0.2f);
+        return go;
+    }
+
+    private static StatusEffect MakeStatus(string name, JsonElement e, ZNetScene scene)
+    {
+        string type = Str(e, "class", "StatusEffect");
+        StatusEffect se = type switch
+        {
+            "SE_Stats" => ScriptableObject.CreateInstance<SE_Stats>(),
+            "SE_Shield" => ScriptableObject.CreateInstance<SE_Shield>(),
+            _ => ScriptableObject.CreateInstance<StatusEffect>()
+        };
+        se.name = name;
+        se.m_name = Word("se_" + name.ToLowerInvariant(), Str(e, "displayName", name));
+        se.m_ttl = Num(e, "ttl", 0f);
+        se.m_startEffects = Effects(scene, e, "startEffect");
+        if (e.TryGetProperty("startEffect", out _)) se.m_startEffects.m_effectPrefabs[0].m_attach = true;
+        if (se is SE_Stats stats)
+        {
+            stats.m_healthOverTime = Num(e, "healthOverTime", 0f);
+            stats.m_healthOverTimeDuration = Num(e, "healthOverTimeDuration", se.m_ttl);
+            stats.m_healthOverTimeInterval = Num(e, "healthOverTimeInterval", stats.m_healthOverTimeInterval);
+        }
+        if (se is SE_Shield shield)
+        {
+            shield.m_absorbDamage = Num(e, "absorb", shield.m_absorbDamage);
+            shield.m_hitEffects = Effects(scene, e, "hitEffect");
+            shield.m_breakEffects = Effects(scene, e, "breakEffect");
+        }
+        return se;
+    }
+
+    private static GameObject MakeRagdoll(string name, JsonElement e)
+    {
+        GameObject go = NewPrefab(name, "Default");
+        MakeVisual(go, e);
+        go.AddComponent<Ragdoll>().m_ttl = Num(e, "ttl", 8f);
+        return go;
+    }
+
+    private static GameObject MakePiece(string name, JsonElement e, ZNetScene scene)
+    {
+        GameObject go = NewPrefab(name, Str(e, "layer", "piece"));
+        go.AddComponent<Piece>().m_name = Word("piece_" + name.ToLowerInvariant(), Str(e, "displayName", name));
+        if (Flag(e, "solid", true))
+        {
+            BoxCollider box = go.AddComponent<BoxCollider>();
+            box.size = new Vector3(Num(e, "width", 1f), Num(e, "height", 1f), Num(e, "depth", 1f));
+            box.center = new Vector3(0f, box.size.y * 0.5f, 0f);
+        }
+        MeshChild(go.transform, "model", false).GetComponent<MeshRenderer>().sharedMaterial = NewMaterial(name + "_mat", "_MainTex");
+        if (e.TryGetProperty("loot", out JsonElement loot))
+        {
+            Container container = go.AddComponent<Container>();
+            container.m_name = go.GetComponent<Piece>().m_name;
+            container.m_width = (int)Num(e, "slots", 4f);
+            container.m_defaultItems.m_dropMin = (int)Num(loot, "min", 1f);
+            container.m_defaultItems.m_dropMax = (int)Num(loot, "max", 1f);
+            foreach (JsonElement d in loot.GetProperty("items").EnumerateArray())
+            {
+                container.m_defaultItems.m_drops.Add(new DropTable.DropData
+                {
+                    m_item = Prefab(scene, d, "prefab"),
+                    m_stackMin = (int)Num(d, "min", 1f),
+                    m_stackMax = (int)Num(d, "max", 1f),
+                    m_weight = Num(d, "weight", 1f)
+                });
+            }
+        }
+        if (e.TryGetProperty("grown", out _))
+        {
+            Plant plant = go.AddComponent<Plant>();
+            plant.m_grownPrefabs = new[] { Prefab(scene, e, "grown") };
+            plant.m_biome = Parse(e, "biome", Heightmap.Biome.Meadows);
+        }
+        if (e.TryGetProperty("pick", out _))
+        {
+            Pickable pickable = go.AddComponent<Pickable>();
+            pickable.m_itemPrefab = Prefab(scene, e, "pick");
+            pickable.m_amount = (int)Num(e, "amount", 1f);
+            pickable.m_respawnTimeMinutes = Num(e, "respawnMinutes", 0f);
+            pickable.m_hideWhenPicked = go.transform.Find("model").gameObject;
+        }
+        return go;
+    }
+
+    private static GameObject MakeItem(string name, JsonElement e, ZNetScene scene, ObjectDB db)
     {
         GameObject go = NewPrefab(name, "item");
         go.AddComponent<SphereCollider>().radius = 0.3f;
@@ -168,8 +410,36 @@ internal static class VanillaContent
         s.m_damages = Damage(e, "damage");
         s.m_damagesPerLevel = Damage(e, "damagePerLevel");
         s.m_attackForce = Num(e, "attackForce", s.m_attackForce);
-        s.m_attack = MakeAttack(e, "attack");
-        s.m_secondaryAttack = MakeAttack(e, "secondaryAttack");
+        s.m_attack = MakeAttack(e, "attack", scene);
+        s.m_secondaryAttack = MakeAttack(e, "secondaryAttack", scene);
+        s.m_aiAttackRange = Num(e, "aiRange", Mathf.Max(s.m_attack.m_attackRange, s.m_aiAttackRange));
+        string consume = Str(e, "consumeStatus", null);
+        if (consume != null) s.m_consumeStatusEffect = db.GetStatusEffect(consume.GetStableHashCode());
+        if (e.TryGetProperty("armorTextures", out JsonElement textures))
+        {
+            s.m_armorMaterial = NewMaterial(name + "_armor", textures.EnumerateArray().Select(t => t.GetString()).ToArray());
+        }
+        switch (s.m_itemType)
+        {
+            case ItemDrop.ItemData.ItemType.Chest:
+            case ItemDrop.ItemData.ItemType.Legs:
+            case ItemDrop.ItemData.ItemType.Shoulder:
+            case ItemDrop.ItemData.ItemType.Utility:
+                MeshChild(go.transform, "attach_skin", true);
+                break;
+            case ItemDrop.ItemData.ItemType.Material:
+            case ItemDrop.ItemData.ItemType.Consumable:
+            case ItemDrop.ItemData.ItemType.Misc:
+            case ItemDrop.ItemData.ItemType.Trophy:
+                break;
+            default:
+                MeshChild(go.transform, "attach", false);
+                break;
+        }
+        if (e.TryGetProperty("children", out JsonElement children))
+        {
+            foreach (JsonElement c in children.EnumerateArray()) new GameObject(c.GetString()).transform.SetParent(go.transform, false);
+        }
         s.m_food = Num(e, "food", 0f);
         s.m_foodStamina = Num(e, "foodStamina", 0f);
         s.m_foodEitr = Num(e, "foodEitr", 0f);
@@ -215,7 +485,32 @@ internal static class VanillaContent
         eye.transform.localPosition = new Vector3(0f, Num(e, "eyeHeight", 1.6f), 0f);
         player.m_eye = eye.transform;
         go.AddComponent<PlayerController>();
+        AddVisEquipment(go, e);
         return go;
+    }
+
+    /// <summary>The model with its equipment sockets: the hands and the helmet attach points are bones (made under the
+    /// named bones), the body is the first renderer; a LODGroup takes the renderers.</summary>
+    private static void AddVisEquipment(GameObject go, JsonElement e)
+    {
+        GameObject visual = MakeVisual(go, e);
+        VisEquipment vis = go.AddComponent<VisEquipment>();
+        vis.m_visual = visual;
+        vis.m_bodyModel = visual.GetComponentInChildren<SkinnedMeshRenderer>();
+        vis.m_rightHand = Socket(go, Str(e, "rightHand", null), "RightHand_Attach");
+        vis.m_leftHand = Socket(go, Str(e, "leftHand", null), "LeftHand_Attach");
+        vis.m_helmet = Socket(go, Str(e, "helmet", null), "Helmet_attach");
+        LODGroup lod = visual.AddComponent<LODGroup>();
+        lod.SetLODs(new[] { new LOD(0.1f, visual.GetComponentsInChildren<Renderer>()) });
+    }
+
+    private static Transform Socket(GameObject go, string boneName, string name)
+    {
+        Transform bone = FindBone(go, boneName);
+        if (bone == null) return null;
+        var socket = new GameObject(name);
+        socket.transform.SetParent(bone, false);
+        return socket.transform;
     }
 
     private static GameObject MakeTombstone(string name, JsonElement e)
@@ -243,7 +538,44 @@ internal static class VanillaContent
         c.m_speed = Num(e, "speed", c.m_speed);
         c.m_runSpeed = Num(e, "runSpeed", c.m_runSpeed);
         c.m_damageModifiers.Apply(ModPairs(e));
-        go.AddComponent<BaseAI>();
+        c.m_group = Str(e, "group", "");
+        if (Str(e, "ai", "base") == "monster") go.AddComponent<MonsterAI>().m_sleeping = Flag(e, "sleeping", false);
+        else go.AddComponent<BaseAI>();
+        if (e.TryGetProperty("bones", out _) || e.TryGetProperty("renderers", out _) || e.TryGetProperty("animator", out _))
+        {
+            if (c is Humanoid) AddVisEquipment(go, e);
+            else MakeVisual(go, e);
+        }
+        if (c is Humanoid h)
+        {
+            h.m_defaultItems = Prefabs(scene, e, "items");
+            h.m_randomWeapon = Prefabs(scene, e, "randomWeapons");
+        }
+        if (e.TryGetProperty("spawn", out JsonElement spawn))
+        {
+            _spawns.m_spawners.Add(new SpawnSystem.SpawnData
+            {
+                m_name = name,
+                m_prefab = go,
+                m_biome = Parse(spawn, "biome", Heightmap.Biome.Meadows),
+                m_maxSpawned = (int)Num(spawn, "max", 1f),
+                m_spawnInterval = Num(spawn, "interval", 90f),
+                m_spawnChance = Num(spawn, "chance", 50f),
+                m_groupSizeMin = (int)Num(spawn, "groupMin", 1f),
+                m_groupSizeMax = (int)Num(spawn, "groupMax", 1f),
+                m_spawnAtDay = Flag(spawn, "day", true),
+                m_spawnAtNight = Flag(spawn, "night", true)
+            });
+        }
+        if (Flag(e, "tameable", false)) go.AddComponent<Tameable>().m_startsTamed = Flag(e, "startsTamed", false);
+        if (Flag(e, "procreation", false)) go.AddComponent<Procreation>();
+        if (Flag(e, "bird", false))
+        {
+            RandomFlyingBird bird = go.AddComponent<RandomFlyingBird>();
+            bird.m_flyingModel = MeshChild(go.transform, "flying", true);
+            bird.m_landedModel = MeshChild(go.transform, "landed", true);
+        }
+        c.m_deathEffects = Effects(scene, e, "ragdoll");
         if (e.TryGetProperty("drops", out JsonElement drops))
         {
             CharacterDrop drop = go.AddComponent<CharacterDrop>();

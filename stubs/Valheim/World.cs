@@ -76,9 +76,10 @@ public class EnvMan : MonoBehaviour
         return string.IsNullOrEmpty(m_forceEnv) ? "Clear" : m_forceEnv;
     }
 
-    public bool IsWet()
+    public static bool IsWet()
     {
-        string env = GetCurrentEnvironmentName();
+        if (instance == null) return false;
+        string env = instance.GetCurrentEnvironmentName();
         return env.IndexOf("rain", StringComparison.OrdinalIgnoreCase) >= 0
             || env.IndexOf("storm", StringComparison.OrdinalIgnoreCase) >= 0;
     }
@@ -120,6 +121,28 @@ public class ZoneSystem : MonoBehaviour
         return true;
     }
 
+    /// <summary>The height of the highest solid thing (ground, rock, piece) under the point, searched from
+    /// heightMargin above it.</summary>
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000)
+    {
+        Vector3 top = new Vector3(p.x, p.y + heightMargin, p.z);
+        if (Physics.Raycast(top, Vector3.down, out RaycastHit hit, heightMargin + 2000f, SolidRayMask))
+        {
+            height = hit.point.y;
+            return true;
+        }
+        height = m_groundHeight;
+        return false;
+    }
+
+    public float GetSolidHeight(Vector3 p)
+    {
+        GetSolidHeight(p, out float height);
+        return height;
+    }
+
+    private static readonly int SolidRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
+
     public bool GetGlobalKey(string name)
     {
         return m_globalKeys.Contains(name.ToLowerInvariant());
@@ -157,6 +180,14 @@ public class Heightmap : MonoBehaviour
         DeepNorth = 64,
         Ocean = 256,
         Mistlands = 512
+    }
+
+    [Flags]
+    public enum BiomeArea
+    {
+        Edge = 1,
+        Median = 2,
+        Everything = 3
     }
 
     private static readonly (float Radius, Biome Biome)[] Rings =

@@ -27,6 +27,10 @@ namespace UnityEngine.UI
 
         public int fontSize = 14;
 
+        public Font font;
+
+        public TextAnchor alignment = TextAnchor.UpperLeft;
+
         public virtual string text
         {
             get { return _text; }
@@ -36,5 +40,6 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
+        public Sprite sprite;
     }
 }
