@@ -89,7 +89,9 @@ namespace FennoTia.Bestiary
 
         private static string F(float f)
         {
-            return f.ToString("0.####", CultureInfo.InvariantCulture);
+            // Values that round to zero from below would print "-0".
+            string s = f.ToString("0.####", CultureInfo.InvariantCulture);
+            return s == "-0" ? "0" : s;
         }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the game's HUD and windows: MessageHud and DamageText print to standard output marked with where they
 // appear (e.g. "[MessageHud:Center] text"; with several peers the line names the peer's player); Hud, InventoryGui,
 // Menu, Minimap, TextInput, StoreGui, TextViewer, GameCamera and PlayerCustomizaton keep whether they are open (closed
-// unless opened), which the game asks before it takes input. UnifiedPopup shows popups (a Yes/No question) one over
-// the other: each prints its text and hangs its buttons, clickable by their labels, under the popup canvas.
+// unless opened), which the game asks before it takes input. The store lists the trader's items with Buy buttons; the
+// camera follows the local player's eyes and look. UnifiedPopup shows popups (a Yes/No question) one over the other:
+// each prints its text and hangs its buttons, clickable by their labels, under the popup canvas.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -245,14 +246,73 @@ public class StoreGui : MonoBehaviour
         return instance != null && instance.m_trader != null;
     }
 
+    private GameObject _window;
+
+    /// <summary>Opens the store: the trader's available items, each with a Buy button, and Close.</summary>
     public void Show(Trader trader)
     {
+        Hide();
         m_trader = trader;
+        _window = new GameObject("Store", typeof(RectTransform));
+        _window.AddComponent<Canvas>();
+        var lines = new List<string>();
+        foreach (Trader.TradeItem item in trader.GetAvailableItems())
+        {
+            string name = Localization.instance.Localize(item.m_prefab.m_itemData.m_shared.m_name);
+            string label = "Buy " + name + " x" + item.m_stack + " (" + item.m_price + " coins)";
+            Trader.TradeItem bought = item;
+            AddButton(label, () => BuySelectedItem(bought));
+            lines.Add(label);
+        }
+        AddButton("Close", Hide);
+        HudOut.Print("Store", Localization.instance.Localize(trader.m_name) + ": " + string.Join("; ", lines));
+    }
+
+    private void AddButton(string label, UnityEngine.Events.UnityAction action)
+    {
+        var go = new GameObject(label, typeof(RectTransform));
+        go.transform.SetParent(_window.transform, false);
+        go.AddComponent<Button>().onClick.AddListener(action);
+        var text = new GameObject("Text", typeof(RectTransform)).AddComponent<Text>();
+        text.transform.SetParent(go.transform, false);
+        text.text = label;
+    }
+
+    /// <summary>Pays the price in coins from the local player's inventory and adds the stack.</summary>
+    public void BuySelectedItem(Trader.TradeItem item)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        Inventory inventory = player.GetInventory();
+        GameObject coins = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Coins") : null;
+        string coinName = coins != null ? coins.GetComponent<ItemDrop>().m_itemData.m_shared.m_name : "$item_coins";
+        if (inventory.CountItems(coinName) < item.m_price)
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_notenoughcoins");
+            return;
+        }
+        if (!inventory.AddItem(item.m_prefab.gameObject, item.m_stack))
+        {
+            player.Message(MessageHud.MessageType.Center, "$msg_noroom");
+            return;
+        }
+        int left = item.m_price;
+        foreach (ItemDrop.ItemData coin in inventory.GetAllItems().ToArray())
+        {
+            if (left <= 0) break;
+            if (coin.m_shared.m_name != coinName) continue;
+            int take = Mathf.Min(left, coin.m_stack);
+            inventory.RemoveItem(coin, take);
+            left -= take;
+        }
+        player.Message(MessageHud.MessageType.Center, "$msg_bought " + item.m_prefab.m_itemData.m_shared.m_name);
     }
 
     public void Hide()
     {
         m_trader = null;
+        if (_window != null) Destroy(_window);
+        _window = null;
     }
 }
 
@@ -307,6 +367,16 @@ public class GameCamera : MonoBehaviour
     public void ToggleFreeFly()
     {
         m_freeFly = !m_freeFly;
+    }
+
+    /// <summary>Unless flying free, the camera sits at the local player's eyes, looking where the player looks.</summary>
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_freeFly || player == null) return;
+        transform.position = player.GetEyePoint();
+        Vector3 look = player.GetLookDir();
+        if (look.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(look);
     }
 }
 

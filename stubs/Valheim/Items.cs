@@ -588,7 +588,7 @@ public class Recipe : ScriptableObject
     }
 }
 
-public class Trader : MonoBehaviour
+public class Trader : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
     public class TradeItem
@@ -623,5 +623,27 @@ public class Trader : MonoBehaviour
             }
         }
         return available;
+    }
+
+    public bool Interact(Humanoid character, bool hold, bool alt)
+    {
+        if (hold || StoreGui.instance == null) return false;
+        StoreGui.instance.Show(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        return false;
+    }
+
+    public string GetHoverText()
+    {
+        return Localization.instance.Localize(m_name + "\n[<color=yellow><b>$KEY_Use</b></color>] Trade");
+    }
+
+    public string GetHoverName()
+    {
+        return m_name;
     }
 }

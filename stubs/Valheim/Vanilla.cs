@@ -4,7 +4,7 @@
 // The file's "words" are the English texts of $tokens.
 // Prefab kinds: "effect" (particles, a light when asked; removed after its time), "projectile", "status" (a status
 // effect in ObjectDB), "item", "player", "tombstone", "creature", "piece" (a wall, a chest with its loot, a sapling, a
-// pickable bush); an entry gives its name, kind and the few values read. Models are blank: a "Visual" child with the
+// pickable bush), "ragdoll", "trader"; an entry gives its name, kind and the few values read. Models are blank: a "Visual" child with the
 // named bones, renderers and an animator with the named parameters; equipable items get an "attach" child (hands,
 // helmet) or "attach_skin" (body) with a blank mesh. Nothing is drawn.
 using System;
@@ -55,6 +55,7 @@ internal static class VanillaContent
                     "projectile" => MakeProjectile(name, e, scene),
                     "piece" => MakePiece(name, e, scene),
                     "ragdoll" => MakeRagdoll(name, e),
+                    "trader" => MakeTrader(name, e, scene),
                     "item" => MakeItem(name, e, scene, db),
                     "player" => MakePlayer(name, e, scene),
                     "tombstone" => MakeTombstone(name, e),
@@ -202,18 +203,19 @@ internal static class VanillaContent
         else
         {
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterial = NewMaterial(name);
+            go.AddComponent<MeshRenderer>().sharedMaterial = NewMaterial(name, "_MainTex");
         }
         return go;
     }
 
     /// <summary>The model: a "Visual" child holding the bone chain (each bone under the previous), the renderers
-    /// named, and an Animator whose controller declares the parameters ("name:Type").</summary>
+    /// named (skinned to the chain), and an Animator whose controller declares the parameters ("name:Type").</summary>
     private static GameObject MakeVisual(GameObject go, JsonElement e)
     {
         var visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
         Transform parent = visual.transform;
+        var skeleton = new List<Transform>();
         if (e.TryGetProperty("bones", out JsonElement bones))
         {
             foreach (JsonElement b in bones.EnumerateArray())
@@ -222,6 +224,7 @@ internal static class VanillaContent
                 bone.transform.SetParent(parent, false);
                 bone.transform.localPosition = new Vector3(0f, parent == visual.transform ? 0.9f : 0.2f, 0f);
                 parent = bone.transform;
+                skeleton.Add(parent);
             }
         }
         if (e.TryGetProperty("renderers", out JsonElement renderers))
@@ -231,7 +234,8 @@ internal static class VanillaContent
                 GameObject body = MeshChild(visual.transform, r.GetString(), true);
                 SkinnedMeshRenderer skin = body.GetComponent<SkinnedMeshRenderer>();
                 skin.sharedMaterial = NewMaterial(r.GetString(), "_MainTex");
-                skin.rootBone = visual.transform.childCount > 0 ? visual.transform.GetChild(0) : visual.transform;
+                skin.rootBone = skeleton.Count > 0 ? skeleton[0] : visual.transform;
+                skin.bones = skeleton.ToArray();
             }
         }
         var controller = new RuntimeAnimatorController { name = go.name + "_controller" };
@@ -320,6 +324,27 @@ internal static class VanillaContent
             shield.m_breakEffects = Effects(scene, e, "breakEffect");
         }
         return se;
+    }
+
+    private static GameObject MakeTrader(string name, JsonElement e, ZNetScene scene)
+    {
+        GameObject go = NewPrefab(name, "Default");
+        CapsuleCollider capsule = go.AddComponent<CapsuleCollider>();
+        capsule.height = 2f;
+        capsule.center = new Vector3(0f, 1f, 0f);
+        Trader trader = go.AddComponent<Trader>();
+        trader.m_name = Word("npc_" + name.ToLowerInvariant(), Str(e, "displayName", name));
+        foreach (JsonElement i in e.GetProperty("items").EnumerateArray())
+        {
+            trader.m_items.Add(new Trader.TradeItem
+            {
+                m_prefab = Prefab(scene, i, "prefab").GetComponent<ItemDrop>(),
+                m_stack = (int)Num(i, "stack", 1f),
+                m_price = (int)Num(i, "price", 100f),
+                m_requiredGlobalKey = Str(i, "key", "")
+            });
+        }
+        return go;
     }
 
     private static GameObject MakeRagdoll(string name, JsonElement e)
@@ -496,12 +521,12 @@ internal static class VanillaContent
         GameObject visual = MakeVisual(go, e);
         VisEquipment vis = go.AddComponent<VisEquipment>();
         vis.m_visual = visual;
-        vis.m_bodyModel = visual.GetComponentInChildren<SkinnedMeshRenderer>();
+        vis.m_bodyModel = visual.GetComponentInChildren<SkinnedMeshRenderer>(true);
         vis.m_rightHand = Socket(go, Str(e, "rightHand", null), "RightHand_Attach");
         vis.m_leftHand = Socket(go, Str(e, "leftHand", null), "LeftHand_Attach");
         vis.m_helmet = Socket(go, Str(e, "helmet", null), "Helmet_attach");
         LODGroup lod = visual.AddComponent<LODGroup>();
-        lod.SetLODs(new[] { new LOD(0.1f, visual.GetComponentsInChildren<Renderer>()) });
+        lod.SetLODs(new[] { new LOD(0.1f, visual.GetComponentsInChildren<Renderer>(true)) });
     }
 
     private static Transform Socket(GameObject go, string boneName, string name)

@@ -1,5 +1,5 @@
-// The plug-in's start as FennoTiaPlugin.Awake and CoreModule.Init do it (the parts that compile), run once on the
-// stand-ins, then a world and the local player. Engine and game state are static, so the tests run one at a time and
+// The host example's start (the plug-in loaded as BepInEx loads it, the main menu, a world and the local player),
+// run once. Engine and game state are static, so the tests run one at a time and
 // each makes the character and creatures it needs.
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using BepInEx.Logging;
 using FennoTia.Core;
 using FennoTia.Effects;
 using FennoTia.Rules;
-using HarmonyLib;
+using Icewindheim.Example;
 using UnityEngine;
 using Xunit;
 
@@ -50,35 +50,12 @@ internal static class CoreHost
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         };
-        Paths.SetRoot(root);
-        Game.Boot();
-        Directory.CreateDirectory(Paths.ConfigPath);
-        File.WriteAllText(Path.Combine(Paths.ConfigPath, ConfigFileMigration.LegacyFileName), "[Core]\n" + LegacyLine + "\n");
-        // BepInEx binds the plug-in's config file before Awake; Awake copies the legacy file in and reloads.
-        var config = new ConfigFile(Path.Combine(Paths.ConfigPath, ConfigFileMigration.FileName), false);
-        LegacyCopied = ConfigFileMigration.CopyLegacy(Paths.ConfigPath);
-        if (LegacyCopied) config.Reload();
-        TWLog.Source = new ManualLogSource("Icewindheim");
-        TWConfig.File = config;
-        Faith.Register();
-
-        CoreConfig.Init();
-        StatEffects.Register();
-        DamagePipeline.OnCharacterDied += Progression.OnCharacterDied;
-        Progression.RegisterCredit();
-        Commands.Register();
-        CoreRunner.Create();
-
-        var harmony = new Harmony("telrivik.icewindheim");
-        foreach (Type type in AccessTools.GetTypesFromAssembly(typeof(CoreConfig).Assembly))
-        {
-            try { harmony.CreateClassProcessor(type).Patch(); }
-            catch (Exception e) { TWLog.Error("[Tests] patch class " + type.FullName + " failed: " + e.Message); }
-        }
-
-        Game.StartWorld(false);
-        Game.SpawnLocalPlayer("Tester");
-        EngineLoop.Run(0.2f, Frame);
+        // A legacy config file from before the rename, which the plug-in's Awake copies in and reloads.
+        string config = Path.Combine(root, "BepInEx", "config");
+        Directory.CreateDirectory(config);
+        File.WriteAllText(Path.Combine(config, ConfigFileMigration.LegacyFileName), "[Core]\n" + LegacyLine + "\n");
+        Host.Start(root, false, "Tester");
+        LegacyCopied = File.ReadAllText(Path.Combine(config, ConfigFileMigration.FileName)).Contains(LegacyLine);
         return true;
     }
 

@@ -121,9 +121,9 @@ public class Dnd5eRulesTests
     [Fact]
     public void LevelCap_DefaultsFollowTheBossTableUnderMaxLevelSix()
     {
-        Assert.Equal(2, LevelCap(0));
-        Assert.Equal(4, LevelCap(1));
-        Assert.Equal(6, LevelCap(3));
+        Assert.Equal(2, LevelCap(0, 6, null));
+        Assert.Equal(4, LevelCap(1, 6, null));
+        Assert.Equal(6, LevelCap(3, 6, null));
     }
 
     [Fact]

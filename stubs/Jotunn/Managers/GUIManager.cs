@@ -39,8 +39,11 @@ namespace Jotunn.Managers
         internal static void CreateCustomGUI()
         {
             if (IsHeadless()) return;
-            CustomGUIBack = NewCanvas("CustomGUIBack");
-            CustomGUIFront = NewCanvas("CustomGUIFront");
+            if (CustomGUIFront == null)
+            {
+                CustomGUIBack = NewCanvas("CustomGUIBack");
+                CustomGUIFront = NewCanvas("CustomGUIFront");
+            }
             OnCustomGUIAvailable?.Invoke();
         }
 
