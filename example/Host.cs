@@ -49,7 +49,13 @@ namespace Icewindheim.Example
             switch (parts[0].ToLowerInvariant())
             {
                 case "/tick":
-                    EngineLoop.Run(arg.Length > 0 ? float.Parse(arg, CultureInfo.InvariantCulture) : 1f, Frame);
+                    float seconds = 1f;
+                    if (arg.Length > 0 && !float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out seconds))
+                    {
+                        Print("usage: /tick [seconds]");
+                        break;
+                    }
+                    EngineLoop.Run(seconds, Frame);
                     break;
                 case "/key":
                     ZInput.Press(arg);
@@ -134,7 +140,7 @@ namespace Icewindheim.Example
             Character.GetCharactersInRange(pos, 30f, near);
             foreach (Character c in near.Where(c => c != p).OrderBy(c => Vector3.Distance(c.transform.position, pos)))
             {
-                sb.AppendLine($"  {c.m_name} ({Utils.GetPrefabName(c.gameObject)}) {Vector3.Distance(c.transform.position, pos):0.#} m, health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}");
+                sb.AppendLine($"  {c.GetHoverName()} ({Utils.GetPrefabName(c.gameObject)}) {Vector3.Distance(c.transform.position, pos):0.#} m, health {c.GetHealth():0.#}/{c.GetMaxHealth():0.#}");
             }
             return sb.ToString().TrimEnd();
         }

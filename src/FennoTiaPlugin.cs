@@ -67,6 +67,8 @@ namespace FennoTia
             List<string> failed = new List<string>();
             foreach (Type type in AccessTools.GetTypesFromAssembly(asm))
             {
+                // Lib.Harmony 2.4 gives an empty list, not null, for a type without patch attributes.
+                if (!type.IsDefined(typeof(HarmonyAttribute), true)) continue;
                 try
                 {
                     List<MethodInfo> applied = harmony.CreateClassProcessor(type).Patch();

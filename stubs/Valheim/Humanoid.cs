@@ -404,7 +404,10 @@ public class Attack
         hit.m_dir = dir;
         hit.m_ranged = true;
         m_character.GetSEMan().ModifyAttack(skill, ref hit);
-        if (projectile != null) projectile.Setup(m_character, dir * m_projectileVel, -1f, hit, m_weapon, null);
+        if (projectile == null) return;
+        // Like the melee swing, an attack's projectile passes the attacker's friends.
+        projectile.m_hitFriendly = false;
+        projectile.Setup(m_character, dir * m_projectileVel, -1f, hit, m_weapon, null);
         m_character.RaiseSkill(skill, m_raiseSkillAmount);
     }
 

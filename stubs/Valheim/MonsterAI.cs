@@ -1,6 +1,6 @@
-// Stand-in for the game's MonsterAI (a hunting creature: asleep until an enemy comes near or hits it; it picks the
-// nearest enemy it sees, or the one that hit it, runs to it (or back from it, inside its weapon's minimum range) and
-// attacks with its weapon when in reach; without a
+// Stand-in for the game's MonsterAI (a hunting creature: asleep until an enemy comes near or hits it; alerted when hit
+// or when it sees an enemy within its alert range, it picks the nearest enemy it sees, or the one that hit it, runs to
+// it (or back from it, inside its weapon's minimum range) and attacks with its weapon when in reach; without a
 // target it follows its follow target) and Tameable (a tamed creature that follows or stays when commanded, can be
 // unsummoned, and, summoned with a maximum number of instances, unsummons the oldest of its kind beyond it).
 using System;
@@ -9,6 +9,7 @@ using UnityEngine;
 
 public class MonsterAI : BaseAI
 {
+    public float m_alertRange;
     public float m_wakeupRange = 5f;
     public float m_followStopRange = 3f;
     public bool m_sleeping;
@@ -94,7 +95,8 @@ public class MonsterAI : BaseAI
         {
             m_targetCreature = null;
         }
-        if (m_targetCreature == null) m_targetCreature = FindEnemy(m_viewRange, !m_alerted);
+        if (!m_alerted && m_targetCreature == null && FindEnemy(m_alertRange, true) != null) SetAlerted(true);
+        if (m_targetCreature == null && m_alerted) m_targetCreature = FindEnemy(m_viewRange, false);
         if (m_targetCreature != null)
         {
             SetAlerted(true);
@@ -177,7 +179,15 @@ public class Tameable : MonoBehaviour
     /// same prefab, the oldest is unsummoned.</summary>
     public void Start()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        if (m_nview == null || !m_nview.IsValid()) return;
+        using (ZNet.OwnerScope(m_nview))
+        {
+            if (m_nview.IsOwner()) CheckMaxInstances();
+        }
+    }
+
+    private void CheckMaxInstances()
+    {
         int max = m_nview.GetZDO().GetInt(ZDOVars.s_maxInstances);
         if (max <= 0) return;
         string prefab = Utils.GetPrefabName(gameObject);

@@ -3,6 +3,7 @@
 // whose picked state lives in its ZDO and is set through RPC_SetPicked; picking drops its item). Also the components
 // the plug-in only tests for or strips from effect copies.
 using System;
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Piece : MonoBehaviour
@@ -137,10 +138,7 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         if (!m_nview.IsOwner() || GetPicked()) return;
         if (m_itemPrefab != null)
         {
-            var drops = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<GameObject, int>>
-            {
-                new System.Collections.Generic.KeyValuePair<GameObject, int>(m_itemPrefab, m_amount)
-            };
+            var drops = new List<KeyValuePair<GameObject, int>> { new KeyValuePair<GameObject, int>(m_itemPrefab, m_amount) };
             CharacterDrop.DropItems(drops, transform.position + Vector3.up * 0.5f, 0.5f);
         }
         m_nview.InvokeRPC(ZNetView.Everybody, "RPC_SetPicked", true);

@@ -48,8 +48,20 @@ public class Projectile : MonoBehaviour
 
     public void FixedUpdate()
     {
-        if (m_didHit || (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner())) return;
-        float dt = Time.fixedDeltaTime;
+        if (m_didHit) return;
+        if (m_nview == null || !m_nview.IsValid())
+        {
+            Fly(Time.fixedDeltaTime);
+            return;
+        }
+        using (ZNet.OwnerScope(m_nview))
+        {
+            if (m_nview.IsOwner()) Fly(Time.fixedDeltaTime);
+        }
+    }
+
+    private void Fly(float dt)
+    {
         Vector3 from = transform.position;
         m_vel += Vector3.down * (m_gravity * dt);
         Vector3 step = m_vel * dt;

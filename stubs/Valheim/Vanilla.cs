@@ -172,6 +172,13 @@ internal static class VanillaContent
         return list;
     }
 
+    private static Sprite Icon(string name)
+    {
+        Sprite icon = Sprite.Create(new Texture2D(1, 1), new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
+        icon.name = name;
+        return icon;
+    }
+
     private static Material NewMaterial(string name, params string[] textures)
     {
         var material = new Material(Shader.Find("Standard")) { name = name };
@@ -309,6 +316,7 @@ internal static class VanillaContent
         se.name = name;
         se.m_name = Word("se_" + name.ToLowerInvariant(), Str(e, "displayName", name));
         se.m_ttl = Num(e, "ttl", 0f);
+        se.m_icon = Icon(name);
         se.m_startEffects = Effects(scene, e, "startEffect");
         if (e.TryGetProperty("startEffect", out _)) se.m_startEffects.m_effectPrefabs[0].m_attach = true;
         if (se is SE_Stats stats)
@@ -411,10 +419,7 @@ internal static class VanillaContent
         s.m_name = Word(token, Str(e, "displayName", name));
         s.m_description = Word(token + "_description", Str(e, "description", ""));
         s.m_itemType = Parse(e, "type", ItemDrop.ItemData.ItemType.Misc);
-        var texture = new Texture2D(1, 1);
-        Sprite icon = Sprite.Create(texture, new Rect(0f, 0f, 1f, 1f), new Vector2(0.5f, 0.5f));
-        icon.name = name;
-        s.m_icons = new[] { icon };
+        s.m_icons = new[] { Icon(name) };
         s.m_weight = Num(e, "weight", 1f);
         s.m_maxStackSize = (int)Num(e, "maxStack", 1f);
         s.m_maxQuality = (int)Num(e, "maxQuality", 1f);
@@ -564,8 +569,16 @@ internal static class VanillaContent
         c.m_runSpeed = Num(e, "runSpeed", c.m_runSpeed);
         c.m_damageModifiers.Apply(ModPairs(e));
         c.m_group = Str(e, "group", "");
-        if (Str(e, "ai", "base") == "monster") go.AddComponent<MonsterAI>().m_sleeping = Flag(e, "sleeping", false);
-        else go.AddComponent<BaseAI>();
+        if (Str(e, "ai", "base") == "monster")
+        {
+            MonsterAI ai = go.AddComponent<MonsterAI>();
+            ai.m_sleeping = Flag(e, "sleeping", false);
+            ai.m_alertRange = Num(e, "alertRange", 0f);
+        }
+        else
+        {
+            go.AddComponent<BaseAI>();
+        }
         if (e.TryGetProperty("bones", out _) || e.TryGetProperty("renderers", out _) || e.TryGetProperty("animator", out _))
         {
             if (c is Humanoid) AddVisEquipment(go, e);

@@ -64,6 +64,8 @@ internal static class CoreHost
     public static CharacterRecord NewCharacter(ClassId cls, RaceId race = RaceId.Human, int level = 1, int[] stats = null)
     {
         Player p = Local;
+        // A player another test left downed, hurt or tired starts afresh.
+        if (Downed.IsDowned(p)) Downed.TryRevive(p);
         p.UnequipAllItems();
         p.GetInventory().RemoveAll();
         p.m_customData.Remove(CharacterStore.SaveKey);
@@ -77,6 +79,8 @@ internal static class CoreHost
         r.Confirmed = true;
         CharacterApi.MarkDirty();
         EngineLoop.Step(Frame);
+        p.SetHealth(p.GetMaxHealth());
+        p.AddStamina(p.GetMaxStamina());
         return r;
     }
 

@@ -14,10 +14,11 @@ public class CoreJobTests
     private static readonly int[] Strong = { 15, 8, 10, 10 };
     private static readonly int[] Nimble = { 8, 15, 10, 10 };
 
-    /// <summary>Health a fresh boar loses to a 10-point hit of the skill by the local Fighter with these scores.</summary>
+    /// <summary>Health a fresh boar loses to a 10-point hit of the skill by the local Paladin with these scores (a class
+    /// without critical hits at level 1).</summary>
     private static float Dealt(int[] stats, Skills.SkillType skill)
     {
-        CoreHost.NewCharacter(ClassId.Fighter, RaceId.Human, 1, stats);
+        CoreHost.NewCharacter(ClassId.Paladin, RaceId.Human, 1, stats);
         Character boar = CoreHost.Spawn("Boar");
         HitData hit = CoreHost.Hit(10f, CoreHost.Local);
         hit.m_skill = skill;
