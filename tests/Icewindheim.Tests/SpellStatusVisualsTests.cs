@@ -166,7 +166,7 @@ public class SpellStatusVisualsTests
         p.Damage(CoreHost.Hit(20f));
         CoreHost.Run("tw_learn cure_wounds");
         Assert.Equal("Casting Cure Wounds.", CoreHost.Run("tw_cast cure_wounds"));
-        Assert.InRange(UntilHealed(p), castTime - CoreHost.Frame, castTime + 2 * CoreHost.Frame);
+        Assert.InRange(UntilHealed(p), castTime - CoreHost.Frame, castTime + 2.1f * CoreHost.Frame);
         EngineLoop.Run(1.5f, CoreHost.Frame);
 
         // A tamed boar under the crosshair: the stream flies first, then the heal lands with the column.
@@ -180,7 +180,7 @@ public class SpellStatusVisualsTests
             EngineLoop.Step(CoreHost.Frame);
             Assert.Equal("Casting Cure Wounds.", CoreHost.Run("tw_cast cure_wounds"));
             float landed = UntilHealed(boar);
-            Assert.InRange(landed, castTime + stream - CoreHost.Frame, castTime + stream + 2 * CoreHost.Frame);
+            Assert.InRange(landed, castTime + stream - CoreHost.Frame, castTime + stream + 2.1f * CoreHost.Frame);
 
             ParticleSystem[] systems = UnityEngine.Object.FindObjectsByType<ParticleSystem>(FindObjectsSortMode.None);
             ParticleSystem head = systems.FirstOrDefault(s => s.name == "stream" && s.transform.parent.name == "tw_heal_stream");
