@@ -66,6 +66,11 @@ internal static class CoreHost
         Player p = Local;
         // A player another test left downed, hurt or tired starts afresh.
         if (Downed.IsDowned(p)) Downed.TryRevive(p);
+        // The tombstones of its earlier deaths would stand in the way of aim and sight.
+        foreach (TombStone stone in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+        {
+            if (stone.GetOwner() == p.GetPlayerID()) ZNetScene.instance.Destroy(stone.gameObject);
+        }
         p.UnequipAllItems();
         p.GetInventory().RemoveAll();
         p.m_customData.Remove(CharacterStore.SaveKey);

@@ -152,6 +152,8 @@ public class FeatureTests
 
         // A deer: an enemy that does not fight back, with health for all the waves.
         Character deer = CoreHost.Spawn("Deer", 3);
+        // It stands still, so it stays in the cone.
+        deer.GetComponent<BaseAI>().enabled = false;
         try
         {
             p.SetLookDir(deer.GetCenterPoint() - p.GetEyePoint());
@@ -174,6 +176,8 @@ public class FeatureTests
         CharacterRecord r = CoreHost.NewCharacter(ClassId.Druid, level: 2);
         Player p = CoreHost.Local;
         Character deer = CoreHost.Spawn("Deer");
+        // It stands still, so it stays in view.
+        deer.GetComponent<BaseAI>().enabled = false;
         try
         {
             p.SetLookDir(deer.transform.position - p.transform.position);

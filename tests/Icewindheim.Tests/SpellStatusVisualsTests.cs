@@ -174,9 +174,11 @@ public class SpellStatusVisualsTests
         try
         {
             boar.SetTamed(true);
+            // It stands still, so it stays under the crosshair.
+            boar.GetComponent<BaseAI>().enabled = false;
             boar.Damage(CoreHost.Hit(5f));
             // Look at it, so it is under the crosshair.
-            p.SetLookDir(boar.GetCenterPoint() - GameCamera.instance.transform.position);
+            p.SetLookDir(boar.GetCenterPoint() - p.GetEyePoint());
             EngineLoop.Step(CoreHost.Frame);
             Assert.Equal("Casting Cure Wounds.", CoreHost.Run("tw_cast cure_wounds"));
             float landed = UntilHealed(boar);
