@@ -1,6 +1,6 @@
 // Stand-in for the game's console: Terminal (the command table, parsing and dispatch; a cheat command runs only after
 // devcommands; lines print to standard output as "[Console] text"), Console and Chat, and the vanilla commands the
-// jobs need: devcommands, heal, killall, sleep, spawn <prefab> [count] [level], goto <x> <z>.
+// jobs need: devcommands, heal, killall, sleep, skiptime <seconds>, spawn <prefab> [count] [level], goto <x> <z>.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -149,6 +149,16 @@ public class Terminal : MonoBehaviour
             EnvMan.instance.SkipToMorning();
             ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "SleepStop");
             args.Context?.AddString("Slept until day " + EnvMan.instance.GetCurrentDay() + " morning");
+        }, true);
+        new ConsoleCommand("skiptime", "skiptime <seconds>: moves the world clock on", args =>
+        {
+            if (ZNet.instance == null || !args.TryParameterFloat(1, out float seconds) || seconds <= 0f)
+            {
+                args.Context?.AddString("skiptime <seconds>");
+                return;
+            }
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
+            args.Context?.AddString("Skipping " + seconds + "s, day " + EnvMan.instance?.GetCurrentDay());
         }, true);
         new ConsoleCommand("spawn", "spawn <prefab> [count] [level]: spawns in front of you", Spawn, true);
         new ConsoleCommand("goto", "goto <x> <z>: teleports you", args =>
