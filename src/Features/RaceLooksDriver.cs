@@ -40,14 +40,14 @@ namespace FennoTia.Features
         void Update()
         {
             if (_p == null || _p.m_nview == null || !_p.m_nview.IsValid()) return;
+            RaceId race = RaceLooks.VisualRaceOf(_p);
             if (_p == Player.m_localPlayer && _p.m_nview.IsOwner())
             {
                 // Only the owner writes the race; other clients read it in VisualRaceOf.
-                int race = (int)RaceLooks.VisualRaceOf(_p);
-                if (_p.m_nview.GetZDO().GetInt(RaceLooks.RaceKey, 0) != race) _p.m_nview.GetZDO().Set(RaceLooks.RaceKey, race);
+                if (_p.m_nview.GetZDO().GetInt(RaceLooks.RaceKey, 0) != (int)race) _p.m_nview.GetZDO().Set(RaceLooks.RaceKey, (int)race);
             }
             bool on = RaceLooks.Enabled != null && RaceLooks.Enabled.Value && !Headless.Active;
-            RaceId want = on ? RaceLooks.VisualRaceOf(_p) : RaceId.None;
+            RaceId want = on ? race : RaceId.None;
             if (want != _shown) Apply(want);
         }
 

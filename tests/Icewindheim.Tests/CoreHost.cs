@@ -67,10 +67,7 @@ internal static class CoreHost
         // A player another test left downed, hurt or tired starts afresh.
         if (Downed.IsDowned(p)) Downed.TryRevive(p);
         // The tombstones of its earlier deaths would stand in the way of aim and sight.
-        foreach (TombStone stone in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
-        {
-            if (stone.GetOwner() == p.GetPlayerID()) ZNetScene.instance.Destroy(stone.gameObject);
-        }
+        RemoveTombstones(p.GetPlayerID());
         p.UnequipAllItems();
         p.GetInventory().RemoveAll();
         p.m_customData.Remove(CharacterStore.SaveKey);
@@ -87,6 +84,15 @@ internal static class CoreHost
         p.SetHealth(p.GetMaxHealth());
         p.AddStamina(p.GetMaxStamina());
         return r;
+    }
+
+    /// <summary>Removes the tombstones of that player's deaths.</summary>
+    public static void RemoveTombstones(long playerId)
+    {
+        foreach (TombStone stone in UnityEngine.Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
+        {
+            if (stone.GetOwner() == playerId) ZNetScene.instance.Destroy(stone.gameObject);
+        }
     }
 
     /// <summary>A creature from its ZNetScene prefab, three metres in front of the local player.</summary>

@@ -64,10 +64,7 @@ public class RevivifyTests
         if (UnifiedPopup.IsVisible()) Host.Click("No");
         ZNet.instance.SetLocalPeer(ZNet.instance.m_serverPeer);
         // Its stone would stand in the way of other tests' aim and sight.
-        foreach (TombStone stone in Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None))
-        {
-            if (stone.GetOwner() == peer.m_profile.GetPlayerID()) ZNetScene.instance.Destroy(stone.gameObject);
-        }
+        CoreHost.RemoveTombstones(peer.m_profile.GetPlayerID());
         if (peer.m_player != null) ZNetScene.instance.Destroy(peer.m_player.gameObject);
         ZNet.instance.m_peers.Remove(peer);
         EngineLoop.Step(CoreHost.Frame);
