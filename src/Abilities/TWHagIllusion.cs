@@ -56,7 +56,7 @@ namespace FennoTia.Abilities
                 if (nv != null && nv.IsValid())
                 {
                     TWNpcLook.CopyLook(own, nv.GetZDO());
-                    nv.GetZDO().Set("TW_master", _character.GetZDOID());
+                    nv.GetZDO().Set(SwampUtil.MasterKey, _character.GetZDOID());
                 }
                 MonsterAI ai = decoy.GetComponent<MonsterAI>();
                 if (ai != null) ai.m_targetCreature = target;

@@ -190,7 +190,7 @@ namespace FennoTia.Bestiary
             return true;
         }
 
-        private static CustomCreature BuildClone(CreatureDef def)
+        internal static CustomCreature BuildClone(CreatureDef def)
         {
             // Spawn configs must be in the CreatureConfig before the CustomCreature is constructed
             // from it.

@@ -34,7 +34,7 @@ namespace FennoTia.Bestiary
             ZDO zdo = SwampUtil.Zdo(this);
             if (zdo == null || _character == null) return false;
             // One player at a time, and a hold is not renewed while it lasts.
-            if (zdo.GetZDOID(TargetKey) != ZDOID.None && HoldsNow()) return false;
+            if (zdo.GetZDOID(TargetKey) != ZDOID.None && HoldsNow(zdo)) return false;
             zdo.Set(TargetKey, target.GetZDOID());
             zdo.Set(HealthKey, _character.GetHealth());
             zdo.Set(UntilKey, NowMs() + (long)(SwampCfg.EngulfSeconds.Value * 1000f));
@@ -49,15 +49,15 @@ namespace FennoTia.Bestiary
             foreach (TWCubeMarker cube in Live)
             {
                 ZDO zdo = cube != null ? SwampUtil.Zdo(cube) : null;
-                if (zdo != null && zdo.GetZDOID(TargetKey) == id && cube.HoldsNow()) return true;
+                if (zdo != null && zdo.GetZDOID(TargetKey) == id && cube.HoldsNow(zdo)) return true;
             }
             return false;
         }
 
-        private bool HoldsNow()
+        /// <summary>Whether the hold in this cube's ZDO still lasts.</summary>
+        private bool HoldsNow(ZDO zdo)
         {
-            ZDO zdo = SwampUtil.Zdo(this);
-            if (zdo == null || _character == null || _character.IsDead()) return false;
+            if (_character == null || _character.IsDead()) return false;
             if (NowMs() >= zdo.GetLong(UntilKey)) return false;
             float lostSince = zdo.GetFloat(HealthKey, _character.GetHealth()) - _character.GetHealth();
             return lostSince < SwampCfg.EngulfBreakFraction.Value * _character.GetMaxHealth();

@@ -29,7 +29,7 @@ namespace FennoTia.Bestiary
             _next = Time.time + 0.5f;
             ZDO zdo = SwampUtil.Zdo(_character);
             if (zdo == null) return;
-            ZDOID master = SwampUtil.MasterOf(_character);
+            ZDOID master = zdo.GetZDOID(SwampUtil.MasterKey);
             if (master == ZDOID.None) return;
             // No loot on any peer, whoever ends up owning the body when it dies.
             if (_drop != null) _drop.m_dropsEnabled = false;

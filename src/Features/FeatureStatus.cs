@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using FennoTia.Core;
+using FennoTia.Spells;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
@@ -46,11 +47,7 @@ namespace FennoTia.Features
 
         private static bool _registered;
 
-        public static bool Has(Character c, int hash)
-        {
-            SEMan sem = c != null ? c.GetSEMan() : null;
-            return sem != null && sem.HaveStatusEffect(hash);
-        }
+        public static bool Has(Character c, int hash) => SpellStatus.Has(c, hash);
 
         public static T Get<T>(Character c, int hash) where T : StatusEffect
         {

@@ -1,3 +1,4 @@
+using FennoTia.UI;
 using UnityEngine;
 
 namespace FennoTia.Features
@@ -8,16 +9,10 @@ namespace FennoTia.Features
     public static class FeatureUi
     {
         /// <summary>Centre of the screen.</summary>
-        public static void Toast(string text)
-        {
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center, text, 0, null, false, true);
-        }
+        public static void Toast(string text) => UiApi.Toast(text);
 
         /// <summary>Top-left message feed.</summary>
-        public static void Notify(string text)
-        {
-            MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, text, 0, null, false, true);
-        }
+        public static void Notify(string text) => UiApi.Notify(text);
 
         /// <summary>Floating text at a point; <paramref name="player"/> marks text over the local
         /// player, as the game's damage numbers do.</summary>

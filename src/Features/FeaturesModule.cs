@@ -41,6 +41,7 @@ namespace FennoTia.Features
         private sealed class FeatureRunner : MonoBehaviour
         {
             private static FeatureRunner _inst;
+            private static readonly FeatureKey[] AllKeys = (FeatureKey[])Enum.GetValues(typeof(FeatureKey));
             private float _errorLogAt;
 
             internal static void Create()
@@ -66,7 +67,7 @@ namespace FennoTia.Features
             {
                 CharacterRecord r = FeatureState.R;
                 if (r == null || UiConfig.Feature1Key == null || !p.TakeInput() || UiApi.IsCharacterSheetOpen) return;
-                foreach (FeatureKey key in Enum.GetValues(typeof(FeatureKey)))
+                foreach (FeatureKey key in AllKeys)
                 {
                     KeyCode code = UiInput.KeyFor(key);
                     if (code == KeyCode.None || !ZInput.GetKeyDown(code)) continue;

@@ -116,14 +116,14 @@ namespace FennoTia.Spells
             if (Time.time >= _until) { End(null); return; }
             if (PendingDamage.Count == 0) return;
             float maxHealth = p.GetMaxHealth();
-            float[] hits = PendingDamage.ToArray();
-            PendingDamage.Clear();
-            foreach (float damage in hits)
+            foreach (float damage in PendingDamage)
             {
                 if (Random.value < KeepChance(c, damage, maxHealth)) continue;
+                // End clears the pending hits.
                 End("Your concentration breaks.");
                 return;
             }
+            PendingDamage.Clear();
         }
     }
 }

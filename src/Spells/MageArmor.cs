@@ -69,11 +69,10 @@ namespace FennoTia.Spells
             float anchor = anchors[Math.Min(biome, anchors.Length - 1)];
 
             float floor = SpellCfg.MageArmorSkillFloor != null ? SpellCfg.MageArmorSkillFloor.Value : 0.6f;
-            float t = float.IsNaN(skill) ? 0f : Math.Max(0f, Math.Min(1f, skill / 100f));
             float perLevel = SpellCfg.MageArmorPerSpellLevel != null ? SpellCfg.MageArmorPerSpellLevel.Value : 0.03f;
             int above = Math.Max(0, CharacterApi.HighestSlotLevel(r) - 1);
 
-            float minimum = anchor * (floor + (1f - floor) * t) * (1f + perLevel * above);
+            float minimum = anchor * SpellPower.SkillFactor(float.IsNaN(skill) ? 0f : skill, floor) * (1f + perLevel * above);
             if (caps.Length > 0) minimum = Math.Min(minimum, caps[Math.Min(biome, caps.Length - 1)]);
             return Math.Max(0f, minimum);
         }

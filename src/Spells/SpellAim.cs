@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using FennoTia.Features;
 using UnityEngine;
 
 namespace FennoTia.Spells
@@ -33,8 +34,7 @@ namespace FennoTia.Spells
             "piece_nonsolid", "terrain", "vehicle", "character", "character_net", "character_ghost", "hitbox");
 
         /// <summary>What a body cannot pass: the world and building pieces, no characters.</summary>
-        public static readonly int SolidMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece",
-            "terrain", "vehicle");
+        public static int SolidMask => Targeting.SolidMask;
 
         /// <summary>How far past its body a caster's hand holds the spell.</summary>
         private const float MuzzleReach = 0.3f;
@@ -100,7 +100,7 @@ namespace FennoTia.Spells
                 Vector3 centre = c.GetCenterPoint();
                 float angle = Vector3.Angle(camDir, centre - origin);
                 if (angle > bestAngle) continue;
-                if (Physics.Linecast(origin, centre, SolidMask, QueryTriggerInteraction.Ignore)) continue;
+                if (!Targeting.HasLineOfSight(origin, centre)) continue;
                 best = c;
                 bestAngle = angle;
             }
@@ -135,10 +135,12 @@ namespace FennoTia.Spells
             var list = new List<Character>();
             foreach (Character c in Character.GetAllCharacters())
             {
-                if (!IsEnemyOf(p, c) || Reach(c, origin) > range) continue;
+                if (!IsEnemyOf(p, c)) continue;
+                float reach = Reach(c, origin);
+                if (reach > range) continue;
                 Vector3 centre = c.GetCenterPoint();
-                if (Vector3.Angle(dir, centre - origin) > halfAngleDeg && Reach(c, origin) > 0f) continue;
-                if (Physics.Linecast(origin, centre, SolidMask, QueryTriggerInteraction.Ignore)) continue;
+                if (Vector3.Angle(dir, centre - origin) > halfAngleDeg && reach > 0f) continue;
+                if (!Targeting.HasLineOfSight(origin, centre)) continue;
                 list.Add(c);
             }
             return list;

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using FennoTia.Bestiary;
 using FennoTia.Core;
 
@@ -55,15 +54,7 @@ namespace FennoTia.Spells
                     { message = def.Name + " needs " + SpellPoints.Ordinal(def.Level) + "-level spells."; return false; }
                 }
 
-                if (r.KnownSpells == null) r.KnownSpells = new List<string>();
-                r.KnownSpells.Add(def.Id);
-                // The bar is kept at 8 slots, as a pick keeps it; a full bar leaves the spell off it.
-                if (r.SpellBar == null || r.SpellBar.Length != 8) Array.Resize(ref r.SpellBar, 8);
-                if (Array.IndexOf(r.SpellBar, def.Id) < 0)
-                {
-                    int free = Array.FindIndex(r.SpellBar, string.IsNullOrEmpty);
-                    if (free >= 0) r.SpellBar[free] = def.Id;
-                }
+                SpellEngine.AddKnown(r, def);
                 CharacterApi.MarkDirty();
                 message = "Learned " + def.Name + ".";
                 TWLog.Info("[Spells] learned " + def.Id + (cheat ? " (cheat)" : ""));

@@ -149,6 +149,23 @@ namespace FennoTia.Spells
             if (r.PendingSpellPicks > 0) spells = Math.Min(r.PendingSpellPicks, PickableFor(r, false).Count());
         }
 
+        /// <summary>Adds the spell to the record's known spells and to the first empty slot of its bar.</summary>
+        internal static void AddKnown(CharacterRecord r, SpellDef def)
+        {
+            // The list is created on first pick.
+            if (r.KnownSpells == null) r.KnownSpells = new List<string>();
+            r.KnownSpells.Add(def.Id);
+            // The bar is kept at 8 slots. A null bar becomes 8 empty slots, and a longer bar
+            // loses its entries past the eighth.
+            if (r.SpellBar == null || r.SpellBar.Length != 8) Array.Resize(ref r.SpellBar, 8);
+            if (Array.IndexOf(r.SpellBar, def.Id) < 0)
+            {
+                // With no empty slot, the spell is still learned but not placed on the bar.
+                int free = Array.FindIndex(r.SpellBar, string.IsNullOrEmpty);
+                if (free >= 0) r.SpellBar[free] = def.Id;
+            }
+        }
+
         /// <summary>
         /// Spend one pick on <paramref name="spellId"/>. Returns false with a reason if the
         /// character is no longer eligible.
@@ -177,20 +194,9 @@ namespace FennoTia.Spells
                 { message = def.Name + " needs " + SpellPoints.Ordinal(def.Level) + "-level spells"
                     + (highest > 0 ? " (you can cast up to " + SpellPoints.Ordinal(highest) + ")." : "."); return false; }
 
-                // The list is created on first pick. Nothing is changed until every check above
-                // has passed.
-                if (r.KnownSpells == null) r.KnownSpells = new List<string>();
-                r.KnownSpells.Add(def.Id);
+                // Nothing is changed until every check above has passed.
+                AddKnown(r, def);
                 if (cantrip) r.PendingCantripPicks--; else r.PendingSpellPicks--;
-                // The bar is kept at 8 slots. A null bar becomes 8 empty slots, and a longer bar
-                // loses its entries past the eighth.
-                if (r.SpellBar == null || r.SpellBar.Length != 8) Array.Resize(ref r.SpellBar, 8);
-                if (Array.IndexOf(r.SpellBar, def.Id) < 0)
-                {
-                    // With no empty slot, the spell is still learned but not placed on the bar.
-                    int free = Array.FindIndex(r.SpellBar, string.IsNullOrEmpty);
-                    if (free >= 0) r.SpellBar[free] = def.Id;
-                }
                 // Marks the record for saving after the pick.
                 CharacterApi.MarkDirty();
                 message = "Learned " + def.Name + ".";

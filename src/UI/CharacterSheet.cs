@@ -651,12 +651,11 @@ namespace FennoTia.UI
             AddText("Your features (level " + r.Level + "); a feature with a key is used with it.", 0f, 44f, ContentWidth, 22f, 15, P.Beige);
             DrawPaged(features, ref _featurePage, 7, 72f, "Features", delegate(FeatureInfo f, float rowY)
             {
-                string name = (string.IsNullOrEmpty(f.Name) ? UiText.FeatureName(f.Id) : f.Name)
+                string name = f.Name
                               + (f.Level > 0 ? " (level " + f.Level + ")" : " (race)")
                               + (keys.TryGetValue(f.Id, out string key) ? "  [" + key + "]" : "");
                 AddText(name, 0f, rowY, ContentWidth, 22f, 16, P.Gold);
-                string text = string.IsNullOrEmpty(f.Description) ? UiText.FeatureDescription(f.Id) : f.Description;
-                AddText(text, 12f, rowY + 22f, ContentWidth - 12f, 44f, 13, P.Text);
+                AddText(f.Description, 12f, rowY + 22f, ContentWidth - 12f, 44f, 13, P.Text);
             }, 70f);
         }
 

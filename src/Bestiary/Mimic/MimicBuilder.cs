@@ -1,7 +1,4 @@
-using FennoTia.Core;
-using Jotunn.Configs;
 using Jotunn.Entities;
-using UnityEngine;
 
 namespace FennoTia.Bestiary.Mimic
 {
@@ -15,30 +12,12 @@ namespace FennoTia.Bestiary.Mimic
     {
         internal static CustomCreature Build(CreatureDef def)
         {
-            // No spawn configs: chest conversion is the mimic's only way into the world.
-            CustomCreature creature = new CustomCreature(def.Prefab, def.Base, new CreatureConfig());
-            GameObject prefab = creature.Prefab;
-            if (prefab == null)
-            {
-                TWLog.Error("[Bestiary] base prefab '" + def.Base + "' for " + def.Prefab + " not found");
-                return null;
-            }
-            Character character = prefab.GetComponent<Character>();
-            if (character == null)
-            {
-                TWLog.Error("[Bestiary] base prefab '" + def.Base + "' has no Character component");
-                return null;
-            }
-            character.m_name = "$" + def.NameKey;
-            character.m_health = def.Health;
-            if (def.Group != null) character.m_group = def.Group;
-            if (def.Faction.HasValue) character.m_faction = def.Faction.Value;
-            if (!Mathf.Approximately(def.Scale, 1f)) prefab.transform.localScale *= def.Scale;
-            if (def.Tint.HasValue) TWTint.Apply(prefab, def.Tint.Value);
-            CreatureBuilder.ApplyDrops(prefab, def);
-            Variants.Hit(prefab, TWHitKind.MimicRoot);
-            prefab.AddComponent<TWMimicHoard>();
-            def.Customize?.Invoke(prefab);
+            // The catalog gives the Mimic no spawn rules: chest conversion is its only way into
+            // the world.
+            CustomCreature creature = CreatureBuilder.BuildClone(def);
+            if (creature == null) return null;
+            Variants.Hit(creature.Prefab, TWHitKind.MimicRoot);
+            creature.Prefab.AddComponent<TWMimicHoard>();
             return creature;
         }
     }
