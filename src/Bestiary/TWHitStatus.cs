@@ -47,7 +47,8 @@ namespace FennoTia.Bestiary
                 if (target.IsPlayer()) TWDrain.AddStack(target);
                 break;
             case TWHitKind.Paralyze:
-                if (UnityEngine.Random.value < SwampCfg.ParalyzeChance.Value)
+                // No roll while a paralysis still runs, so a hit never lengthens it.
+                if (!seman.HaveStatusEffect(SwampStatus.ParalyzedHash) && UnityEngine.Random.value < SwampCfg.ParalyzeChance.Value)
                     seman.AddStatusEffect(SwampStatus.ParalyzedHash, true, 0, SwampCfg.ParalyzeSeconds.Value);
                 break;
             case TWHitKind.Engulf:

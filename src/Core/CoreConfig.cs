@@ -92,7 +92,7 @@ namespace FennoTia.Core
             ShortRestSeconds = TWConfig.Bind(S, "ShortRestSeconds", 60f,
                 "Seconds of resting (sitting, or resting by a fire under a roof) that make a short rest.",
                 new AcceptableValueRange<float>(5f, 1800f), true);
-            ShortRestFeatures = TWConfig.Bind(S, "ShortRestFeatures", "wild_shape,breath_weapon,stone_endurance",
+            ShortRestFeatures = TWConfig.Bind(S, "ShortRestFeatures", "wild_shape,breath_weapon,stone_endurance,pact_familiar",
                 "Features whose uses come back on a short rest; every other feature needs a long rest (sleep).", true);
 
             ArmorOverrides = TWConfig.Bind(S, "ArmorOverrides", "",

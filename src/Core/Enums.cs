@@ -23,10 +23,11 @@ namespace FennoTia.Core
         STR = 0, DEX = 1, CON = 2, MAG = 3
     }
 
-    /// <summary>The 5e damage types, plus Healing for spells that heal.</summary>
+    /// <summary>The 5e damage types, plus Healing for spells that heal; None, the unset value, for
+    /// spells that deal no damage.</summary>
     public enum DndDamage
     {
-        Acid, Bludgeoning, Cold, Fire, Force, Lightning, Necrotic, Piercing, Poison, Psychic, Radiant, Slashing, Thunder,
+        None, Acid, Bludgeoning, Cold, Fire, Force, Lightning, Necrotic, Piercing, Poison, Psychic, Radiant, Slashing, Thunder,
         Healing
     }
 

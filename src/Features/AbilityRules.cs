@@ -6,35 +6,38 @@ namespace FennoTia.Features
 {
     /// <summary>
     /// Class ability numbers the passives and Wild Growth read: the Barbarian's Unarmored Defense,
-    /// critical-hit chance, each Divine Smite hit, and the cost of Wild Growth. Each config entry is
-    /// bound on its first read.
+    /// critical-hit chance, each Divine Smite hit, and the cost of Wild Growth. The config entries
+    /// are bound by Init at the features' start, synced like the other [Features] settings.
     /// </summary>
     internal static class AbilityRules
     {
         private const string S = "Features";
 
-        private static ConfigEntry<float> _unarmoredMelee, _unarmoredReduction, _smiteHitFraction, _smiteStagger;
-        private static ConfigEntry<int> _growthCost;
+        internal static ConfigEntry<float> UnarmoredMelee, UnarmoredReduction, SmiteHitFraction, SmiteStagger;
+        internal static ConfigEntry<int> GrowthCost;
 
-        internal static ConfigEntry<float> UnarmoredMelee => _unarmoredMelee ??= TWConfig.Bind(S, "UnarmoredMeleeBonus", 0.1f,
-            "Barbarian Unarmored Defense: extra melee damage while no armor (or only robes) is worn, 0.1 = +10%.",
-            new AcceptableValueRange<float>(0f, 1f));
+        internal static void Init()
+        {
+            UnarmoredMelee = TWConfig.Bind(S, "UnarmoredMeleeBonus", 0.1f,
+                "Barbarian Unarmored Defense: extra melee damage while no armor (or only robes) is worn, 0.1 = +10%.",
+                new AcceptableValueRange<float>(0f, 1f), true);
 
-        internal static ConfigEntry<float> UnarmoredReduction => _unarmoredReduction ??= TWConfig.Bind(S, "UnarmoredDamageReduction", 0.1f,
-            "Barbarian Unarmored Defense: less damage taken while no armor (or only robes) is worn, 0.1 = -10%.",
-            new AcceptableValueRange<float>(0f, 0.9f));
+            UnarmoredReduction = TWConfig.Bind(S, "UnarmoredDamageReduction", 0.1f,
+                "Barbarian Unarmored Defense: less damage taken while no armor (or only robes) is worn, 0.1 = -10%.",
+                new AcceptableValueRange<float>(0f, 0.9f), true);
 
-        internal static ConfigEntry<float> SmiteHitFraction => _smiteHitFraction ??= TWConfig.Bind(S, "SmiteHitFraction", 0.5f,
-            "Divine Smite: the share of the smite's radiant power that each melee hit adds while the smite lasts.",
-            new AcceptableValueRange<float>(0.05f, 2f));
+            SmiteHitFraction = TWConfig.Bind(S, "SmiteHitFraction", 0.5f,
+                "Divine Smite: the share of the smite's radiant power that each melee hit adds while the smite lasts.",
+                new AcceptableValueRange<float>(0.05f, 2f), true);
 
-        internal static ConfigEntry<float> SmiteStagger => _smiteStagger ??= TWConfig.Bind(S, "SmiteStagger", 1.5f,
-            "Divine Smite: stagger multiplier of a smiting hit.",
-            new AcceptableValueRange<float>(1f, 5f));
+            SmiteStagger = TWConfig.Bind(S, "SmiteStagger", 1.5f,
+                "Divine Smite: stagger multiplier of a smiting hit.",
+                new AcceptableValueRange<float>(1f, 5f), true);
 
-        internal static ConfigEntry<int> GrowthCost => _growthCost ??= TWConfig.Bind(S, "WildGrowthCost", 2,
-            "Druid Wild Growth: spell points it costs.",
-            new AcceptableValueRange<int>(0, 20));
+            GrowthCost = TWConfig.Bind(S, "WildGrowthCost", 2,
+                "Druid Wild Growth: spell points it costs.",
+                new AcceptableValueRange<int>(0, 20), true);
+        }
 
         /// <summary>
         /// The local Barbarian's Unarmored Defense is on: the feature is held and the worn armor is

@@ -1,3 +1,4 @@
+using System.Linq;
 using FennoTia.Core;
 using UnityEngine;
 
@@ -22,6 +23,9 @@ namespace FennoTia.Features
 
         /// <summary>Items or effects whose icon stands for the tile, the first found wins.</summary>
         protected abstract string[] IconNames { get; }
+
+        /// <summary>The icon of the first of IconNames that has one; null when none has.</summary>
+        public Sprite Icon => IconNames.Select(SpellBridge.IconByName).FirstOrDefault(s => s != null);
 
         /// <summary>The uses text: uses left, points, beast HP ...</summary>
         protected abstract string ComputeUses();

@@ -27,25 +27,26 @@ namespace FennoTia.Features
 
         private sealed class Def
         {
-            public string Name, Loc, English, Tip;
+            public string Name, Loc, English, Tip, Icon;
             public Type Type;
         }
 
         private static readonly Def[] Defs =
         {
-            new Def { Name = Rage, Type = typeof(SE_TWF_Rage), Loc = "tw_se_rage", English = "Rage",
+            new Def { Name = Rage, Type = typeof(SE_TWF_Rage), Loc = "tw_se_rage", English = "Rage", Icon = "TrophyBoar",
                       Tip = "More melee damage, less physical damage taken." },
-            new Def { Name = Reckless, Type = typeof(StatusEffect), Loc = "tw_se_reckless", English = "Reckless Attack",
+            new Def { Name = Reckless, Type = typeof(StatusEffect), Loc = "tw_se_reckless", English = "Reckless Attack", Icon = "AxeBronze",
                       Tip = "More melee damage dealt, more damage taken." },
-            new Def { Name = Surge, Type = typeof(StatusEffect), Loc = "tw_se_surge", English = "Action Surge",
+            new Def { Name = Surge, Type = typeof(StatusEffect), Loc = "tw_se_surge", English = "Action Surge", Icon = "MeadStaminaMedium",
                       Tip = "Weapon hits deal much more damage." },
-            new Def { Name = Smite, Type = typeof(StatusEffect), Loc = "tw_se_smite", English = "Divine Smite",
+            new Def { Name = Smite, Type = typeof(StatusEffect), Loc = "tw_se_smite", English = "Divine Smite", Icon = "Thunderstone",
                       Tip = "Melee hits add radiant damage and stagger harder." },
-            new Def { Name = Aura, Type = typeof(SE_TWF_Aura), Loc = "tw_se_aura", English = "Aura of Protection",
+            new Def { Name = Aura, Type = typeof(SE_TWF_Aura), Loc = "tw_se_aura", English = "Aura of Protection", Icon = "ShieldBanded",
                       Tip = "Takes less damage." },
         };
 
         private static bool _registered;
+        private static readonly Dictionary<string, StatusEffect> Created = new Dictionary<string, StatusEffect>();
 
         public static bool Has(Character c, int hash) => SpellStatus.Has(c, hash);
 
@@ -83,6 +84,7 @@ namespace FennoTia.Features
                     se.m_ttl = 0f;
                     se.m_startMessage = "";
                     se.m_stopMessage = "";
+                    Created[d.Name] = se;
                     loc[d.Loc] = d.English;
                     loc[d.Loc + "_tip"] = d.Tip;
                     if (ItemManager.Instance.AddStatusEffect(new CustomStatusEffect(se, false))) registered++;
@@ -95,6 +97,15 @@ namespace FennoTia.Features
             }
             TWLoc.Add(loc);
             TWLog.Info("[Features] registered " + registered + "/" + Defs.Length + " status effects");
+            // The icons are the items', so they are looked up once the items are registered.
+            ItemManager.OnItemsRegistered += AssignIcons;
+        }
+
+        /// <summary>Gives each effect without an icon the icon of its item; re-running is harmless.</summary>
+        private static void AssignIcons()
+        {
+            foreach (Def d in Defs)
+                if (Created.TryGetValue(d.Name, out StatusEffect se) && se.m_icon == null) se.m_icon = SpellEngine.IconByName(d.Icon);
         }
     }
 }

@@ -22,6 +22,7 @@ namespace FennoTia.Features
 
             // Bound first, outside Step: every part below reads these entries.
             FeatureCfg.Init();
+            AbilityRules.Init();
             Step("mountain features", MountainFeatures.Init);
             Step("ore glow", OreGlow.Init);
             Step("passives", Passives.Register);

@@ -34,7 +34,7 @@ namespace FennoTia.Spells
             {
                 case SpellArchetype.Projectile: case SpellArchetype.Ray: case SpellArchetype.Cone: case SpellArchetype.Line:
                 case SpellArchetype.SphereAtPoint: case SpellArchetype.Melee: case SpellArchetype.Zone:
-                case SpellArchetype.Summon: case SpellArchetype.Control: return true;
+                case SpellArchetype.Summon: case SpellArchetype.Control: case SpellArchetype.AreaAttack: case SpellArchetype.Concentration: return true;
                 default: return false;
             }
         }

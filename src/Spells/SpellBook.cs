@@ -20,11 +20,12 @@ namespace FennoTia.Spells
             Loot.OnScrollRead += OnScrollRead;
         }
 
-        /// <summary>A scroll was read: a caster with a spellbook copies its spell into it.</summary>
+        /// <summary>A scroll was read: a caster with a spellbook copies its spell into it, unless
+        /// the reading already taught it.</summary>
         private static void OnScrollRead(string spellId)
         {
             var r = CharacterApi.Local;
-            if (r == null || !CharacterApi.HasFeature(r, SpellbookFeature)) return;
+            if (r == null || !CharacterApi.HasFeature(r, SpellbookFeature) || SpellEngine.IsKnown(r, SpellEngine.Get(spellId))) return;
             Learn(spellId, false, out string message);
             SpellEngine.Notify(message);
         }

@@ -194,7 +194,8 @@ namespace FennoTia.Spells
 
             if (dmg)
             {
-                string rt = heal ? "HP" : s.DamageType.ToString().ToLowerInvariant();
+                // A spell without a damage type (Sleep's HP pool) prints no type.
+                string rt = heal ? " HP" : s.DamageType == DndDamage.None ? "" : " " + s.DamageType.ToString().ToLowerInvariant();
                 string note = HitNotes.TryGetValue(s.Id, out var n) ? "  (" + n + ")" : "";
                 foreach (float f in new[] { 0f, 50f, 100f })
                 {
@@ -203,7 +204,7 @@ namespace FennoTia.Spells
                     // Sleep shows its HP pool rather than the damage value computed above.
                     if (s.Id == "sleep") v = SpellPower.SleepPool(s, SpellCfg.SleepHpPerPoolPoint.Value, SpellFocus.TierScale(Player.m_localPlayer, me, s, atLevel), Scaling.Factor(f));
                     sb.Append("  skill ").Append(((int)f).ToString().PadLeft(3)).Append(": ")
-                      .Append(Mathf.RoundToInt(v)).Append(' ').Append(rt);
+                      .Append(Mathf.RoundToInt(v)).Append(rt);
                     // No DC is shown for spells without a save.
                     if (s.Save != SaveType.None) sb.Append("   save DC ").Append(SpellEngine.SpellDcFor(confirmed ? me : null, f));
                     // The hit note appears only on the skill-100 row. AppendLine ends every row

@@ -99,7 +99,15 @@ namespace FennoTia.UI
                 UiKit.TopLeft(box.rectTransform, i * 200f, 24f, 194f, 36f);
                 Text text = UiKit.NewText(box.rectTransform, "Text", "", 13, P.Text);
                 text.alignment = TextAnchor.MiddleLeft;
-                UiKit.Stretch(text.rectTransform, 6f, 2f, 6f, 2f);
+                // The tile's icon, when it has one, stands left of its text.
+                Sprite tileIcon = features[i].Icon;
+                UiKit.Stretch(text.rectTransform, tileIcon != null ? 38f : 6f, 2f, 6f, 2f);
+                if (tileIcon != null)
+                {
+                    Image image = UiKit.NewImage(box.rectTransform, "Icon", Color.white);
+                    image.sprite = tileIcon;
+                    UiKit.TopLeft(image.rectTransform, 2f, 2f, 32f, 32f);
+                }
                 Tiles.Add(new Tile { Feature = features[i], Box = box, Text = text });
             }
 

@@ -187,7 +187,10 @@ public class BestiaryTests
             SEMan se = p.GetSEMan();
             p.Damage(CoreHost.Hit(1f, ghoul));
             Assert.True(se.HaveStatusEffect(SwampStatus.ParalyzedHash));
-            EngineLoop.Run(SwampCfg.ParalyzeSeconds.Value + 0.2f, CoreHost.Frame);
+            // A hit while paralysed does not lengthen the paralysis.
+            EngineLoop.Run(SwampCfg.ParalyzeSeconds.Value / 2f, CoreHost.Frame);
+            p.Damage(CoreHost.Hit(1f, ghoul));
+            EngineLoop.Run(SwampCfg.ParalyzeSeconds.Value / 2f + 0.2f, CoreHost.Frame);
             Assert.False(se.HaveStatusEffect(SwampStatus.ParalyzedHash));
             p.Damage(CoreHost.Hit(1f, ghoul));
             Assert.False(se.HaveStatusEffect(SwampStatus.ParalyzedHash));
@@ -314,6 +317,15 @@ public class BestiaryTests
             Assert.True(raised.IsDead());
             EngineLoop.Step(CoreHost.Frame);
             Assert.Equal(xp, CharacterApi.Local.Xp);
+
+            // Its Life Drain heals it by its share of the health its hit takes through the player's armour.
+            ItemDrop.ItemData chest = CoreHost.Item("ArmorIronChest");
+            p.GetInventory().AddItem(chest);
+            p.EquipItem(chest);
+            wight.SetHealth(1f);
+            float health = p.GetHealth();
+            p.Damage(CoreHost.Hit(30f, wight));
+            Assert.Equal((health - p.GetHealth()) * SwampCfg.LifeDrainFraction.Value, wight.GetHealth() - 1f, 2);
         }
         finally
         {
@@ -421,7 +433,14 @@ public class BestiaryTests
             Assert.Contains(scrolls[1], inv.GetAllItems());
             Assert.Null(read);
 
-            p.UseItem(inv, scrolls[0], true);
+            // One message on reading: the spellbook does not learn the spell a second time.
+            var printed = new StringWriter();
+            TextWriter stdout = System.Console.Out;
+            System.Console.SetOut(printed);
+            try { p.UseItem(inv, scrolls[0], true); }
+            finally { System.Console.SetOut(stdout); }
+            Assert.Equal(new[] { "[MessageHud:Center] Learned Magic Missile." },
+                printed.ToString().Split('\n').Where(l => l.StartsWith("[MessageHud")).Select(l => l.TrimEnd()));
             Assert.DoesNotContain(scrolls[0], inv.GetAllItems());
             Assert.Contains("magic_missile", CharacterApi.Local.KnownSpells);
             Assert.Equal("magic_missile", read);

@@ -139,6 +139,31 @@ public class FeatureTests
     }
 
     [Fact]
+    public void FamiliarKey_SummonsTheHound_AndAShortRestBringsItsUseBack()
+    {
+        CoreHost.NewCharacter(ClassId.Warlock);
+        Player p = CoreHost.Local;
+        Press("Z");
+        Assert.Equal("Your familiar answers the pact.", Toast);
+        Assert.Equal(0, CharacterApi.FeatureUsesLeft("pact_familiar", 1));
+        float restSeconds = CoreConfig.ShortRestSeconds.Value;
+        CoreConfig.ShortRestSeconds.Value = 5f;
+        try
+        {
+            p.StartEmote("sit", false);
+            EngineLoop.Run(5.5f, CoreHost.Frame);
+        }
+        finally
+        {
+            p.StopEmote();
+            CoreConfig.ShortRestSeconds.Value = restSeconds;
+            foreach (Character c in Character.GetAllCharacters().ToArray())
+                if (Utils.GetPrefabName(c.gameObject) == Familiar.Prefab) ZNetScene.instance.Destroy(c.gameObject);
+        }
+        Assert.Equal(1, CharacterApi.FeatureUsesLeft("pact_familiar", 1));
+    }
+
+    [Fact]
     public void BreathKey_HurtsAnEnemyInTheCone_OncePerShortRest_AndCostsNothingWithoutATarget()
     {
         CoreHost.NewCharacter(ClassId.Fighter, RaceId.Dragonborn);
