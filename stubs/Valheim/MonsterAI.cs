@@ -137,6 +137,21 @@ public class MonsterAI : BaseAI
         m_character.SetMoveDir(to.normalized);
     }
 
+    public void StopMoving()
+    {
+        m_character.SetMoveDir(Vector3.zero);
+    }
+
+    /// <summary>Runs straight away from the point, facing the way it runs.</summary>
+    public bool Flee(float dt, Vector3 from)
+    {
+        Vector3 away = transform.position - from;
+        away.y = 0f;
+        m_character.SetLookDir(away);
+        MoveTo(away, true);
+        return true;
+    }
+
     /// <summary>The nearest enemy within range (that it sees, when asked).</summary>
     private Character FindEnemy(float range, bool needSight)
     {
