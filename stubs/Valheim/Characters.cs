@@ -1,7 +1,8 @@
 // Stand-in for the game's characters: Character (health kept in its ZDO; the damage path Damage -> RPC_Damage on the
-// owner -> resistances -> ApplyDamage -> CheckDeath -> OnDeath with drops; Heal; UpdateMotion each fixed step; status
-// effects ticking each frame), ZSyncAnimation (animator values shared through the ZDO), plain BaseAI (factions, alerted
-// when hit) and CharacterDrop (drops spawned on death).
+// owner -> resistances -> ApplyDamage -> CheckDeath -> OnDeath with drops and a boss's defeat key; a survivor is pushed
+// and builds up stagger; Heal; UpdateMotion each fixed step; status effects ticking each frame), ZSyncAnimation
+// (animator values shared through the ZDO), plain BaseAI (factions, alerted when hit) and CharacterDrop (drops spawned
+// on death).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -32,7 +33,9 @@ public class Character : MonoBehaviour, Hoverable
     public bool m_tamed;
     public Faction m_faction = Faction.AnimalsVeg;
     public bool m_boss;
+    public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
+    public float m_staggerDamageFactor = 0.5f;
     public HitData.DamageModifiers m_damageModifiers;
     public float m_walkSpeed = 1.6f;
     public float m_speed = 4f;
@@ -63,6 +66,7 @@ public class Character : MonoBehaviour, Hoverable
     [NonSerialized] public Vector3 m_rootMotion = Vector3.zero;
     [NonSerialized] public Vector3 m_pushForce = Vector3.zero;
     [NonSerialized] public float m_staggerTimer;
+    [NonSerialized] public float m_staggerDamage;
     [NonSerialized] public bool m_flying;
     [NonSerialized] public float m_maxAirAltitude = -10000f;
     [NonSerialized] public GameObject m_visual;
@@ -104,6 +108,7 @@ public class Character : MonoBehaviour, Hoverable
         {
             if (!m_nview.IsOwner()) return;
             m_staggerTimer = Mathf.Max(0f, m_staggerTimer - Time.fixedDeltaTime);
+            m_staggerDamage = Mathf.Max(0f, m_staggerDamage - GetStaggerTreshold() / 5f * Time.fixedDeltaTime);
             UpdateMotion(Time.fixedDeltaTime);
             CheckDeath();
         }
@@ -193,7 +198,10 @@ public class Character : MonoBehaviour, Hoverable
         if (IsPlayer()) hit.ApplyArmor(GetBodyArmor());
         m_lastHit = hit;
         ApplyDamage(hit, true, true, mod);
-        if (hit.m_statusEffectHash == 0 || IsDead()) return;
+        if (IsDead()) return;
+        ApplyPushback(hit.m_dir, hit.m_pushForce);
+        AddStaggerDamage((hit.GetTotalPhysicalDamage() + hit.m_damage.m_lightning) * hit.m_staggerMultiplier, hit.m_dir);
+        if (hit.m_statusEffectHash == 0) return;
         StatusEffect se = m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel);
         if (se != null && attacker != null) se.SetAttacker(attacker);
     }
@@ -216,10 +224,11 @@ public class Character : MonoBehaviour, Hoverable
         if (GetHealth() <= 0f) OnDeath();
     }
 
-    /// <summary>Death of a creature: its drops fall, then it is removed from the world.</summary>
+    /// <summary>Death of a creature: a boss sets its defeat key, its drops fall, then it is removed from the world.</summary>
     public virtual void OnDeath()
     {
         m_isDead = true;
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         CharacterDrop drop = GetComponent<CharacterDrop>();
         foreach (GameObject go in m_deathEffects.Create(transform.position, transform.rotation))
         {
@@ -259,6 +268,23 @@ public class Character : MonoBehaviour, Hoverable
     {
         float mass = m_body != null ? Mathf.Max(1f, m_body.mass) : 1f;
         m_pushForce += dir.normalized * (pushForce / mass);
+    }
+
+    /// <summary>The physical and lightning damage that staggers: past the threshold the character staggers; the
+    /// build-up fades by a fifth of the threshold each second.</summary>
+    public bool AddStaggerDamage(float damage, Vector3 forceDirection)
+    {
+        if (damage <= 0f || GetStaggerTreshold() <= 0f) return false;
+        m_staggerDamage += damage;
+        if (m_staggerDamage < GetStaggerTreshold()) return false;
+        m_staggerDamage = 0f;
+        Stagger(forceDirection);
+        return true;
+    }
+
+    public float GetStaggerTreshold()
+    {
+        return GetMaxHealth() * m_staggerDamageFactor;
     }
 
     /// <summary>Staggers the character (on its owner): its attack stops and it stands still for a second.</summary>

@@ -563,6 +563,7 @@ internal static class VanillaContent
         c.m_name = Word("enemy_" + name.ToLowerInvariant(), Str(e, "displayName", name));
         c.m_faction = Parse(e, "faction", Character.Faction.ForestMonsters);
         c.m_boss = Flag(e, "boss", false);
+        c.m_defeatSetGlobalKey = Str(e, "defeatKey", "");
         c.m_health = Num(e, "health", 10f);
         c.m_walkSpeed = Num(e, "walkSpeed", c.m_walkSpeed);
         c.m_speed = Num(e, "speed", c.m_speed);

@@ -1,8 +1,8 @@
 // Stand-in for the game's world: EnvMan (days of m_dayLengthSec on the ZNet clock: night before 06:00 and after
-// 18:00, i.e. day fractions 0.25-0.75 are day; the weather, wet in rain), ZoneSystem (global keys; flat ground at
-// m_groundHeight, handed to UnityEngine.Physics.GroundHeight) and Heightmap (biomes in rings around the world centre:
-// Meadows within 1500 m, Black Forest to 3000, Swamp to 4000, Mountain to 5000, Plains to 6500, Mistlands to 8000,
-// Ashlands beyond).
+// 18:00, i.e. day fractions 0.25-0.75 are day; the weather, wet in rain), ZoneSystem (global keys; the ground by biome,
+// flat at m_groundHeight but for the mountains high above the water and the swamp around the water line, handed to
+// UnityEngine.Physics.GroundHeight) and Heightmap (biomes in rings around the world centre: Meadows within 1500 m, Black
+// Forest to 3000, Swamp to 4000, Mountain to 5000, Plains to 6500, Mistlands to 8000, Ashlands beyond).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -99,25 +99,51 @@ public class ZoneSystem : MonoBehaviour
         if (Physics.GroundHeight == (Func<float, float, float>)GroundAt) Physics.GroundHeight = null;
     }
 
-    /// <summary>Stand-in only: makes the flat ground the terrain the physics stand-in hits.</summary>
+    /// <summary>Stand-in only: makes the ground the terrain the physics stand-in hits.</summary>
     public void InstallGround()
     {
         Physics.GroundHeight = GroundAt;
     }
 
+    /// <summary>The ground of each ring's biome, reached over the first RampLength metres of the ring from the ground
+    /// of the ring inside it.</summary>
     private float GroundAt(float x, float z)
     {
-        return m_groundHeight;
+        float distance = new Vector2(x, z).magnitude;
+        float height = BiomeGround(Heightmap.Rings[0].Biome, x, z);
+        for (int i = 1; i <= Heightmap.Rings.Length; i++)
+        {
+            Heightmap.Biome biome = i < Heightmap.Rings.Length ? Heightmap.Rings[i].Biome : Heightmap.Biome.AshLands;
+            float t = Mathf.Clamp01((distance - Heightmap.Rings[i - 1].Radius) / RampLength);
+            if (t > 0f) height = Mathf.Lerp(height, BiomeGround(biome, x, z), t);
+        }
+        return height;
     }
+
+    private const float RampLength = 250f;
+
+    /// <summary>Mountains stand MountainAltitude above the water; the swamp's ground rises and falls around the water
+    /// line (pools up to 2 m deep, banks 1 m above); elsewhere the ground is flat at m_groundHeight.</summary>
+    private float BiomeGround(Heightmap.Biome biome, float x, float z)
+    {
+        switch (biome)
+        {
+            case Heightmap.Biome.Mountain: return m_waterLevel + MountainAltitude;
+            case Heightmap.Biome.Swamp: return m_waterLevel - 0.5f + 1.5f * Mathf.Sin(x * 0.1f) * Mathf.Sin(z * 0.1f);
+            default: return m_groundHeight;
+        }
+    }
+
+    private const float MountainAltitude = 150f;
 
     public float GetGroundHeight(Vector3 p)
     {
-        return m_groundHeight;
+        return GroundAt(p.x, p.z);
     }
 
     public bool GetGroundHeight(Vector3 p, out float height)
     {
-        height = m_groundHeight;
+        height = GroundAt(p.x, p.z);
         return true;
     }
 
@@ -131,7 +157,7 @@ public class ZoneSystem : MonoBehaviour
             height = hit.point.y;
             return true;
         }
-        height = m_groundHeight;
+        height = GroundAt(p.x, p.z);
         return false;
     }
 
@@ -190,7 +216,7 @@ public class Heightmap : MonoBehaviour
         Everything = 3
     }
 
-    private static readonly (float Radius, Biome Biome)[] Rings =
+    internal static readonly (float Radius, Biome Biome)[] Rings =
     {
         (1500f, Biome.Meadows),
         (3000f, Biome.BlackForest),

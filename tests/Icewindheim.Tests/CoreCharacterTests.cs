@@ -99,10 +99,18 @@ public class CoreCharacterTests
         Progression.AwardXp(5000, null);
         Assert.Equal(2, r.Level);
         Assert.Equal(DndMath.XpForLevel(2), r.Xp);
-        SetBossKeys("defeated_eikthyr");
+        KillBoss("Eikthyr");
         Assert.Equal(4, CharacterApi.LevelCap());
-        SetBossKeys("defeated_eikthyr", "defeated_gdking");
+        KillBoss("gd_king");
         Assert.Equal(6, CharacterApi.LevelCap());
+    }
+
+    /// <summary>The local player kills the boss with one hit, and a frame passes.</summary>
+    private static void KillBoss(string prefab)
+    {
+        Character boss = CoreHost.Spawn(prefab);
+        boss.Damage(CoreHost.Hit(boss.GetMaxHealth() * 10f, CoreHost.Local));
+        EngineLoop.Step(CoreHost.Frame);
     }
 
     [Fact]
