@@ -41,7 +41,7 @@ namespace Icewindheim.Example
             if (!line.StartsWith("/"))
             {
                 Console.instance.TryRunCommand(line, false, false);
-                EngineLoop.Step(Frame);
+                Frames(Frame);
                 return true;
             }
             string[] parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
@@ -55,11 +55,14 @@ namespace Icewindheim.Example
                         Print("usage: /tick [seconds]");
                         break;
                     }
-                    EngineLoop.Run(seconds, Frame);
+                    Frames(seconds);
                     break;
                 case "/key":
                     ZInput.Press(arg);
-                    EngineLoop.Step(Frame);
+                    Frames(Frame);
+                    break;
+                case "/look":
+                    Look(arg);
                     break;
                 case "/click":
                     Click(arg);
@@ -74,13 +77,12 @@ namespace Icewindheim.Example
                     Join(arg);
                     break;
                 case "/as":
-                    As(arg);
-                    break;
+                    return As(arg);
                 case "/quit":
                     Game.instance?.SavePlayerProfile(false);
                     return false;
                 default:
-                    Print("unknown verb " + parts[0] + " (/tick /key /click /screen /status /join /as /quit)");
+                    Print("unknown verb " + parts[0] + " (/tick /key /look /click /screen /status /join /as /quit)");
                     break;
             }
             return true;
@@ -119,7 +121,7 @@ namespace Icewindheim.Example
                 if (t == null || !string.Equals(t.text.Trim(), label, StringComparison.OrdinalIgnoreCase)) continue;
                 if (!b.interactable) { Print("button '" + label + "' is disabled"); return false; }
                 b.onClick.Invoke();
-                EngineLoop.Step(Frame);
+                Frames(Frame);
                 return true;
             }
             Print("no visible button '" + label + "'");
@@ -133,7 +135,8 @@ namespace Icewindheim.Example
             var sb = new StringBuilder();
             Vector3 pos = p.transform.position;
             sb.AppendLine($"{p.GetPlayerName()}: health {p.GetHealth():0.#}/{p.GetMaxHealth():0.#}, stamina {p.GetStamina():0.#}/{p.GetMaxStamina():0.#}");
-            sb.AppendLine($"position {pos.x:0.#} {pos.y:0.#} {pos.z:0.#}, biome {Heightmap.FindBiome(pos)}");
+            Vector3 look = p.GetLookDir();
+            sb.AppendLine($"position {pos.x:0.#} {pos.y:0.#} {pos.z:0.#}, looking {Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg:0} {Mathf.Asin(look.y) * Mathf.Rad2Deg:0}, biome {Heightmap.FindBiome(pos)}");
             string effects = string.Join(", ", p.GetSEMan().GetStatusEffects().Select(se => se.name));
             sb.AppendLine("status effects: " + (effects.Length > 0 ? effects : "none"));
             var near = new List<Character>();
@@ -156,18 +159,56 @@ namespace Icewindheim.Example
             if (string.IsNullOrEmpty(name) || PeerOf(name) != null) { Print("usage: /join <new name>"); return; }
             ZNetPeer peer = ZNet.instance.AddPeer(name);
             ZNet.instance.RunAs(peer, () => Game.instance.SpawnPlayer(Game.instance.GetSpawnPoint()));
-            EngineLoop.Step(Frame);
+            Frames(Frame);
             Print(name + " joined");
         }
 
-        /// <summary>Makes the named player the one the host plays.</summary>
-        public static void As(string name)
+        /// <summary>`/as name`: makes the named player the one the host plays. `/as name line`: runs the line on that
+        /// player's client (its console, keys and view) while the host keeps playing its own player.</summary>
+        public static bool As(string arg)
         {
-            ZNetPeer peer = PeerOf(name);
-            if (peer == null) { Print("no player " + name); return; }
+            string[] parts = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            ZNetPeer peer = parts.Length > 0 ? PeerOf(parts[0]) : null;
+            if (peer == null) { Print("no player " + arg); return true; }
+            if (parts.Length > 1)
+            {
+                using (ZNet.instance.Scope(peer))
+                {
+                    GameCamera.instance?.Follow(Player.m_localPlayer);
+                    return Execute(parts[1]);
+                }
+            }
+            // No frame here: the next line may still run on the former player's client with its character in memory.
             ZNet.instance.SetLocalPeer(peer);
-            EngineLoop.Step(Frame);
-            Print("playing as " + name);
+            Print("playing as " + parts[0]);
+            return true;
+        }
+
+        /// <summary>Turns and tilts the view: yaw degrees from +z towards +x, pitch degrees above the level.</summary>
+        private static void Look(string arg)
+        {
+            string[] parts = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            Player p = Player.m_localPlayer;
+            if (p == null || parts.Length != 2 || !float.TryParse(parts[0], NumberStyles.Float, CultureInfo.InvariantCulture, out float yaw)
+                || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float pitch))
+            {
+                Print("usage: /look <yaw> <pitch>");
+                return;
+            }
+            yaw *= Mathf.Deg2Rad;
+            pitch *= Mathf.Deg2Rad;
+            p.SetLookDir(new Vector3(Mathf.Sin(yaw) * Mathf.Cos(pitch), Mathf.Sin(pitch), Mathf.Cos(yaw) * Mathf.Cos(pitch)));
+            GameCamera.instance?.Follow(p);
+            Frames(Frame);
+        }
+
+        /// <summary>Runs frames as the host's own client, also while a line runs for another player's.</summary>
+        private static void Frames(float seconds)
+        {
+            using (ZNet.instance.Scope(ZNet.instance.m_localPeer))
+            {
+                EngineLoop.Run(seconds, Frame);
+            }
         }
     }
 }

@@ -16,7 +16,7 @@ namespace Icewindheim.Example
                 else if (args[i] == "--dedicated") dedicated = true;
             }
             Host.Start(Path.GetFullPath(root), dedicated);
-            System.Console.WriteLine("ready: console commands, or /tick [s] /key <key> /click <label> /screen /status /join <name> /as <name> /quit");
+            System.Console.WriteLine("ready: console commands, or /tick [s] /key <key> /look <yaw> <pitch> /click <label> /screen /status /join <name> /as <name> [line] /quit");
             string line;
             while ((line = System.Console.ReadLine()) != null)
             {

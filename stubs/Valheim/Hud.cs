@@ -369,10 +369,15 @@ public class GameCamera : MonoBehaviour
         m_freeFly = !m_freeFly;
     }
 
-    /// <summary>Unless flying free, the camera sits at the local player's eyes, looking where the player looks.</summary>
     private void LateUpdate()
     {
-        Player player = Player.m_localPlayer;
+        Follow(Player.m_localPlayer);
+    }
+
+    /// <summary>Stand-in only: unless flying free, the camera sits at the player's eyes, looking where the player
+    /// looks (each frame the local player's; the host example moves it to another peer's player for that peer's line).</summary>
+    public void Follow(Player player)
+    {
         if (m_freeFly || player == null) return;
         transform.position = player.GetEyePoint();
         Vector3 look = player.GetLookDir();

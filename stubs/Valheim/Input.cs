@@ -1,14 +1,13 @@
 // Stand-in for the game's ZInput: buttons by name (Use, Jump, Crouch, Attack, ...) bound to keys, and keys by KeyCode.
-// The host presses them through the stand-in-only Press (down for the next frame that reads it), Hold and Release
-// (kept down until released).
+// The host presses them through the stand-in-only Press (down for the next frame, read or not), Hold and Release
+// (kept down until released). Every peer runs in this one process, so each peer has its own keys: a press and a read
+// are the current peer's (ZNet.GetUID()).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
 public class ZInput
 {
-    private const int Pending = -1;
-
     private static readonly Dictionary<string, string> Bindings = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
     {
         { "Use", "E" }, { "Jump", "Space" }, { "Crouch", "LeftControl" }, { "Run", "LeftShift" }, { "AutoRun", "Q" },
@@ -20,9 +19,9 @@ public class ZInput
         { "Chat", "Return" }, { "Menu", "Escape" }
     };
 
-    private static readonly Dictionary<string, int> Down = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-    private static readonly Dictionary<string, int> Up = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-    private static readonly HashSet<string> Held = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+    // Per peer and key: the first and the last frame of the key's present or latest run of frames down.
+    private static readonly Dictionary<(long, string), (int First, int Last)> Runs = new Dictionary<(long, string), (int, int)>();
+    private const int Held = int.MaxValue;
 
     public static ZInput instance = new ZInput();
 
@@ -30,56 +29,63 @@ public class ZInput
     private static string KeyOf(string buttonOrKey)
     {
         if (Bindings.TryGetValue(buttonOrKey, out string key)) return key;
+        if (buttonOrKey.Length == 1 && char.IsDigit(buttonOrKey[0])) return "Alpha" + buttonOrKey;
         return Enum.TryParse(buttonOrKey, true, out KeyCode code) ? code.ToString() : buttonOrKey;
     }
 
-    /// <summary>Stand-in only: a tap; down (and up) in the next frame that reads it.</summary>
+    /// <summary>Stand-in only: a tap; down in the next frame. Pressed again for the frame after, the key stays down.</summary>
     public static void Press(string buttonOrKey)
     {
-        string key = KeyOf(buttonOrKey);
-        Down[key] = Pending;
-        Up[key] = Pending;
+        Begin(KeyOf(buttonOrKey), Time.frameCount + 1);
     }
 
     /// <summary>Stand-in only: pressed and kept down until Release.</summary>
     public static void Hold(string buttonOrKey)
     {
-        string key = KeyOf(buttonOrKey);
-        if (Held.Add(key)) Down[key] = Pending;
+        Begin(KeyOf(buttonOrKey), Held);
     }
 
-    /// <summary>Stand-in only: lets a held button or key go.</summary>
+    /// <summary>Stand-in only: lets a held button or key go; it is up from the next frame.</summary>
     public static void Release(string buttonOrKey)
     {
-        string key = KeyOf(buttonOrKey);
-        if (Held.Remove(key)) Up[key] = Pending;
+        var id = (ZNet.GetUID(), KeyOf(buttonOrKey));
+        if (Runs.TryGetValue(id, out var run) && run.Last == Held) Runs[id] = (run.First, Time.frameCount);
     }
 
     /// <summary>Stand-in only: releases everything.</summary>
     public static void ReleaseAll()
     {
-        Held.Clear();
-        Down.Clear();
-        Up.Clear();
+        Runs.Clear();
     }
 
-    // A pending edge belongs to the first frame that reads it, and ends with that frame.
-    private static bool InFrame(Dictionary<string, int> edges, string key)
+    // A run goes on when the key is down in the frame before the next one, else a new run begins there.
+    private static void Begin(string key, int last)
     {
-        if (!edges.TryGetValue(key, out int frame)) return false;
-        if (frame == Pending)
-        {
-            edges[key] = Time.frameCount;
-            return true;
-        }
-        if (frame == Time.frameCount) return true;
-        edges.Remove(key);
-        return false;
+        var id = (ZNet.GetUID(), key);
+        int next = Time.frameCount + 1;
+        bool goesOn = Runs.TryGetValue(id, out var run) && run.Last >= next - 1 && run.First <= next;
+        Runs[id] = (goesOn ? run.First : next, Math.Max(last, goesOn ? run.Last : last));
+    }
+
+    private static (int First, int Last) RunOf(string key)
+    {
+        return Runs.TryGetValue((ZNet.GetUID(), key), out var run) ? run : (0, -1);
     }
 
     private static bool IsDown(string key)
     {
-        return Held.Contains(key) || InFrame(Down, key);
+        var run = RunOf(key);
+        return run.First <= Time.frameCount && Time.frameCount <= run.Last;
+    }
+
+    private static bool WentDown(string key)
+    {
+        return RunOf(key).First == Time.frameCount;
+    }
+
+    private static bool WentUp(string key)
+    {
+        return RunOf(key).Last == Time.frameCount - 1;
     }
 
     public static bool GetButton(string name)
@@ -89,12 +95,12 @@ public class ZInput
 
     public static bool GetButtonDown(string name)
     {
-        return InFrame(Down, KeyOf(name));
+        return WentDown(KeyOf(name));
     }
 
     public static bool GetButtonUp(string name)
     {
-        return InFrame(Up, KeyOf(name));
+        return WentUp(KeyOf(name));
     }
 
     public static bool GetKey(KeyCode key, bool logWarning = true)
@@ -104,12 +110,12 @@ public class ZInput
 
     public static bool GetKeyDown(KeyCode key, bool logWarning = true)
     {
-        return InFrame(Down, key.ToString());
+        return WentDown(key.ToString());
     }
 
     public static bool GetKeyUp(KeyCode key, bool logWarning = true)
     {
-        return InFrame(Up, key.ToString());
+        return WentUp(key.ToString());
     }
 
     /// <summary>The name of the key bound to a button, as $KEY_ tokens show it.</summary>

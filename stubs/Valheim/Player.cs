@@ -147,7 +147,7 @@ public class Player : Humanoid
             UpdateStats(dt);
             UpdateTeleport(dt);
             m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
-            if (this == m_localPlayer && ZNet.IsLocalPeerCurrent() && !IsDead()) UpdateInput(dt);
+            if (this == m_localPlayer && !IsDead()) UpdateInput(dt);
         }
     }
 
@@ -903,7 +903,7 @@ public class Player : Humanoid
     }
 }
 
-/// <summary>Feeds the local player's input into SetControls each fixed step.</summary>
+/// <summary>Feeds each peer's input into its player's SetControls each fixed step.</summary>
 public class PlayerController : MonoBehaviour
 {
     [NonSerialized] public Player m_character;
@@ -915,7 +915,14 @@ public class PlayerController : MonoBehaviour
 
     private void FixedUpdate()
     {
-        if (m_character == null || m_character != Player.m_localPlayer || m_character.IsDead()) return;
+        if (m_character == null) return;
+        using (ZNet.OwnerScope(m_character.m_nview)) Control();
+    }
+
+    // Each player is its own peer's local player and reads that peer's keys.
+    private void Control()
+    {
+        if (m_character != Player.m_localPlayer || m_character.IsDead()) return;
         if (!TakeInput(false))
         {
             m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false);

@@ -38,12 +38,6 @@ public class ZNet : MonoBehaviour
         return instance != null && instance.m_currentPeer != null ? instance.m_currentPeer.m_uid : 0L;
     }
 
-    /// <summary>Stand-in only: whether the code running now is the local peer's (the one the host plays).</summary>
-    public static bool IsLocalPeerCurrent()
-    {
-        return instance == null || instance.m_currentPeer == instance.m_localPeer;
-    }
-
     public bool IsServer()
     {
         return m_currentPeer == m_serverPeer;

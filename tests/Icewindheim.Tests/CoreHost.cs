@@ -59,6 +59,14 @@ internal static class CoreHost
         return true;
     }
 
+    /// <summary>The named player turns to look at the point, through the host's /look verb on their client.</summary>
+    public static void LookAt(string name, Player who, Vector3 at)
+    {
+        Vector3 d = (at - who.GetEyePoint()).normalized;
+        Host.Execute(string.Format(System.Globalization.CultureInfo.InvariantCulture, "/as {0} /look {1} {2}", name,
+            Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg, Mathf.Asin(d.y) * Mathf.Rad2Deg));
+    }
+
     /// <summary>A new confirmed character for the local player, as the sheet makes one: a fresh record from the
     /// store, filled in and confirmed. One frame lets the runner publish it and grant its spell picks.</summary>
     public static CharacterRecord NewCharacter(ClassId cls, RaceId race = RaceId.Human, int level = 1, int[] stats = null)

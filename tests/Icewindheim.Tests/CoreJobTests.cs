@@ -1,6 +1,7 @@
 using System.IO;
 using BepInEx;
 using FennoTia.Core;
+using Icewindheim.Example;
 using UnityEngine;
 using Xunit;
 
@@ -37,6 +38,21 @@ public class CoreJobTests
         Assert.True(str > 0f && dex > 0f);
         Assert.Equal((1f + 3f * str) / (1f - str), Dealt(Strong, Skills.SkillType.Swords) / Dealt(Nimble, Skills.SkillType.Swords), 3);
         Assert.Equal((1f - dex) / (1f + 3f * dex), Dealt(Strong, Skills.SkillType.Bows) / Dealt(Nimble, Skills.SkillType.Bows), 3);
+
+        // A bow's arrow flies and hits (once the boars above are gone from its path).
+        EngineLoop.Step(CoreHost.Frame);
+        Player p = CoreHost.Local;
+        ItemDrop.ItemData bow = CoreHost.Item("Bow");
+        p.GetInventory().AddItem(bow);
+        p.EquipItem(bow);
+        Character boar = CoreHost.Spawn("Boar");
+        boar.SetMaxHealth(1000f);
+        boar.SetHealth(1000f);
+        p.SetLookDir(boar.GetCenterPoint() - p.GetEyePoint());
+        p.StartAttack(null, false);
+        EngineLoop.Run(0.5f, CoreHost.Frame);
+        Assert.True(boar.GetHealth() < 1000f);
+        ZNetScene.instance.Destroy(boar.gameObject);
     }
 
     private static float Gain(Player p, Skills.SkillType skill)
@@ -88,33 +104,29 @@ public class CoreJobTests
     public void Downed_ShowsDownedToAnAlly_WhoRevivesThemByHoldingUse()
     {
         Player p = KnockDown();
-        // A second player joins on another peer and stands facing the downed one.
-        ZNetPeer peer = ZNet.instance.AddPeer("Ally");
-        Player ally = null;
-        ZNet.instance.RunAs(peer, () => ally = Game.SpawnLocalPlayer("Ally"));
+        // A second player joins, stands by the downed one and looks at them; the host goes on playing Tester.
+        Host.Execute("/join Ally");
+        ZNetPeer peer = ZNet.instance.m_peers.Find(x => x.m_playerName == "Ally");
+        Player ally = peer.m_player;
         try
         {
             ally.transform.position = p.transform.position + new Vector3(1.5f, 0f, 0f);
-            ally.SetLookDir(p.transform.position - ally.transform.position);
+            CoreHost.LookAt("Ally", ally, p.GetCenterPoint());
             string hover = null;
             ZNet.instance.RunAs(peer, () => hover = p.GetHoverText());
             Assert.Contains("Downed", hover);
 
-            // The ally's client, with Use held: the hovered object is interacted with every frame.
+            // The ally's client holds Use, a key press each frame.
             float hold = Downed.HoldSeconds.Value;
             for (float t = 0f; t < hold + 0.5f; t += CoreHost.Frame)
             {
-                ZNet.instance.RunAs(peer, () =>
-                {
-                    ally.UpdateHover();
-                    ally.Interact(ally.GetHoverObject(), true, false);
-                });
-                EngineLoop.Step(CoreHost.Frame);
+                Host.Execute("/as Ally /key Use");
                 if (t < hold * 0.5f) Assert.True(Downed.IsDowned(p));
             }
             Assert.False(Downed.IsDowned(p));
             Assert.False(p.IsDead());
             Assert.Equal(p.GetMaxHealth() * Downed.ReviveHealth.Value, p.GetHealth(), 2);
+            Assert.Equal("Revived!", MessageHud.instance.m_lastCenterMessage);
         }
         finally
         {

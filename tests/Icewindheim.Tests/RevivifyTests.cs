@@ -7,8 +7,9 @@ using Xunit;
 
 namespace Icewindheim.Tests;
 
-// Revivify (JOBS.md 18) between two players on two peers: a Cleric 5 aims at a fallen ally's tombstone and casts;
-// the ally's client is asked, is brought to the stone, takes the gear back and gets the skills the death cost.
+// Revivify (JOBS.md 18) between two players on two peers, played through the host example's lines: the host plays the
+// fallen ally while the Cleric 5's client (Tester) aims at the ally's tombstone and casts; the ally's client is asked,
+// is brought to the stone, takes the gear back and gets the skills the death cost.
 public class RevivifyTests
 {
     private const Skills.SkillType Skill = Skills.SkillType.Swords;
@@ -31,38 +32,39 @@ public class RevivifyTests
         return Object.FindObjectsByType<TombStone>(FindObjectsSortMode.None).Single(s => s.GetOwner() == id);
     }
 
-    /// <summary>The local player stands 2.5 m from the point and looks at it (the camera follows the look).</summary>
-    private static void Face(Vector3 at)
+    /// <summary>The Cleric stands 2.5 m from the point and turns to look at it (/look on Tester's client).</summary>
+    private static void Face(Player cleric, Vector3 at)
     {
-        Player p = CoreHost.Local;
         Vector3 feet = at + new Vector3(2.5f, 0f, 0f);
-        p.transform.position = new Vector3(feet.x, ZoneSystem.instance.GetGroundHeight(feet), feet.z);
-        p.SetLookDir(at - p.GetEyePoint());
-        EngineLoop.Step(CoreHost.Frame);
+        cleric.transform.position = new Vector3(feet.x, ZoneSystem.instance.GetGroundHeight(feet), feet.z);
+        CoreHost.LookAt("Tester", cleric, at);
     }
 
-    /// <summary>tw_cast revivify with every cast instant (the RPCs then run before the next frame).</summary>
+    /// <summary>Tester's client casts Revivify (devcommands on), every cast instant as the README says for /as lines;
+    /// returns the console's answer.</summary>
     private static string Cast()
     {
         float scale = SpellCfg.CastTimeScale.Value;
         SpellCfg.CastTimeScale.Value = 0f;
-        try { return CoreHost.Run("tw_cast revivify"); }
-        finally { SpellCfg.CastTimeScale.Value = scale; }
-    }
-
-    /// <summary>The host plays the peer's player for a frame and returns the screen.</summary>
-    private static string ScreenOf(ZNetPeer peer)
-    {
-        ZNet.instance.SetLocalPeer(peer);
-        EngineLoop.Step(CoreHost.Frame);
-        return Host.Screen();
+        bool cheat = Terminal.m_cheat;
+        Terminal.m_cheat = true;
+        try
+        {
+            Host.Execute("/as Tester tw_cast revivify");
+            return Console.instance.m_chatBuffer.Last();
+        }
+        finally
+        {
+            SpellCfg.CastTimeScale.Value = scale;
+            Terminal.m_cheat = cheat;
+        }
     }
 
     /// <summary>Tester is the local player again; the second player leaves.</summary>
     private static void Leave(ZNetPeer peer)
     {
         if (UnifiedPopup.IsVisible()) Host.Click("No");
-        ZNet.instance.SetLocalPeer(ZNet.instance.m_serverPeer);
+        Host.Execute("/as Tester");
         // Its stone would stand in the way of other tests' aim and sight.
         CoreHost.RemoveTombstones(peer.m_profile.GetPlayerID());
         if (peer.m_player != null) ZNetScene.instance.Destroy(peer.m_player.gameObject);
@@ -81,13 +83,15 @@ public class RevivifyTests
             Vector3 at = stone.transform.position;
             CoreHost.NewCharacter(ClassId.Cleric, RaceId.Human, 5);
             CoreHost.Run("tw_pick revivify");
-            Face(at);
+            Face(CoreHost.Local, at);
+            Host.Execute("/as Revived");
             Assert.Equal("Casting Revivify.", Cast());
 
             // The ally's client: asked, Yes, brought to the stone, takes all back.
-            Assert.Contains("Revivify: Return to your tombstone?", ScreenOf(peer));
+            Host.Execute("/tick 0.5");
+            Assert.Contains("Revivify: Return to your tombstone?", Host.Screen());
             Assert.True(Host.Click("Yes"));
-            EngineLoop.Run(4f, CoreHost.Frame);
+            Host.Execute("/tick 4");
             Player ally = Player.m_localPlayer;
             Assert.True(Vector3.Distance(ally.transform.position, at) < 5f);
             Assert.True(stone == null);
@@ -111,31 +115,32 @@ public class RevivifyTests
             CoreHost.NewCharacter(ClassId.Cleric, RaceId.Human, 5);
             Player p = CoreHost.Local;
             CoreHost.Run("tw_pick revivify");
-            Face(at);
-            p.SetLookDir(Vector3.up);
-            EngineLoop.Step(CoreHost.Frame);
+            Face(p, at);
+            Host.Execute("/as Tester /look 0 90");
             Assert.Equal("Aim at a fallen ally's tombstone.", Cast());
 
             // The caster's own stone, as the game leaves one.
             own = Object.Instantiate(ZNetScene.instance.GetPrefab("Player_tombstone"), at + new Vector3(0f, 0f, -4f), Quaternion.identity);
             own.GetComponent<TombStone>().Setup(p.GetPlayerName(), p.GetPlayerID());
-            Face(own.transform.position);
+            Face(p, own.transform.position);
             Assert.Equal("Revivify needs a fallen ally.", Cast());
 
             // The ally's stone, had they fallen 301 s ago.
             ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
             long death = zdo.GetLong(ZDOVars.s_timeOfDeath, 0);
             zdo.Set(ZDOVars.s_timeOfDeath, death - 301L * System.TimeSpan.TicksPerSecond);
-            Face(at);
+            Face(p, at);
             Assert.Equal("This tombstone is outside Revivify's return window.", Cast());
             zdo.Set(ZDOVars.s_timeOfDeath, death);
 
             // A Wizard 5 who learnt it casts, but the stone's owner sends the ally no offer.
             CoreHost.NewCharacter(ClassId.Wizard, RaceId.Human, 5);
             CoreHost.Run("tw_learn revivify");
-            Face(at);
+            Face(CoreHost.Local, at);
+            Host.Execute("/as Fallen");
             Assert.Equal("Casting Revivify.", Cast());
-            Assert.DoesNotContain("Revivify", ScreenOf(peer));
+            Host.Execute("/tick 0.5");
+            Assert.DoesNotContain("Revivify", Host.Screen());
         }
         finally
         {

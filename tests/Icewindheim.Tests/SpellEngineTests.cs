@@ -125,7 +125,16 @@ public class SpellEngineTests : IDisposable
             Assert.All(taken, t => Assert.True(Math.Abs(t - full) < 0.01f || Math.Abs(t - full / 2f) < 0.01f, "took " + t + " of " + full));
             Assert.Contains(taken, t => Math.Abs(t - full) < 0.01f);
             Assert.Contains(taken, t => Math.Abs(t - full / 2f) < 0.01f);
+            // The thunder pushed each one away from the caster.
+            Assert.All(ring, c => Assert.True(Vector3.Distance(c.transform.position, p.transform.position) > 3.05f));
         }, ring.ToArray());
+    }
+
+    [Fact]
+    public void TwCast_RefusesIceStorm_WithoutAFocus()
+    {
+        Caster(ClassId.Wizard, 7);
+        Assert.Equal("You need a focus in hand to cast Ice Storm.", Cast("ice_storm", 0f));
     }
 
     [Fact]
@@ -405,5 +414,62 @@ public class SpellEngineTests : IDisposable
         Assert.Equal((0f, 12), (none, twelve));
         SpellMath.Unpack(0f, out float zero, out int noDc);
         Assert.Equal((0f, 0), (zero, noDc));
+    }
+
+    /// <summary>A creature with its AI on at an offset from the local player, with plenty of health.</summary>
+    private static Character Hunter(string prefab, Vector3 offset)
+    {
+        Character c = Dummy(prefab, offset);
+        c.GetComponent<BaseAI>().enabled = true;
+        return c;
+    }
+
+    [Fact]
+    public void AHeldCreature_StaysPut_AndDoesNotHit()
+    {
+        Caster(ClassId.Wizard, 3);
+        Player p = CoreHost.Local;
+        Character goblin = Hunter("Goblin", new Vector3(0f, 0f, 6f));
+        try
+        {
+            SpellStatus.Apply(goblin, SpellStatus.H_Held, 10f);
+            Vector3 start = goblin.transform.position;
+            EngineLoop.Run(3f, CoreHost.Frame);
+            Assert.True(Vector3.Distance(start, goblin.transform.position) < 0.1f);
+            Assert.Equal(p.GetMaxHealth(), p.GetHealth());
+        }
+        finally { Remove(goblin); }
+    }
+
+    [Fact]
+    public void AFrightenedCreature_EndsFartherFromTheCaster_ThanItBegan()
+    {
+        Caster(ClassId.Wizard, 3);
+        Player p = CoreHost.Local;
+        Character goblin = Hunter("Goblin", new Vector3(0f, 0f, 6f));
+        try
+        {
+            EngineLoop.Run(0.2f, CoreHost.Frame);
+            SpellStatus.Apply(goblin, SpellStatus.H_Frightened, 10f);
+            float start = Vector3.Distance(p.transform.position, goblin.transform.position);
+            EngineLoop.Run(2f, CoreHost.Frame);
+            Assert.True(Vector3.Distance(p.transform.position, goblin.transform.position) > start + 1f);
+        }
+        finally { Remove(goblin); }
+    }
+
+    [Fact]
+    public void AnInvisiblePlayer_IsNotAttacked_ByACreatureBesideThem()
+    {
+        Caster(ClassId.Wizard, 3);
+        Player p = CoreHost.Local;
+        Character boar = Hunter("Boar", new Vector3(0f, 0f, 1.5f));
+        try
+        {
+            SpellStatus.Apply(p, SpellStatus.H_Invisible, 30f);
+            EngineLoop.Run(3f, CoreHost.Frame);
+            Assert.Equal(p.GetMaxHealth(), p.GetHealth());
+        }
+        finally { SpellStatus.RemoveLocal(p, SpellStatus.H_Invisible); Remove(boar); }
     }
 }

@@ -89,6 +89,7 @@ public class StartTests
         Assert.DoesNotContain("[FAIL]", report);
         Assert.Contains("[INFO] record: confirmed=True race=Dwarf class=Cleric", report);
         Assert.Contains("[PASS] starting skills applied", report);
+        Assert.Contains("[PASS] status effects without an icon: 0", report);
         Assert.Matches(@"Icewindheim self-test: [1-9]\d* pass, \d+ warn, 0 fail", report);
     }
 
@@ -116,6 +117,8 @@ public class StartTests
             int enforced = int.Parse(Regex.Match(checks[0], @"config (\d+) server-enforced").Groups[1].Value);
             Assert.Equal(enforced, config.Sum(m => m.Groups[2].Value.Split("; ").Length));
             Assert.Matches(@"; MaxLevel=\d+;", config[Array.IndexOf(sections, "Core")].Value);
+            // The ability rules too, in the fresh config and enforced by the server.
+            Assert.Contains("; UnarmoredMeleeBonus=0.1;", config[Array.IndexOf(sections, "Features")].Value);
         }
         finally
         {
@@ -161,10 +164,10 @@ public class StartTests
         try
         {
             string first = RunExample(root, false,
-                "/status", "/key K", "/click Dwarf", "/click Cleric", "/click Confirm", "/screen",
+                "/look 90 -10", "/status", "/key K", "/click Dwarf", "/click Cleric", "/click Confirm", "/screen",
                 "/click Nowhere", "/as Nobody", "/frob", "/tick abc", "/join Bob", "/as Bob", "/status", "/quit");
             Assert.Matches(@"(?m)^Player: health \d+(\.\d)?/\d+, stamina \d+", first);
-            Assert.Matches(@"(?m)^position -?\d+(\.\d)? -?\d+(\.\d)? -?\d+(\.\d)?, biome Meadows", first);
+            Assert.Matches(@"(?m)^position -?\d+(\.\d)? -?\d+(\.\d)? -?\d+(\.\d)?, looking 90 -10, biome Meadows", first);
             Assert.Contains("\nLevel 1 Dwarf Cleric\n", first);
             Assert.Contains("\nno visible button 'Nowhere'\n", first);
             Assert.Contains("\nno player Nobody\n", first);
