@@ -425,7 +425,7 @@ namespace FennoTia.Bestiary
             Restore();
         }
 
-        /// <summary>Re-apply the fur and tint edits when the look is enabled again.</summary>
+        /// <summary>Re-apply the fur and tint edits and show the pieces when the look is enabled again.</summary>
         private void OnEnable()
         {
             // Unity also calls OnEnable right after the component is added, before Start. ready is
@@ -434,7 +434,15 @@ namespace FennoTia.Bestiary
             {
                 HideBearFur();
                 TintBody();
+                ShowPieces(true);
             }
+        }
+
+        private void ShowPieces(bool on)
+        {
+            if (headObj != null) headObj.gameObject.SetActive(on);
+            if (mantle != null) mantle.gameObject.SetActive(on);
+            foreach (Accent x in accents) if (x.Obj != null) x.Obj.gameObject.SetActive(on);
         }
 
         private void OnDestroy()
@@ -460,6 +468,8 @@ namespace FennoTia.Bestiary
             // headBaseScale is only captured during Setup. Before ready it still holds
             // Vector3.one, which must not be written onto the head.
             if (head != null && ready) head.localScale = headBaseScale;
+            // The mask, mantle and accents hide with the unshrunk head; OnEnable shows them again.
+            ShowPieces(false);
             if (bearFur != null)
             {
                 bearFur.enabled = true;

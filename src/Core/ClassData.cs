@@ -293,11 +293,11 @@ public static class ClassData
             Feat(1, "draconic_resilience", 3, "metamagic", 6, "elemental_affinity"),
             new[] { KeyDragonElement }));
 
-        // Warlock is given no choice keys, so KeyInvocations is not among its listed choices.
         Add(Make(ClassId.Warlock, "Warlock",
             "A pact familiar, spell points that refresh on a short rest, and Armor of Shadows at level 2.",
             8, new[] { Stat.MAG }, CasterType.Pact, ArmorProf.Light, Simple,
-            Feat(1, "pact_familiar,pact_magic", 2, "armor_of_shadows")));
+            Feat(1, "pact_familiar,pact_magic", 2, "armor_of_shadows"),
+            new[] { KeyInvocations }));
 
         Add(Make(ClassId.Wizard, "Wizard",
             "The biggest spell list, extra spell slots and extra spell damage. Learns spells from scrolls.",

@@ -372,9 +372,9 @@ namespace FennoTia.Core
             entry?.Description?.Tags != null
             && entry.Description.Tags.OfType<ConfigurationManagerAttributes>().Any(a => a.IsAdminOnly);
 
-        // The serialized value with its line breaks escaped, so a multi-line value survives being
+        // The serialized value with its backslashes and line breaks escaped, so a multi-line value survives being
         // shipped in a newline separated list.
         internal static string Value(ConfigEntryBase entry) =>
-            entry.GetSerializedValue().Replace("\r", "\\r").Replace("\n", "\\n");
+            entry.GetSerializedValue().Replace("\\", "\\\\").Replace("\r", "\\r").Replace("\n", "\\n");
     }
 }

@@ -151,6 +151,7 @@ namespace FennoTia.Core
                     // turn it into 'to are healed'.
                     text = Regex.Replace(text, @"to heal \{(?:pow|heal)\}", "to restore health");
                     text = Regex.Replace(text, @"heal \{(?:pow|heal)\}", "are healed");
+                    text = text.Replace("{pow}", amount).Replace("{heal}", amount);
                     powerLine = PowerLine(true, amount);
                 }
                 else

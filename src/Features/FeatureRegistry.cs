@@ -60,7 +60,7 @@ namespace FennoTia.Features
             D("archery_mastery", "Archery Mastery", "Your bows and crossbows deal more damage.");
             D("animal_companion", "Animal Companion", "Bond with one of your tamed animals; it becomes your companion.");
             D("favored_biome", "Favored Biome", "You travel faster in the biome you know best.");
-            D("lands_stride", "Land's Stride", "Rough ground and magical plants no longer slow you.");
+            D("lands_stride", "Land's Stride", "Rough ground no longer slows you, unless you are magically slowed.");
             // Rogue
             D("sneak_attack", "Sneak Attack", "A hit with a knife, sword, bow or crossbow on an unaware enemy, or one next to your ally, deals extra damage growing with level and Sneak. It needs a few seconds to ready again.");
             D("stealthy", "Stealthy", "You learn to sneak faster.");

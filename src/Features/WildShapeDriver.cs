@@ -155,6 +155,9 @@ public sealed class WildShapeDriver : MonoBehaviour
             if (!_swimSaved) { _baseSwim = _p.m_swimSpeed; _swimSaved = true; }
             _p.m_swimSpeed = WildShapeRules.SwimSpeed(_baseSwim, WildShape.NeckSwim.Value, true);
         }
+        // A form without swimming or flight drops what the previous form had of them.
+        else if (_swimSaved) { _p.m_swimSpeed = _baseSwim; _swimSaved = false; }
+        if (!form.Fly) Land();
         Scaling.Train(_p, Skills.SkillType.BloodMagic, 1f);
         return true;
     }

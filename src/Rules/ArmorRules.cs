@@ -58,7 +58,7 @@ namespace FennoTia.Rules
             string n = name.ToLowerInvariant();
             foreach (string k in keywords)
             {
-                if (string.IsNullOrEmpty(k)) continue;
+                if (string.IsNullOrWhiteSpace(k)) continue;
                 // Keywords are trimmed and lowercased here, so " Iron" taken from a comma list
                 // still matches.
                 if (n.Contains(k.Trim().ToLowerInvariant())) return true;

@@ -1002,9 +1002,10 @@ namespace FennoTia.Spells
             int extra = Extra(c);
             if (extra > 0)
             {
+                int added = list.Count;
                 list.AddRange(SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.Range)
-                    .Where(a => a != first).OrderBy(a => Vector3.Distance(a.transform.position, first.transform.position)).Take(extra));
-                if (list.Count == 1) ExtraNotFound(c);
+                    .Where(a => !list.Contains(a)).OrderBy(a => Vector3.Distance(a.transform.position, first.transform.position)).Take(extra));
+                if (list.Count == added) ExtraNotFound(c);
             }
             return list;
         }

@@ -461,6 +461,7 @@ namespace FennoTia.Spells
             else if (kind == "dark")
             {
                 Dark.RemoveAll(d => d.Key == key);
+                Remove("dark/" + key);
                 if (duration > 0f) Dark.Add(new DarkZone { Pos = pos, Radius = radius, Expire = Time.time + duration, Key = key });
                 if (glLimited) return;
                 GameObject g = SpawnLocal("vfx_Smoked", pos + Vector3.up * 0.5f, Quaternion.identity, Mathf.Max(1f, radius / 2f));

@@ -95,6 +95,8 @@ namespace FennoTia.Spells
                       English = "Lethargy", Tip = "Slowed after the haste ran out.", Ttl = 3f, IconSpell = "Encumbered" },
             new Def { Name = "SE_TW_Invisibility", Type = typeof(SE_TW_Invisibility), Loc = "tw_se_invisibility",
                       English = "Invisible", Tip = "Monsters cannot see you until you attack or cast.", Ttl = 60f, IconSpell = "invisibility" },
+            new Def { Name = "SE_TW_FaerieFire", Type = typeof(SE_TW_FaerieFire), Loc = "tw_se_faerie_fire",
+                      English = "Faerie Fire", Tip = "Outlined in light: takes more damage.", Ttl = 60f, IconSpell = "light" },
             new Def { Name = "SE_TW_Guided", Type = typeof(SE_TW_Guided), Loc = "tw_se_guided",
                       English = "Guided", Tip = "The next hit deals extra damage.", Ttl = 6f, IconSpell = "guiding_bolt" },
             new Def { Name = "SE_TW_Corroded", Type = typeof(SE_TW_Corroded), Loc = "tw_se_corroded",

@@ -268,8 +268,6 @@ namespace FennoTia.Spells
     {
         public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir)
         {
-            // Land's Stride: the feature's own wording, "unless magically slowed".
-            if (character == Player.m_localPlayer && CharacterApi.HasFeature(CharacterApi.Local, "lands_stride")) return;
             // Param is a percentage of base speed, clamped to 0..100. Param 40 removes 40% of it;
             // above 100, movement stops.
             speed -= baseSpeed * Mathf.Clamp01(Param / 100f);

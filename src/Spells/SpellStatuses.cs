@@ -255,7 +255,7 @@ namespace FennoTia.Spells
                 var root = new GameObject("TW_MageArmorShell");
                 _roots.Add(root);
                 root.transform.localScale = attach.localScale;
-                root.transform.SetParent(_vis.m_helmet);
+                root.transform.SetParent(_vis.m_helmet, false);
                 root.transform.localPosition = Vector3.zero;
                 root.transform.localRotation = Quaternion.identity;
                 var eo = prefab.transform.Find("equipoffset");

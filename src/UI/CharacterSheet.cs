@@ -198,6 +198,9 @@ namespace FennoTia.UI
                 d.Choices.Remove(key);
                 return Say(null, false);
             }
+            // An invocation joins the last one picked, so two stay picked.
+            if (key == ClassData.KeyInvocations && d.Choices.TryGetValue(key, out string had))
+                value = had.Split(',').Contains(value) ? had : had.Split(',').Last() + "," + value;
             string error = ClassData.ValidateChoice(key, value);
             if (error != null)
                 return Say(error, true);
@@ -473,13 +476,15 @@ namespace FennoTia.UI
             {
                 bool optional = ClassData.IsChoiceOptional(d.Class, key);
                 d.Choices.TryGetValue(key, out string current);
-                AddText(UiText.Pretty(key) + ": " + (string.IsNullOrEmpty(current) ? "none" : UiText.Pretty(current))
+                AddText(UiText.Pretty(key) + ": "
+                        + (string.IsNullOrEmpty(current) ? "none" : string.Join(", ", current.Split(',').Select(UiText.Pretty)))
                         + (optional ? " (optional)" : ""), 0f, cy + 4f, 240f, 26f, 15, P.Text);
                 float x = 250f;
                 foreach (string option in ClassData.AllowedValues(key))
                 {
                     string value = option;
-                    AddButton(UiText.Pretty(option), x, cy, 120f, 30f, delegate { Choose(key, value); }, option == current);
+                    AddButton(UiText.Pretty(option), x, cy, 120f, 30f, delegate { Choose(key, value); },
+                        (current ?? "").Split(',').Contains(option));
                     x += 126f;
                 }
                 if (optional)

@@ -244,6 +244,28 @@ public class FeatureTests
     }
 
     [Fact]
+    public void WildShape_ANewFormDropsTheSwimmingAndFlightOfTheFormBefore()
+    {
+        Player p = CoreHost.Local;
+        float swim = p.m_swimSpeed;
+        try
+        {
+            CoreHost.NewCharacter(ClassId.Druid, level: 4).Choices[WildShape.SeenKey] = "neck,gull,deer";
+            Assert.True(WildShape.Local.TransformInto(WildShape.Find("neck"), out _));
+            Assert.True(p.m_swimSpeed > swim);
+            Assert.True(WildShape.Local.TransformInto(WildShape.Find("gull"), out _));
+            Assert.Equal(swim, p.m_swimSpeed);
+            WildShape.Local.FlightControls(true);
+            Assert.True(p.m_flying);
+
+            CoreHost.NewCharacter(ClassId.Druid, level: 4).Choices[WildShape.SeenKey] = "neck,gull,deer";
+            Assert.True(WildShape.Local.TransformInto(WildShape.Find("deer"), out _));
+            Assert.False(p.m_flying);
+        }
+        finally { WildShape.Local?.Revert(); }
+    }
+
+    [Fact]
     public void RaceLooks_ScaleTheBody_TintTheSkin_AndGiveTheDragonbornAHeadThatHidesTheHelmet()
     {
         CoreHost.NewCharacter(ClassId.Fighter, RaceId.Human);

@@ -472,4 +472,37 @@ public class SpellEngineTests : IDisposable
         }
         finally { SpellStatus.RemoveLocal(p, SpellStatus.H_Invisible); Remove(boar); }
     }
+
+    [Fact]
+    public void FaerieFire_MakesItsTargetTakeMoreDamage()
+    {
+        Caster(ClassId.Wizard, 3);
+        Character target = Dummy("Greydwarf", new Vector3(0f, 0f, 6f));
+        try
+        {
+            target.Damage(CoreHost.Hit(10f));
+            float plain = 1000f - target.GetHealth();
+            SpellStatus.Apply(target, SpellStatus.H_FaerieFire, 10f);
+            Assert.True(SpellStatus.Has(target, SpellStatus.H_FaerieFire));
+            float before = target.GetHealth();
+            target.Damage(CoreHost.Hit(10f));
+            Assert.Equal(plain * SpellCfg.FaerieFireIncoming.Value, before - target.GetHealth(), 3);
+        }
+        finally { Remove(target); }
+    }
+
+    [Fact]
+    public void ASpellSlow_StillSlowsARangerWithLandsStride()
+    {
+        Caster(ClassId.Ranger, 8);
+        Player p = CoreHost.Local;
+        try
+        {
+            SpellStatus.Apply(p, SpellStatus.H_Slowed, 5f, 0, 40);
+            float speed = 10f;
+            p.GetSEMan().ApplyStatusEffectSpeedMods(ref speed, Vector3.forward);
+            Assert.Equal(6f, speed, 3);
+        }
+        finally { SpellStatus.RemoveLocal(p, SpellStatus.H_Slowed); }
+    }
 }

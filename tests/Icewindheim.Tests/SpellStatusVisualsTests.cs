@@ -85,6 +85,23 @@ public class SpellStatusVisualsTests
     }
 
     [Fact]
+    public void MageArmor_HangsTheConjuredHelmAtThePrefabsOwnScale_OnASmallerRace()
+    {
+        CoreHost.NewCharacter(ClassId.Wizard, RaceId.Halfling, level: 5);
+        Player p = CoreHost.Local;
+        try
+        {
+            Cast("mage_armor");
+            Transform joint = p.GetComponent<VisEquipment>().m_helmet;
+            Assert.NotEqual(1f, joint.lossyScale.x, 3);
+            Transform helm = joint.Find("TW_MageArmorShell");
+            Assert.NotNull(helm);
+            Assert.Equal(ObjectDB.instance.GetItemPrefab("HelmetDrake").transform.Find("attach").localScale, helm.localScale);
+        }
+        finally { Clear(MageArmorHash); }
+    }
+
+    [Fact]
     public void MageArmor_RunsOnTheWorldClock_SoASleptNightUsesItUp()
     {
         CoreHost.NewCharacter(ClassId.Wizard);

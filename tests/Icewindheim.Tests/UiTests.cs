@@ -91,6 +91,18 @@ public class UiTests
     }
 
     [Fact]
+    public void Sheet_OffersTheWarlockTwoInvocations_AndAPickJoinsTheLastOne()
+    {
+        CharacterRecord r = Unconfirmed();
+        CoreHost.Run("tw_sheet");
+        Frames();
+        Click("Human", "Warlock", "Devil's Sight", "Confirm");
+        Click("Close");
+        Assert.True(r.Confirmed);
+        Assert.Equal("repelling_blast,devils_sight", r.Choices[ClassData.KeyInvocations]);
+    }
+
+    [Fact]
     public void Sheet_SpellPick_LearnsTheSpell_AndPutsItOnTheBarAndTheHud()
     {
         CharacterRecord r = CoreHost.NewCharacter(ClassId.Wizard);
