@@ -24,7 +24,7 @@ namespace FennoTia.Spells {
                 var spec = new HumanoidNpcSpec {
                     PrefabName = Prefab, NameToken = "$tw_spirit_guardians",
                     Group = "SpiritGuardians", Faction = Character.Faction.PlayerSpawned,
-                    Health = Step4Config.Get("GuardianHealth"),
+                    Health = SpellTuning.Get("GuardianHealth"),
                     AiTemplate = "Skeleton_Friendly",
                     AlwaysEquip = new[] { "SwordIron", "ShieldBanded", "ArmorBronzeChest",
                                           "ArmorBronzeLegs", "HelmetBronze" },
@@ -49,13 +49,13 @@ namespace FennoTia.Spells {
             z.Set("TW_guardian_owner", ((Character)c.P).GetZDOID());
             // Power lives on the ZDO so the damage prefix can read it from whichever peer handles
             // the hit.
-            z.Set("TW_guardian_power", SpellMath.Scale(c, Step4Config.Get("GuardianPower") * c.Tier, true));
+            z.Set("TW_guardian_power", SpellMath.Scale(c, SpellTuning.Get("GuardianPower") * c.Tier, true));
             // Absolute network-time ticks. For example, a 30 s duration adds 30 * 10,000,000 =
             // 300,000,000 ticks.
             z.Set("TW_guardian_end", ZNet.instance.GetTime().Ticks + (long)(c.Duration * TimeSpan.TicksPerSecond));
             // Replaces the prefab's base health with a value scaled by tier and skill. SetHealth
             // comes after SetMaxHealth so the guardian starts full.
-            float hp = Step4Config.Get("GuardianHealth") * c.Tier * Scaling.Factor(c.Skill);
+            float hp = SpellTuning.Get("GuardianHealth") * c.Tier * Scaling.Factor(c.Skill);
             ch.SetMaxHealth(hp);
             ch.SetHealth(hp);
         }
@@ -100,7 +100,7 @@ namespace FennoTia.Spells {
                 if (t != null) t.UnSummon();
                 return;
             }
-            float leash = Step4Config.Get("GuardianLeash");
+            float leash = SpellTuning.Get("GuardianLeash");
             // Beyond the leash it drops its target and is placed 2 m to the summoner's right.
             if (Vector3.Distance(op.transform.position, transform.position) > leash) {
                 MonsterAI ai = GetComponent<MonsterAI>();
@@ -123,7 +123,7 @@ namespace FennoTia.Spells {
             // share 0.25 gives 10 fire and 30 spirit.
             hit.m_damage = default;
             // Clamped so an out-of-range share cannot produce negative damage.
-            float share = Mathf.Clamp01(Step4Config.Get("GuardianFireShare"));
+            float share = Mathf.Clamp01(SpellTuning.Get("GuardianFireShare"));
             hit.m_damage.m_fire = power * share;
             hit.m_damage.m_spirit = power * (1f - share);
             hit.m_skill = Faith.Skill;

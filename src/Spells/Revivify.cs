@@ -73,7 +73,7 @@ namespace FennoTia.Spells
             if (stone == null) { fail = "Aim at a fallen ally's tombstone."; return false; }
             ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
             if (stone.GetOwner() == ctx.P.GetPlayerID()) { fail = "Revivify needs a fallen ally."; return false; }
-            if (!InWindow(ZNet.instance.GetTime().Ticks, zdo.GetLong(ZDOVars.s_timeOfDeath, 0), Step4Config.Get("RevivifyWindowSeconds")))
+            if (!InWindow(ZNet.instance.GetTime().Ticks, zdo.GetLong(ZDOVars.s_timeOfDeath, 0), SpellTuning.Get("RevivifyWindowSeconds")))
             { fail = "This tombstone is outside Revivify's return window."; return false; }
             return true;
         }
@@ -82,7 +82,7 @@ namespace FennoTia.Spells
             if (!Check(ctx, out fail)) return false;
             // The stone's owner repeats every check in its handler, so this client-side Check only
             // gives early feedback.
-            Aimed(ctx).GetComponent<ZNetView>().InvokeRPC(RequestRpc, ctx.P.GetZDOID(), Step4Config.Get("RevivifyWindowSeconds"));
+            Aimed(ctx).GetComponent<ZNetView>().InvokeRPC(RequestRpc, ctx.P.GetZDOID(), SpellTuning.Get("RevivifyWindowSeconds"));
             return true;
         }
         internal static void RegisterStone(TombStone stone)
@@ -105,7 +105,7 @@ namespace FennoTia.Spells
                     if (classId != ClassId.Paladin || CharacterApi.LevelOf(player) < 9) return;
                 // Taking the minimum means the requester's window can shorten the local setting
                 // but never stretch it.
-                float duration = Mathf.Min(window, Step4Config.Get("RevivifyWindowSeconds"));
+                float duration = Mathf.Min(window, SpellTuning.Get("RevivifyWindowSeconds"));
                 if (!InWindow(ZNet.instance.GetTime().Ticks, view.GetZDO().GetLong(ZDOVars.s_timeOfDeath, 0), duration)) return;
                 // Broadcast to every peer; ReceiveOffer keeps it only on the client whose player
                 // owns the stone.

@@ -11,8 +11,8 @@ using UnityEngine;
 
 namespace FennoTia.Spells
 {
-    /// <summary>Step 4 aid, protection, recovery and utility mechanics.
-    /// Magnitudes come from Step4Config entries.</summary>
+    /// <summary>Aid, protection, recovery and utility mechanics.
+    /// Magnitudes come from SpellTuning entries.</summary>
     internal static class SpellAdditions
     {
         /// <summary>
@@ -83,7 +83,7 @@ namespace FennoTia.Spells
         /// <summary>A spiritual weapon's reaction stagger itself requires the unlock.</summary>
         internal static void SpiritualStagger(bool unlocked, System.Action send)
         {
-            if (unlocked && Step4Config.Get("SpiritualWeaponStagger") > 0f) send();
+            if (unlocked && SpellTuning.Get("SpiritualWeaponStagger") > 0f) send();
         }
 
         internal static float Residual(float damage, float block)
@@ -217,7 +217,7 @@ namespace FennoTia.Spells
             // Only a client whose live mark is on the dead target, before MarkUntil and with the
             // "jump" unlock, acts.
             var c = SpellRuntime.MarkCtx; if (c == null || id != SpellRuntime.MarkTarget || Time.time >= SpellRuntime.MarkUntil || !Has(c, "jump")) return;
-            var next = SpellAim.EnemiesInSphere(c.P, position, Step4Config.Get("MarkJumpRadius"), true)
+            var next = SpellAim.EnemiesInSphere(c.P, position, SpellTuning.Get("MarkJumpRadius"), true)
                 .Where(candidate => candidate.GetZDOID() != id).OrderBy(candidate => Vector3.Distance(candidate.transform.position, position)).FirstOrDefault();
             if (next == null) { SpellRuntime.MarkTarget = ZDOID.None; return; }
             SpellRuntime.MarkTarget = next.GetZDOID();
@@ -267,7 +267,7 @@ namespace FennoTia.Spells
             // Each tick heals Param divided by the configured seconds, capped by what is left.
             // Param 60 over 10 seconds heals 6 per second for 10 ticks. Settings below 1 second
             // count as 1.
-            float heal = Mathf.Min(_remaining, Param / Mathf.Max(1f, Step4Config.Get("CureRegenerationSeconds")));
+            float heal = Mathf.Min(_remaining, Param / Mathf.Max(1f, SpellTuning.Get("CureRegenerationSeconds")));
             _remaining -= heal;
             m_character.Heal(heal, true);
         }
@@ -279,7 +279,7 @@ namespace FennoTia.Spells
         public override void Setup(Character character)
         {
             base.Setup(character);
-            (character as Player)?.AddStamina(Step4Config.Get("GoodberryStamina"));
+            (character as Player)?.AddStamina(SpellTuning.Get("GoodberryStamina"));
         }
     }
 
@@ -303,7 +303,7 @@ namespace FennoTia.Spells
                 if (m_character.GetSEMan().RemoveStatusEffect(hash, true) && Param > 0) Warded.Add(hash);
             }
             // Without a ward the effect ends after 0.1 s. The ward time is never below 0.1.
-            m_ttl = Param > 0 ? Mathf.Max(0.1f, Step4Config.Get("RestorationWardSeconds")) : 0.1f;
+            m_ttl = Param > 0 ? Mathf.Max(0.1f, SpellTuning.Get("RestorationWardSeconds")) : 0.1f;
         }
     }
 
@@ -316,7 +316,7 @@ namespace FennoTia.Spells
             if (aid == null) return;
             hp += aid.Health;
             // For example, stamina 100 with a bonus of 0.2 becomes 120.
-            if (aid.Stamina) stamina *= 1f + Step4Config.Get("AidStaminaBonus");
+            if (aid.Stamina) stamina *= 1f + SpellTuning.Get("AidStaminaBonus");
         }
     }
 
@@ -338,7 +338,7 @@ namespace FennoTia.Spells
             if (nameHash == SpellStatus.H_Held || nameHash == SpellStatus.H_Rooted
                 || nameHash == SpellStatus.H_Frightened || nameHash == SpellStatus.H_Slowed
                 || nameHash == SpellStatus.H_Asleep || nameHash == SpellStatus.H_Incap)
-                effect.m_ttl *= Mathf.Max(0.01f, Step4Config.Get("BlessControlDurationMultiplier"));
+                effect.m_ttl *= Mathf.Max(0.01f, SpellTuning.Get("BlessControlDurationMultiplier"));
         }
     }
 }

@@ -33,7 +33,7 @@ namespace FennoTia.Spells
             // A sequence is created on the first tracked hit of each target.
             var sequence = Frost.GetValue(target, _ => new FrostSequence());
             // Hit is fed the current time, the required hit count and the window length.
-            if (sequence.Hit(Time.time, Step4Config.Count("FreezeHitCount"), C("FreezeWindow")))
+            if (sequence.Hit(Time.time, SpellTuning.Count("FreezeHitCount"), C("FreezeWindow")))
                 SpellStatus.Apply(target, SpellStatus.H_Rooted, C("FreezeSeconds"), c.Dc);
         }
 
@@ -163,7 +163,7 @@ namespace FennoTia.Spells
                 case "fireball": return Fireball(c);
                 case "lightning_bolt": return LightningBolt(c);
                 // For Spirit Guardians the count and the cap are the same number.
-                case "spirit_guardians": return Summon(c, "TW_SpiritGuardian", Step4Config.Count("GuardianCount"), Step4Config.Count("GuardianCount"), null, out fail);
+                case "spirit_guardians": return Summon(c, "TW_SpiritGuardian", SpellTuning.Count("GuardianCount"), SpellTuning.Count("GuardianCount"), null, out fail);
                 case "call_lightning": return CallLightning(c);
                 case "counterspell": return Counterspell(c);
                 case "haste": return AllyBuff(c, SpellStatus.H_Haste);
@@ -617,7 +617,7 @@ namespace FennoTia.Spells
 
             Action<Character, Vector3> apply = null;
             if (c.S.Id == "guiding_bolt")
-                apply = (t, pt) => SpellStatus.Apply(t, SpellStatus.H_Guided, c.Duration, rolls: U(c, "two_hits") ? Step4Config.Count("GuidingBoltUnlockHits") : 1);
+                apply = (t, pt) => SpellStatus.Apply(t, SpellStatus.H_Guided, c.Duration, rolls: U(c, "two_hits") ? SpellTuning.Count("GuidingBoltUnlockHits") : 1);
 
             // At least one bolt always flies, along the aim direction when there is no target.
             int count = Math.Max(1, targets.Count);
@@ -639,9 +639,9 @@ namespace FennoTia.Spells
             var targets = new List<Character>();
             if (aim.Target != null) targets.Add(aim.Target);
             else targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true)
-                .OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(U(c, "spread") ? Step4Config.Count("SplitTargets") : 1));
+                .OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(U(c, "spread") ? SpellTuning.Count("SplitTargets") : 1));
             // With a locked target and spread, up to SplitTargets - 1 others near it join.
-            if (U(c, "spread") && aim.Target != null) targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius"), true).Where(e => e != aim.Target).Take(Math.Max(0, Step4Config.Count("SplitTargets") - 1)));
+            if (U(c, "spread") && aim.Target != null) targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius"), true).Where(e => e != aim.Target).Take(Math.Max(0, SpellTuning.Count("SplitTargets") - 1)));
 
             for (int i = 0; i < darts; i++)
             {
@@ -686,7 +686,7 @@ namespace FennoTia.Spells
                         // Each ray aims again as it leaves, but the spread pool stays around the
                         // original aim point.
                         var now = SpellAim.Compute(c.P, c.Range, hostileOnly: true, allyOnly: false);
-                        var pool = U(c, "spread") ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(Step4Config.Count("SplitTargets")).ToList() : new List<Character>();
+                        var pool = U(c, "spread") ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList() : new List<Character>();
                         // Rays cycle through the pool, or hit the current crosshair target when
                         // the pool is empty.
                         var primary = pool.Count > 0 ? pool[shot % pool.Count] : now.Target;
@@ -718,7 +718,7 @@ namespace FennoTia.Spells
                     {
                         if (c.P == null || c.P.IsDead()) return;
                         var now = SpellAim.Compute(c.P, c.Range, hostileOnly: true, allyOnly: false);
-                        var pool = U(c, "split") ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(Step4Config.Count("SplitTargets")).ToList() : new List<Character>();
+                        var pool = U(c, "split") ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList() : new List<Character>();
                         var primary = pool.Count > 0 ? pool[shot % pool.Count] : now.Target;
                         var dir = primary != null ? (primary.GetCenterPoint() - now.Muzzle).normalized : now.Dir;
                         float damage = SpellMath.Damage(c, 0f);
@@ -1055,7 +1055,7 @@ namespace FennoTia.Spells
             if (U(c, "place") && c.P.IsCrouching())
             {
                 // At the cap, the oldest lantern, at index 0, is stopped and forgotten first.
-                if (SpellAdditions.PlacedLights.Count >= Step4Config.Count("PlacedLightMaximum"))
+                if (SpellAdditions.PlacedLights.Count >= SpellTuning.Count("PlacedLightMaximum"))
                 {
                     SpellFx.Stop(SpellAdditions.PlacedLights[0]);
                     SpellAdditions.ForgetLight(SpellAdditions.PlacedLights[0]);
@@ -1184,13 +1184,13 @@ namespace FennoTia.Spells
             if (!SpellAdditions.IsHumanoid(aim.Target)) return Fail("Hold Person needs a humanoid target.");
             int extra = Extra(c);
             // The cap is the base count, 1 or HoldUnlockTargets, plus extras.
-            int max = (U(c, "two") ? Step4Config.Count("HoldUnlockTargets") : 1) + extra;
+            int max = (U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + extra;
             var targets = new List<Character> { aim.Target };
             targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius"), true)
                 .Where(e => e != aim.Target && SpellAdditions.IsHumanoid(e)).Take(Math.Max(0, max - 1)));
             // ExtraNotFound fires while fewer than base + 1 were found. For example, a base of 1
             // needs 2.
-            if (extra > 0 && targets.Count < ((U(c, "two") ? Step4Config.Count("HoldUnlockTargets") : 1) + 1)) ExtraNotFound(c);
+            if (extra > 0 && targets.Count < ((U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + 1)) ExtraNotFound(c);
             foreach (var target in targets)
             {
                 // Each target saves separately.
@@ -1337,9 +1337,9 @@ namespace FennoTia.Spells
         /// </summary>
         private static bool U(CastCtx c, string key) => SpellAdditions.Has(c, key);
         /// <summary>
-        /// C reads a number from Step4Config.
+        /// C reads a number from SpellTuning.
         /// </summary>
-        private static float C(string key) => Step4Config.Get(key);
+        private static float C(string key) => SpellTuning.Get(key);
 
         private static bool SacredFlame(CastCtx c)
         {
@@ -1375,7 +1375,7 @@ namespace FennoTia.Spells
             int packed = hp * 2 + (U(c, "stamina") ? 1 : 0);
             // Only players within the spell's base range are helped, nearest first, up to
             // AidTargets.
-            foreach (var target in SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.S.Range).Where(a => a.IsPlayer()).OrderBy(a => Vector3.Distance(a.transform.position, c.P.transform.position)).Take(Step4Config.Count("AidTargets")))
+            foreach (var target in SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.S.Range).Where(a => a.IsPlayer()).OrderBy(a => Vector3.Distance(a.transform.position, c.P.transform.position)).Take(SpellTuning.Count("AidTargets")))
             {
                 SpellFx.OneShot(c.S.Vfx, target.transform.position + Vector3.up * 0.2f, advance: FxAdvance(c.S.Id, c.S.Vfx));
                 AtImpact(c, c.S.Vfx, () => target.GetSEMan().AddStatusEffect(SpellAdditions.AidHash, true, packed, 0f, -1));

@@ -16,7 +16,7 @@ namespace FennoTia.Spells
             float range = s.Range;
             // The far step replaces a shorter base range; it never shortens one.
             if (s.Id == "misty_step" && SpellUnlocks.Has(r, s.Id, "far"))
-                range = Mathf.Max(range, Step4Config.Get("MistyStepUnlockRange"));
+                range = Mathf.Max(range, SpellTuning.Get("MistyStepUnlockRange"));
             return range;
         }
 
@@ -28,12 +28,12 @@ namespace FennoTia.Spells
             switch (s.Id)
             {
                 // Acid Splash and Bless get a radius of their own; a larger base radius stays.
-                case "acid_splash": return Mathf.Max(radius, Step4Config.Get("AcidUnlockRadius"));
-                case "bless": return Mathf.Max(radius, Step4Config.Get("BlessUnlockRadius"));
-                case "thunderwave": return radius + Step4Config.Get("ThunderwaveRadiusBonus");
-                case "sleep": return radius + Step4Config.Get("SleepRadiusBonus");
-                case "moonbeam": return radius + Step4Config.Get("MoonbeamRadiusBonus");
-                case "entangle": return radius * Step4Config.Get("EntangleRadiusMultiplier");
+                case "acid_splash": return Mathf.Max(radius, SpellTuning.Get("AcidUnlockRadius"));
+                case "bless": return Mathf.Max(radius, SpellTuning.Get("BlessUnlockRadius"));
+                case "thunderwave": return radius + SpellTuning.Get("ThunderwaveRadiusBonus");
+                case "sleep": return radius + SpellTuning.Get("SleepRadiusBonus");
+                case "moonbeam": return radius + SpellTuning.Get("MoonbeamRadiusBonus");
+                case "entangle": return radius * SpellTuning.Get("EntangleRadiusMultiplier");
                 default: return radius;
             }
         }

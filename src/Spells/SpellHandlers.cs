@@ -59,7 +59,7 @@ namespace FennoTia.Spells
             // The marker has done its job; it is no item level.
             hit.m_itemLevel = 0;
             bool wet = EnvMan.IsWet() || SpellStatus.Has(target, WetHash);
-            DamagePipeline.Scale(hit, SpellAdditions.WetMultiplier(true, wet, Step4Config.Get("GraspWetBonus")));
+            DamagePipeline.Scale(hit, SpellAdditions.WetMultiplier(true, wet, SpellTuning.Get("GraspWetBonus")));
         }
 
         private static readonly int WetHash = "Wet".GetStableHashCode();
@@ -84,7 +84,7 @@ namespace FennoTia.Spells
             if (SpellStatus.Has(target, SpellStatus.H_FaerieFire)) DamagePipeline.Scale(hit, SpellCfg.FaerieFireIncoming.Value);
             // Sleep cast with the ambush unlock carries Param 1: the blow that wakes hits harder.
             SE_TW asleep = SpellStatus.Get(target, SpellStatus.H_Asleep);
-            if (asleep != null && !asleep.IsDone() && asleep.Param == 1) DamagePipeline.Scale(hit, Step4Config.Get("SleepAmbushMultiplier"));
+            if (asleep != null && !asleep.IsDone() && asleep.Param == 1) DamagePipeline.Scale(hit, SpellTuning.Get("SleepAmbushMultiplier"));
         }
 
         /// <summary>A mocked attacker deals less.</summary>
@@ -163,7 +163,7 @@ namespace FennoTia.Spells
             if (s == null || r == null) return;
             float extra = SpellMath.ValueFor(s, r, r.Level, attacker.GetSkillLevel(SpellEngine.SkillTypeOf(s)), 0f, true, true);
             SpellMath.SetDamage(ref hit.m_damage, s.DamageType, extra, ref hit.m_pushForce);
-            if (SpellUnlocks.Has(r, s.Id, "stagger")) hit.m_staggerMultiplier *= Step4Config.Get("ShillelaghStaggerMultiplier");
+            if (SpellUnlocks.Has(r, s.Id, "stagger")) hit.m_staggerMultiplier *= SpellTuning.Get("ShillelaghStaggerMultiplier");
         }
 
         // ---- final ----------------------------------------------------------

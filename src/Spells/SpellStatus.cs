@@ -191,7 +191,7 @@ namespace FennoTia.Spells
             // lighter, and who has the unlock. With a reduction of 0.25 and a base cost of 10, the
             // cost drops by 2.5.
             if (p != null && p == Player.m_localPlayer && ArmorClassifier.Classify(((Humanoid)p).m_chestItem) <= ArmorCategory.Robes && SpellUnlocks.Has(CharacterApi.Local, "mage_armor", "nimble"))
-                staminaUse -= baseStaminaUse * Step4Config.Get("MageArmorDodgeReduction");
+                staminaUse -= baseStaminaUse * SpellTuning.Get("MageArmorDodgeReduction");
         }
         public override void ModifyArmorMods(ref float armor)
         {

@@ -254,7 +254,7 @@ namespace FennoTia.Spells
                         if (z.Kind == "entangle" && SpellAdditions.Has(c, "thorns"))
                         {
                             var hit = SpellMath.MakeHit(c, DndDamage.Piercing,
-                                SpellMath.Scale(c, Step4Config.Get("ThornPower") * c.Tier * Step4Config.Get("EntangleDamageMultiplier"), true), e.GetCenterPoint(), Vector3.up, 0f);
+                                SpellMath.Scale(c, SpellTuning.Get("ThornPower") * c.Tier * SpellTuning.Get("EntangleDamageMultiplier"), true), e.GetCenterPoint(), Vector3.up, 0f);
                             e.Damage(hit);
                             SpellStatus.Apply(e, SpellStatus.H_Slowed, stun, 0, Mathf.RoundToInt(SpellCfg.SpikeGrowthSlow.Value * 100f));
                         }
@@ -291,7 +291,7 @@ namespace FennoTia.Spells
                         if (moved)
                         {
                             SpellFx.OneShot("fx_gdking_rootspawn", pos, Vector3.zero, 0.5f);
-                            SpellCasts.Hurt(c, e, SpellMath.Damage(c, 0f) * Step4Config.Get("EntangleDamageMultiplier"), Vector3.up, 0f, false);
+                            SpellCasts.Hurt(c, e, SpellMath.Damage(c, 0f) * SpellTuning.Get("EntangleDamageMultiplier"), Vector3.up, 0f, false);
                         }
                     }
                     break;

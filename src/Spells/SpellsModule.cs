@@ -24,7 +24,7 @@ namespace FennoTia.Spells
             // These four run outside Step, so a failure here stops Init. A failure inside a Step
             // is logged, and the next step still runs.
             SpellCfg.Init();
-            Step4Config.Init();
+            SpellTuning.Init();
             MountainSpells.Init();
             SpellFocus.Init();
             Step("approved additions", SpellAdditions.Init);

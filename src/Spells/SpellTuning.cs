@@ -9,7 +9,7 @@ namespace FennoTia.Spells
     /// Spell tuning values, each bound as an admin-only config entry in the "Spells" section and
     /// limited to 0..10000.
     /// </summary>
-    internal static class Step4Config
+    internal static class SpellTuning
     {
         internal static void Init()
         {
