@@ -169,7 +169,7 @@ internal static class SpellCfg
             // changed them.
             // A level cap of 6 from before revision 1 becomes 9, so level 7+ content can be reached.
             CoreConfig.MaxLevel.Value = FennoTia.Rules.MountainRules.MigrateCap(ConfigRevision.Value, CoreConfig.MaxLevel.Value);
-            var m = Change4Migration.Apply(ConfigRevision.Value, StaminaBase.Value, MageArmorArmor.Value,
+            var m = MageArmorMigration.Apply(ConfigRevision.Value, StaminaBase.Value, MageArmorArmor.Value,
                                         MageArmorAnchors.Value, MageArmorCaps.Value);
             StaminaBase.Value = m.Stamina;
             MageArmorArmor.Value = m.LegacyMageArmor;

@@ -5,15 +5,15 @@ using System.Linq;
 namespace FennoTia.Spells
 {
     /// <summary>
-    /// Config revision 2 (CHANGE-4): Mage Armor's single flat armor value (MageArmorArmor) gave way
+    /// Config revision 2: Mage Armor's single flat armor value (MageArmorArmor) gave way
     /// to per-biome anchors and caps. Below revision 2, a flat value that was changed from its
     /// default carries over: every anchor is raised to at least it, and every cap to at least its
     /// anchor, so no biome gives less than the player had set. An untouched flat value, malformed
     /// lists and the stamina cost stay as they are. The revision becomes at least 2.
     /// </summary>
-    public sealed class Change4Migration
+    public sealed class MageArmorMigration
     {
-        /// <summary>The flat value's default before CHANGE-4 (still MageArmorArmor's default).</summary>
+        /// <summary>The flat value's default before revision 2 (still MageArmorArmor's default).</summary>
         public const float LegacyMageArmorDefault = 10f;
 
         public int Revision;
@@ -22,9 +22,9 @@ namespace FennoTia.Spells
         public string Anchors;
         public string Caps;
 
-        public static Change4Migration Apply(int revision, float stamina, float legacyMageArmor, string anchors, string caps)
+        public static MageArmorMigration Apply(int revision, float stamina, float legacyMageArmor, string anchors, string caps)
         {
-            var m = new Change4Migration
+            var m = new MageArmorMigration
             {
                 Revision = Math.Max(2, revision), Stamina = stamina, LegacyMageArmor = legacyMageArmor,
                 Anchors = anchors, Caps = caps
