@@ -33,8 +33,8 @@ namespace FennoTia.Spells
             // A sequence is created on the first tracked hit of each target.
             var sequence = Frost.GetValue(target, _ => new FrostSequence());
             // Hit is fed the current time, the required hit count and the window length.
-            if (sequence.Hit(Time.time, SpellTuning.Count("FreezeHitCount"), C("FreezeWindow")))
-                SpellStatus.Apply(target, SpellStatus.H_Rooted, C("FreezeSeconds"), c.Dc);
+            if (sequence.Hit(Time.time, SpellTuning.Count("FreezeHitCount"), Tuning("FreezeWindow")))
+                SpellStatus.Apply(target, SpellStatus.H_Rooted, Tuning("FreezeSeconds"), c.Dc);
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace FennoTia.Spells
                 case "eldritch_blast": return EldritchBlast(c);
                 // Targets that save are spared, while Failed and NoSave both mock. With the long
                 // addition the duration is multiplied, for example 6 s × 2 = 12 s.
-                case "vicious_mockery": return Splash(c, (t, res) => { if (res != SaveResult.Saved) SpellStatus.Apply(t, SpellStatus.H_Mocked, c.Duration * (U(c, "long") ? C("MockeryDurationMultiplier") : 1f), c.Dc); });
+                case "vicious_mockery": return Splash(c, (t, res) => { if (res != SaveResult.Saved) SpellStatus.Apply(t, SpellStatus.H_Mocked, c.Duration * (Unlocked(c, "long") ? Tuning("MockeryDurationMultiplier") : 1f), c.Dc); });
                 case "shillelagh": return SelfBuff(c, SpellStatus.H_Shillelagh, c.Duration);
                 case "light": return LightSpell(c);
                 case "magic_missile": return MagicMissile(c);
@@ -219,7 +219,7 @@ namespace FennoTia.Spells
             // otherwise.
             if (!Mathf.Approximately(stagger, 1f)) hit.m_staggerMultiplier = stagger;
             // This is set before ApplyAttackMods so the mods see it.
-            if (c.S.Id == "shocking_grasp" && U(c, "wet_bonus")) hit.m_itemLevel = -31101;
+            if (c.S.Id == "shocking_grasp" && Unlocked(c, "wet_bonus")) hit.m_itemLevel = -31101;
             SpellMath.ApplyAttackMods(c, hit);
             // dealt is read before t.Damage runs, so it is the predicted total after the attack
             // mods, not what the target's own resistances leave.
@@ -249,7 +249,7 @@ namespace FennoTia.Spells
                     break;
                 // A negative amount means the caller had none; the spell's damage is rolled instead.
                 case DndDamage.Fire:
-                    if (U(c, "ignite")) ApplyIgnite(c, t, dealt < 0f ? SpellMath.Damage(c, 0f) : dealt);
+                    if (Unlocked(c, "ignite")) ApplyIgnite(c, t, dealt < 0f ? SpellMath.Damage(c, 0f) : dealt);
                     // Every fire hit burns webs within 2 m of the target.
                     SpellZones.BurnWebs(t.transform.position, 2f);
                     break;
@@ -268,8 +268,8 @@ namespace FennoTia.Spells
             var hit = new HitData
             {
                 m_statusEffectHash = "SE_TW_Ignited".GetStableHashCode(),
-                m_itemLevel = (short)Mathf.Clamp(Mathf.RoundToInt(damage * C("IgniteFraction")), 0, short.MaxValue),
-                m_skillLevel = SpellMath.Pack(C("IgniteSeconds"), 0),
+                m_itemLevel = (short)Mathf.Clamp(Mathf.RoundToInt(damage * Tuning("IgniteFraction")), 0, short.MaxValue),
+                m_skillLevel = SpellMath.Pack(Tuning("IgniteSeconds"), 0),
                 m_skill = SpellEngine.SkillTypeOf(c.S), m_point = target.GetCenterPoint(), m_dodgeable = false
             };
             hit.SetAttacker(c.P);
@@ -617,7 +617,7 @@ namespace FennoTia.Spells
 
             Action<Character, Vector3> apply = null;
             if (c.S.Id == "guiding_bolt")
-                apply = (t, pt) => SpellStatus.Apply(t, SpellStatus.H_Guided, c.Duration, rolls: U(c, "two_hits") ? SpellTuning.Count("GuidingBoltUnlockHits") : 1);
+                apply = (t, pt) => SpellStatus.Apply(t, SpellStatus.H_Guided, c.Duration, rolls: Unlocked(c, "two_hits") ? SpellTuning.Count("GuidingBoltUnlockHits") : 1);
 
             // At least one bolt always flies, along the aim direction when there is no target.
             int count = Math.Max(1, targets.Count);
@@ -638,10 +638,10 @@ namespace FennoTia.Spells
             int darts = 3;
             var targets = new List<Character>();
             if (aim.Target != null) targets.Add(aim.Target);
-            else targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true)
-                .OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(U(c, "spread") ? SpellTuning.Count("SplitTargets") : 1));
+            else targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Point, Tuning("SplitRadius"), true)
+                .OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(Unlocked(c, "spread") ? SpellTuning.Count("SplitTargets") : 1));
             // With a locked target and spread, up to SplitTargets - 1 others near it join.
-            if (U(c, "spread") && aim.Target != null) targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius"), true).Where(e => e != aim.Target).Take(Math.Max(0, SpellTuning.Count("SplitTargets") - 1)));
+            if (Unlocked(c, "spread") && aim.Target != null) targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, Tuning("SplitRadius"), true).Where(e => e != aim.Target).Take(Math.Max(0, SpellTuning.Count("SplitTargets") - 1)));
 
             for (int i = 0; i < darts; i++)
             {
@@ -686,7 +686,7 @@ namespace FennoTia.Spells
                         // Each ray aims again as it leaves, but the spread pool stays around the
                         // original aim point.
                         var now = SpellAim.Compute(c.P, c.Range, hostileOnly: true, allyOnly: false);
-                        var pool = U(c, "spread") ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList() : new List<Character>();
+                        var pool = Unlocked(c, "spread") ? SpellAim.EnemiesInSphere(c.P, aim.Point, Tuning("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList() : new List<Character>();
                         // Rays cycle through the pool, or hit the current crosshair target when
                         // the pool is empty.
                         var primary = pool.Count > 0 ? pool[shot % pool.Count] : now.Target;
@@ -718,7 +718,7 @@ namespace FennoTia.Spells
                     {
                         if (c.P == null || c.P.IsDead()) return;
                         var now = SpellAim.Compute(c.P, c.Range, hostileOnly: true, allyOnly: false);
-                        var pool = U(c, "split") ? SpellAim.EnemiesInSphere(c.P, aim.Point, C("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList() : new List<Character>();
+                        var pool = Unlocked(c, "split") ? SpellAim.EnemiesInSphere(c.P, aim.Point, Tuning("SplitRadius"), true).OrderBy(e => Vector3.Distance(e.transform.position, aim.Point)).Take(SpellTuning.Count("SplitTargets")).ToList() : new List<Character>();
                         var primary = pool.Count > 0 ? pool[shot % pool.Count] : now.Target;
                         var dir = primary != null ? (primary.GetCenterPoint() - now.Muzzle).normalized : now.Dir;
                         float damage = SpellMath.Damage(c, 0f);
@@ -781,7 +781,7 @@ namespace FennoTia.Spells
                 SpellEngine.Land(c);
                 // Slow strength is passed as a percentage, so 0.3 becomes 30.
                 SpellStatus.Apply(hit, SpellStatus.H_Slowed, c.Duration, rolls: Mathf.RoundToInt(SpellCfg.RayOfFrostSlow.Value * 100f));
-                if (U(c, "freeze")) TrackFrost(c, hit);
+                if (Unlocked(c, "freeze")) TrackFrost(c, hit);
             }
             else SpellFx.OneShot(c.S.Vfx, from + dir * length, dir);
             return true;
@@ -951,7 +951,7 @@ namespace FennoTia.Spells
                 // two and leaves 15.
                 if (hp > pool) break;
                 pool -= hp;
-                SpellStatus.Apply(target, SpellStatus.H_Asleep, c.Duration, c.Dc, rolls: U(c, "ambush") ? 1 : 0);
+                SpellStatus.Apply(target, SpellStatus.H_Asleep, c.Duration, c.Dc, rolls: Unlocked(c, "ambush") ? 1 : 0);
                 SpellFx.OneShot("vfx_ghost_hit", target.GetCenterPoint());
             }
             return true;
@@ -988,16 +988,16 @@ namespace FennoTia.Spells
         private static List<Character> AllyTargets(CastCtx c)
         {
             var first = PickAlly(c, out _);
-            if (c.S.Id == "invisibility" && U(c, "two"))
+            if (c.S.Id == "invisibility" && Unlocked(c, "two"))
             {
-                var others = SpellAim.AlliesInSphere(c.P, c.P.transform.position, C("InvisibilityAllyRadius")).Where(a => a != c.P).ToList();
+                var others = SpellAim.AlliesInSphere(c.P, c.P.transform.position, Tuning("InvisibilityAllyRadius")).Where(a => a != c.P).ToList();
                 // With the two addition, the first target must be another ally near the caster.
                 // Otherwise the first of those allies is used, or the caster.
                 if (!others.Contains(first)) first = others.FirstOrDefault() ?? c.P;
             }
             var list = new List<Character> { first };
             // The caster is added once for these additions, never twice.
-            if ((c.S.Id == "invisibility" && U(c, "two")) || (c.S.Id == "shield_of_faith" && U(c, "self_too")))
+            if ((c.S.Id == "invisibility" && Unlocked(c, "two")) || (c.S.Id == "shield_of_faith" && Unlocked(c, "self_too")))
                 if (!list.Contains(c.P)) list.Add(c.P);
             int extra = Extra(c);
             if (extra > 0)
@@ -1045,14 +1045,14 @@ namespace FennoTia.Spells
         {
             // The context is stored before the buff is applied.
             SpellRuntime.Rebuke = c;
-            return SelfBuff(c, SpellStatus.H_Rebuke, U(c, "long") ? C("RebukeUnlockSeconds") : C("RebukeBaseSeconds"));
+            return SelfBuff(c, SpellStatus.H_Rebuke, Unlocked(c, "long") ? Tuning("RebukeUnlockSeconds") : Tuning("RebukeBaseSeconds"));
         }
 
         /// <summary>Light. Standing: a light that follows the caster and toggles off on recast. Crouched: a lantern placed where the caster is.</summary>
         private static bool LightSpell(CastCtx c)
         {
             // Placing a lantern needs the place addition and a crouching caster.
-            if (U(c, "place") && c.P.IsCrouching())
+            if (Unlocked(c, "place") && c.P.IsCrouching())
             {
                 // At the cap, the oldest lantern, at index 0, is stopped and forgotten first.
                 if (SpellAdditions.PlacedLights.Count >= SpellTuning.Count("PlacedLightMaximum"))
@@ -1089,12 +1089,12 @@ namespace FennoTia.Spells
             // A revive is tried before the heal lands.
             if (c.S.Id == "cure_wounds") Downed.TryRevive(t);
             t.Heal(amount, true);
-            if (c.S.Id == "cure_wounds" && U(c, "regen"))
+            if (c.S.Id == "cure_wounds" && Unlocked(c, "regen"))
             {
                 // Regeneration uses the amount after the multiplier. For example, 30 × 0.2
                 // fraction gives 6.
-                SpellStatus.Apply(t, SpellAdditions.RegenHash, C("CureRegenerationSeconds"), rolls: Mathf.RoundToInt(amount * C("CureRegenerationFraction")));
-                HealFx.Aura(t, C("CureRegenerationSeconds"));
+                SpellStatus.Apply(t, SpellAdditions.RegenHash, Tuning("CureRegenerationSeconds"), rolls: Mathf.RoundToInt(amount * Tuning("CureRegenerationFraction")));
+                HealFx.Aura(t, Tuning("CureRegenerationSeconds"));
             }
             if (playFx) SpellFx.OneShot(c.S.Vfx, t.transform.position + Vector3.up * 0.2f);
         }
@@ -1149,7 +1149,7 @@ namespace FennoTia.Spells
             var inv = c.P.GetInventory();
             int count = SpellCfg.GoodberryCount.Value;
             // A null inventory or a null result from AddItem counts as failure.
-            bool ok = inv?.AddItem(U(c, "stamina") ? "TW_GoodberryRestoring" : "TW_Goodberry", count, 1, 0, 0L, "", false) != null;
+            bool ok = inv?.AddItem(Unlocked(c, "stamina") ? "TW_GoodberryRestoring" : "TW_Goodberry", count, 1, 0, 0L, "", false) != null;
             if (!ok) return Fail("Goodberries are not available.");
             SpellFx.OneShot(c.S.Vfx, c.P.transform.position + Vector3.up * 0.5f);
             SpellEngine.Notify($"Created {count} Goodberries.");
@@ -1184,13 +1184,13 @@ namespace FennoTia.Spells
             if (!SpellAdditions.IsHumanoid(aim.Target)) return Fail("Hold Person needs a humanoid target.");
             int extra = Extra(c);
             // The cap is the base count, 1 or HoldUnlockTargets, plus extras.
-            int max = (U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + extra;
+            int max = (Unlocked(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + extra;
             var targets = new List<Character> { aim.Target };
-            targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, C("SplitRadius"), true)
+            targets.AddRange(SpellAim.EnemiesInSphere(c.P, aim.Target.transform.position, Tuning("SplitRadius"), true)
                 .Where(e => e != aim.Target && SpellAdditions.IsHumanoid(e)).Take(Math.Max(0, max - 1)));
             // ExtraNotFound fires while fewer than base + 1 were found. For example, a base of 1
             // needs 2.
-            if (extra > 0 && targets.Count < ((U(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + 1)) ExtraNotFound(c);
+            if (extra > 0 && targets.Count < ((Unlocked(c, "two") ? SpellTuning.Count("HoldUnlockTargets") : 1) + 1)) ExtraNotFound(c);
             foreach (var target in targets)
             {
                 // Each target saves separately.
@@ -1333,13 +1333,13 @@ namespace FennoTia.Spells
 
         private static bool Fail(string text) { _lastFail = text; return false; }
         /// <summary>
-        /// U reports whether the cast has the given addition.
+        /// Whether the cast has the given addition.
         /// </summary>
-        private static bool U(CastCtx c, string key) => SpellAdditions.Has(c, key);
+        private static bool Unlocked(CastCtx c, string key) => SpellAdditions.Has(c, key);
         /// <summary>
-        /// C reads a number from SpellTuning.
+        /// A number from SpellTuning.
         /// </summary>
-        private static float C(string key) => SpellTuning.Get(key);
+        private static float Tuning(string key) => SpellTuning.Get(key);
 
         private static bool SacredFlame(CastCtx c)
         {
@@ -1348,8 +1348,8 @@ namespace FennoTia.Spells
             if (aim.Target == null) return Fail("No creature under the crosshair.");
             var target = aim.Target;
             float damage = SpellMath.Damage(c, 0f);
-            if (U(c, "vs_undead") && FeatureState.IsUndeadOrFiend(target))
-                damage *= C("SacredUndeadMultiplier");
+            if (Unlocked(c, "vs_undead") && FeatureState.IsUndeadOrFiend(target))
+                damage *= Tuning("SacredUndeadMultiplier");
             SpellFx.OneShot(c.S.Vfx, target.GetCenterPoint(), Vector3.down);
             Hurt(c, target, damage, Vector3.down);
             return true;
@@ -1358,7 +1358,7 @@ namespace FennoTia.Spells
         private static bool Shield(CastCtx c)
         {
             // Block power scales with tier, and no bonus is allowed.
-            float power = SpellMath.Scale(c, C("ShieldBlockPower") * c.Tier, allowBonus: false);
+            float power = SpellMath.Scale(c, Tuning("ShieldBlockPower") * c.Tier, allowBonus: false);
             SpellFx.OneShot(c.S.Vfx, c.P.GetCenterPoint(), advance: FxAdvance(c.S.Id, c.S.Vfx));
             // Duration 0 is passed. The rounded power travels in rolls.
             AtImpact(c, c.S.Vfx, () => SpellStatus.Apply(c.P, SpellStatus.H_Shield, 0f, rolls: Mathf.RoundToInt(power)));
@@ -1369,10 +1369,10 @@ namespace FennoTia.Spells
         {
             // Aid health scales with tier and skill, and no bonus is allowed. It is rounded to a
             // whole number before packing.
-            int hp = Mathf.RoundToInt(SpellMath.Scale(c, C("AidMaximumHealth") * c.Tier, allowBonus: false));
+            int hp = Mathf.RoundToInt(SpellMath.Scale(c, Tuning("AidMaximumHealth") * c.Tier, allowBonus: false));
             // The Aid value packs health and the stamina flag into one integer as health × 2 +
             // flag. For example, 10 health with the stamina addition gives 21.
-            int packed = hp * 2 + (U(c, "stamina") ? 1 : 0);
+            int packed = hp * 2 + (Unlocked(c, "stamina") ? 1 : 0);
             // Only players within the spell's base range are helped, nearest first, up to
             // AidTargets.
             foreach (var target in SpellAim.AlliesInSphere(c.P, c.P.transform.position, c.S.Range).Where(a => a.IsPlayer()).OrderBy(a => Vector3.Distance(a.transform.position, c.P.transform.position)).Take(SpellTuning.Count("AidTargets")))
@@ -1385,7 +1385,7 @@ namespace FennoTia.Spells
 
         private static bool Restore(CastCtx c)
         {
-            bool ward = U(c, "ward");
+            bool ward = Unlocked(c, "ward");
             foreach (var target in AllyTargets(c))
             {
                 // The ward addition is passed as 1, and 0 without it. The status is added at once,
