@@ -40,7 +40,7 @@ namespace FennoTia.Spells
             {
                 var lineMat = new Material(sh);
                 ring.sharedMaterial = lineMat;
-                var col = root.AddComponent<MountainWallMaterial>();
+                var col = root.AddComponent<OwnedMaterial>();
                 col.Material = lineMat;
             }
 

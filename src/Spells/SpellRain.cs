@@ -46,7 +46,7 @@ namespace FennoTia.Spells
             {
                 var material = new Material(sh);
                 ps.GetComponent<ParticleSystemRenderer>().sharedMaterial = material;
-                go.AddComponent<MountainWallMaterial>().Material = material;
+                go.AddComponent<OwnedMaterial>().Material = material;
             }
             ps.Play();
             // The last shard is emitted halfway and lands a fall later.

@@ -158,11 +158,11 @@ namespace FennoTia.Spells
                 Shader sh = Shader.Find("Sprites/Default");
                 if (sh != null)
                 {
-                    // Each wall gets its own material, which MountainWallMaterial destroys along
+                    // Each wall gets its own material, which OwnedMaterial destroys along
                     // with the wall.
                     Material tm = new Material(sh);
                     ps.GetComponent<ParticleSystemRenderer>().sharedMaterial = tm;
-                    root.AddComponent<MountainWallMaterial>().Material = tm;
+                    root.AddComponent<OwnedMaterial>().Material = tm;
                 }
                 ps.Play(); return root;
             }
@@ -184,7 +184,7 @@ namespace FennoTia.Spells
                     if (src != null || reliable != null)
                     {
                         Material m = src != null ? new Material(src) : new Material(reliable) { color = new Color(.48f, .52f, .58f) };
-                        r.sharedMaterial = m; b.AddComponent<MountainWallMaterial>().Material = m;
+                        r.sharedMaterial = m; b.AddComponent<OwnedMaterial>().Material = m;
                     }
                 }
             }
@@ -195,7 +195,7 @@ namespace FennoTia.Spells
     /// Destroys a material made at runtime together with its object, so walls do not leave
     /// materials behind.
     /// </summary>
-    sealed class MountainWallMaterial : MonoBehaviour
+    sealed class OwnedMaterial : MonoBehaviour
     {
         internal Material Material;
         void OnDestroy() { if (Material != null) Destroy(Material); }
