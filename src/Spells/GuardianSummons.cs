@@ -46,7 +46,7 @@ namespace FennoTia.Spells {
         internal static void Configure(GameObject go, CastCtx c) {
             Character ch = go.GetComponent<Character>();
             ZDO z = ch.m_nview.GetZDO();
-            z.Set("TW_guardian_owner", ((Character)c.P).GetZDOID());
+            z.Set("TW_guardian_owner", c.P.GetZDOID());
             // Power lives on the ZDO so the damage prefix can read it from whichever peer handles
             // the hit.
             z.Set("TW_guardian_power", SpellMath.Scale(c, SpellTuning.Get("GuardianPower") * c.Tier, true));

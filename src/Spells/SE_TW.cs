@@ -190,7 +190,7 @@ namespace FennoTia.Spells
             // This applies only to the local player whose chest item classifies as Cloth or
             // lighter, and who has the unlock. With a reduction of 0.25 and a base cost of 10, the
             // cost drops by 2.5.
-            if (p != null && p == Player.m_localPlayer && ArmorClassifier.Classify(((Humanoid)p).m_chestItem) <= ArmorCategory.Robes && SpellUnlocks.Has(CharacterApi.Local, "mage_armor", "nimble"))
+            if (p != null && p == Player.m_localPlayer && ArmorClassifier.Classify(p.m_chestItem) <= ArmorCategory.Robes && SpellUnlocks.Has(CharacterApi.Local, "mage_armor", "nimble"))
                 staminaUse -= baseStaminaUse * SpellTuning.Get("MageArmorDodgeReduction");
         }
         public override void ModifyArmorMods(ref float armor)

@@ -1062,8 +1062,8 @@ namespace FennoTia.Spells
                 }
                 // The caster's ZDOID keeps one player's lanterns apart from another's.
                 string lanternKey = "placed_light#" + c.P.GetZDOID() + "#" + Guid.NewGuid().ToString("N");
-                SpellAdditions.RememberLight(lanternKey, ((Character)c.P).GetCenterPoint(), c.P);
-                SpellFx.PlacedLight(lanternKey, SpellCfg.LightRange.Value, ((Character)c.P).GetCenterPoint());
+                SpellAdditions.RememberLight(lanternKey, c.P.GetCenterPoint(), c.P);
+                SpellFx.PlacedLight(lanternKey, SpellCfg.LightRange.Value, c.P.GetCenterPoint());
                 return true;
             }
             string key = SpellEngine.LightKey(c.P);
@@ -1275,7 +1275,7 @@ namespace FennoTia.Spells
             var player = c.P;
             // The aim reaches 60 whatever the spell's range.
             var aim = SpellAim.Compute(player, 60f, hostileOnly: false, allyOnly: false);
-            var from = ((Character)player).transform.position + Vector3.up; // eye height
+            var from = player.transform.position + Vector3.up; // eye height
             var towards = aim.Point - from;
             // An aim point closer than 0.5 m gives no usable direction, so the camera's direction
             // is used.

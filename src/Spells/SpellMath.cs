@@ -197,7 +197,7 @@ namespace FennoTia.Spells
         public static void Unpack(float packed, out float seconds, out int dc)
         {
             if (!(packed > 0f)) { seconds = 0f; dc = 0; return; }
-            int n = (int)Math.Round((double)Math.Min(packed, FloatExact));
+            int n = (int)Math.Round(Math.Min(packed, FloatExact));
             seconds = n / DcSlots / 10f;
             dc = n % DcSlots;
         }

@@ -88,7 +88,7 @@ namespace FennoTia.Spells
         private static string Whole(float v)
         {
             // Rounded as SpellText rounds its numbers; negative values show as 0.
-            return Math.Max(0, (int)Math.Round((double)v)).ToString(CultureInfo.InvariantCulture);
+            return Math.Max(0, (int)Math.Round(v)).ToString(CultureInfo.InvariantCulture);
         }
     }
 }
