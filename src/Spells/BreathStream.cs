@@ -97,7 +97,7 @@ namespace FennoTia.Spells
                 // One effect prefab every 0.15s, spaced along the reach.
                 while (age <= st.Seconds && age >= st.NextSpawn)
                 {
-                    st.NextSpawn += 0.15f;
+                    st.NextSpawn += BreathRules.SpawnInterval;
                     // Post-increment: the first drop uses index 0.
                     float at = BreathRules.PrefabDistance(st.Spawned++, st.Range);
                     var fx = SpellFx.SpawnLocal(st.Prefab, mouth + aim * at, Quaternion.LookRotation(aim), 1f);
@@ -151,10 +151,10 @@ namespace FennoTia.Spells
             // World space: particles already out stay where they were emitted as the root follows
             // the mouth, so the stream trails.
             main.simulationSpace = ParticleSystemSimulationSpace.World;
-            main.startLifetime = 0.6f;               // reach = speed x life
+            main.startLifetime = BreathRules.ParticleLife; // reach = speed x life
             // Reach is speed times life, so 0.8 of the range. Range 10 gives 13.3 m/s and 8 m in
             // 0.6s.
-            main.startSpeed = st.Range * 0.8f / 0.6f;
+            main.startSpeed = st.Range * 0.8f / BreathRules.ParticleLife;
             main.startSize = new ParticleSystem.MinMaxCurve(0.25f, 0.5f);
             main.startColor = tint;
             main.gravityModifier = 0f;

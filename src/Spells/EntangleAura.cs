@@ -80,8 +80,8 @@ namespace FennoTia.Spells
 
                 // The caps 32 and 40 must match the particleCount checks in Tick and
                 // HazeMaxParticles/MoteMaxParticles in the rules.
-                o.Haze = NewPs(child.transform, "haze", 32, 3f, 0.4f, 0f, out o.HazeR);
-                o.Motes = NewPs(child.transform, "motes", 40, 2f, 0.9f, 0f, out o.MoteR);
+                o.Haze = NewPs(child.transform, "haze", EntangleAuraRules.HazeMaxParticles, 3f, 0.4f, 0f, out o.HazeR);
+                o.Motes = NewPs(child.transform, "motes", EntangleAuraRules.MoteMaxParticles, 2f, 0.9f, 0f, out o.MoteR);
                 // Tick drives particles only when both systems exist, so losing either leaves just
                 // the glow and the light.
                 if (o.Haze == null || o.Motes == null)
@@ -160,7 +160,7 @@ namespace FennoTia.Spells
             var age = now - o.Born;
             var left = expire - now;
             var alpha = EntangleAuraRules.Alpha(age, left);
-            var opacity = EntangleAuraRules.ClampOpacity(Opacity != null ? Opacity.Value : 0.6f);
+            var opacity = EntangleAuraRules.ClampOpacity(Opacity != null ? Opacity.Value : EntangleAuraRules.DefaultOpacity);
             var pulse = EntangleAuraRules.Pulse(age);
             float dt = Time.deltaTime;
 
@@ -188,12 +188,12 @@ namespace FennoTia.Spells
                     while (o.HazeAcc >= 1f)
                     {
                         o.HazeAcc--;
-                        if (o.Haze.particleCount < 32) EmitHaze(o);
+                        if (o.Haze.particleCount < EntangleAuraRules.HazeMaxParticles) EmitHaze(o);
                     }
                     while (o.MoteAcc >= 1f)
                     {
                         o.MoteAcc--;
-                        if (o.Motes.particleCount < 40) EmitMote(o);
+                        if (o.Motes.particleCount < EntangleAuraRules.MoteMaxParticles) EmitMote(o);
                     }
                 }
             }
@@ -201,14 +201,14 @@ namespace FennoTia.Spells
             if (o.Lamp != null)
             {
                 // 0.9 is LightIntensity. With default opacity the peak is 0.9 × 0.6 = 0.54.
-                o.Lamp.intensity = 0.9f * alpha * opacity * pulse;
+                o.Lamp.intensity = EntangleAuraRules.LightIntensity * alpha * opacity * pulse;
             }
 
             if (o.OwnMats != null)
             {
                 // 0.45 is RootGlow. At alpha 1, opacity 0.6 and pulse 1, r = 0.27 and the emission
                 // is (0.0675, 0.27, 0.1215).
-                float r = 0.45f * alpha * opacity * pulse;
+                float r = EntangleAuraRules.RootGlow * alpha * opacity * pulse;
                 var e = new Color(0.25f * r, 1f * r, 0.45f * r, 1f);
                 for (var i = 0; i < o.OwnMats.Length; i++)
                 {
@@ -308,8 +308,8 @@ namespace FennoTia.Spells
                     Block = new MaterialPropertyBlock() };
 
                 // A negative gravity modifier makes these motes drift slightly upward.
-                var motes = NewPs(go.transform, "motes", 24, 1.4f, 0.9f, -0.05f, out held.MoteR);
-                var glowPs = NewPs(go.transform, "glow", 6, 1.6f, 0.9f, 0f, out held.GlowR);
+                var motes = NewPs(go.transform, "motes", EntangleAuraRules.HeldMoteMax, 1.4f, 0.9f, -0.05f, out held.MoteR);
+                var glowPs = NewPs(go.transform, "glow", EntangleAuraRules.HeldGlowMax, 1.6f, 0.9f, 0f, out held.GlowR);
                 // Destroying the root also removes whichever system was created.
                 if (motes == null || glowPs == null)
                 {

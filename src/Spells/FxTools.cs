@@ -361,7 +361,7 @@ namespace FennoTia.Spells
                 wrote = "  (could not write " + file + ": " + e.Message + ")";
             }
             // The console gets the ListSummary text, while the file holds every name.
-            return FxTimingRules.ListSummary(names, filter, 40) + wrote;
+            return FxTimingRules.ListSummary(names, filter, FxTimingRules.ConsoleListLimit) + wrote;
         }
 
         // names are matched case-insensitively as a fallback, so "vfx_none" finds "vfx_None".
@@ -893,7 +893,7 @@ namespace FennoTia.Spells
                     AppendTimingBlock(res);
                     // A real-time half second between measurements. The previous copy was
                     // destroyed at the end of Measure, well before the next spawn.
-                    yield return new WaitForSecondsRealtime(0.5f);
+                    yield return new WaitForSecondsRealtime(FxTimingRules.SurveyGapSeconds);
                 }
                 // Written after the loop even when it broke early, so a partial survey still
                 // produces a file.
@@ -915,7 +915,7 @@ namespace FennoTia.Spells
                 sb.AppendLine("Written by `tw_fx survey` on " + Stamp() + ". Times are seconds after the effect is spawned (unscaled time, sampled every frame, so +-1 frame).");
                 sb.AppendLine("Visible = first particles or first light. Peak = highest summed particle count (the light peak when the effect has no particles). A '-' means it never happened; 'missing' means the prefab is not in ZNetScene.");
                 sb.AppendLine();
-                sb.AppendLine("| spell | effect prefab | delay until visible (s) | delay until peak (s) | light peak (s) | notes |\n|---|---|---|---|---|---|");
+                sb.AppendLine(FxTimingRules.SurveyHeader);
                 foreach (FxTimingRules.SurveyEntry e in entries)
                 {
                     FxResult r;

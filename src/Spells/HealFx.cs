@@ -54,13 +54,13 @@ namespace FennoTia.Spells
         {
             // 0.3 s is used when the config entry is not bound.
             return HealFxRules.StreamSeconds(CasterMode, self,
-                SpellCfg.HealStreamSeconds != null ? SpellCfg.HealStreamSeconds.Value : 0.3f);
+                SpellCfg.HealStreamSeconds != null ? SpellCfg.HealStreamSeconds.Value : HealFxRules.DefaultStreamSeconds);
         }
 
         internal static float PulseSeconds()
         {
             return HealFxRules.PulseSeconds(CasterMode,
-                SpellCfg.HealPulseSeconds != null ? SpellCfg.HealPulseSeconds.Value : 0.35f);
+                SpellCfg.HealPulseSeconds != null ? SpellCfg.HealPulseSeconds.Value : HealFxRules.DefaultPulseSeconds);
         }
 
         // Where the stream starts: the caster's right hand if it can be found, else a point in front of their centre.
@@ -724,7 +724,7 @@ namespace FennoTia.Spells
         {
             Character other = NearestOther(p, 15f);
             float seconds = HealFxRules.ClampStream(
-                SpellCfg.HealStreamSeconds != null ? SpellCfg.HealStreamSeconds.Value : 0.3f);
+                SpellCfg.HealStreamSeconds != null ? SpellCfg.HealStreamSeconds.Value : HealFxRules.DefaultStreamSeconds);
             Vector3 fwd = p.transform.forward;
             // Forward is flattened so the point ahead stays level. Vector3.forward covers a player
             // looking straight up or down.
@@ -745,7 +745,7 @@ namespace FennoTia.Spells
         private static void PreviewMass(Player p)
         {
             float seconds = HealFxRules.ClampPulse(
-                SpellCfg.HealPulseSeconds != null ? SpellCfg.HealPulseSeconds.Value : 0.35f);
+                SpellCfg.HealPulseSeconds != null ? SpellCfg.HealPulseSeconds.Value : HealFxRules.DefaultPulseSeconds);
             // The 10 m radius matches the 10 m range of the columns below.
             Local("green", "pulse", p.transform.position, Vector3.zero, 10f, seconds, p.GetZDOID());
             PreviewColumn(p, p, "green", 0f);

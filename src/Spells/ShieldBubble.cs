@@ -158,7 +158,7 @@ namespace FennoTia.Spells
             {
                 // Not gated on the caster's Enabled: each receiver checks its own (SpellFx "bubble").
                 if (c == null) return;
-                SpellFx.Bubble(Key(c), 20f, c.GetZDOID());
+                SpellFx.Bubble(Key(c), ShieldBubbleRules.Lifetime, c.GetZDOID());
             }
             catch (Exception e) { TWLog.Debug("[ShieldBubble] announce failed: " + e.Message); }
         }
@@ -266,7 +266,7 @@ namespace FennoTia.Spells
                     }
                 }
                 // Starts invisible at 90% size; Tick's envelope grows it from there.
-                Apply(st, 0f, st.BaseScale * 0.9f);
+                Apply(st, 0f, st.BaseScale * ShieldBubbleRules.FadeInStartScale);
                 return st;
             }
             catch (Exception e)

@@ -219,7 +219,7 @@ namespace FennoTia.Spells
             // otherwise.
             if (!Mathf.Approximately(stagger, 1f)) hit.m_staggerMultiplier = stagger;
             // This is set before ApplyAttackMods so the mods see it.
-            if (c.S.Id == "shocking_grasp" && Unlocked(c, "wet_bonus")) hit.m_itemLevel = -31101;
+            if (c.S.Id == "shocking_grasp" && Unlocked(c, "wet_bonus")) hit.m_itemLevel = SpellAdditions.WetGraspMarker;
             SpellMath.ApplyAttackMods(c, hit);
             // dealt is read before t.Damage runs, so it is the predicted total after the attack
             // mods, not what the target's own resistances leave.
