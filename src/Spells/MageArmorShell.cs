@@ -133,8 +133,8 @@ namespace FennoTia.Spells
     }
 
     /// <summary>
-    /// Rules: the local-only switch (§16.9), the shader/opacity fallbacks
-    /// (§16.11), the memory clamp (§16.12) and the part selection (§16.5).
+    /// Rules: the local-only switch, the shader/opacity fallbacks,
+    /// the memory clamp and the part selection.
     /// </summary>
     public static class MageArmorShellRules
     {
@@ -187,7 +187,7 @@ namespace FennoTia.Spells
             return !float.IsNaN(v) ? Clamp01(v) : DefaultOpacity;
         }
 
-        // A non-finite height is taken at the floor; never a degenerate volume (§16.12).
+        // A non-finite height is taken at the floor; never a degenerate volume.
         public static float ClampHeight(float h)
         {
             return Finite(h) ? Math.Max(MinHeight, Math.Min(MaxHeight, h)) : MinHeight;
@@ -268,7 +268,7 @@ namespace FennoTia.Spells
             return Clamp01(ClampOpacity(setting) * Math.Max(0f, float.IsNaN(factor) ? 0f : factor));
         }
 
-        /// <summary>§16.9: shown when enabled, except a local caster's shell while LocalOnly is on.</summary>
+        /// <summary>Shown when enabled, except a local caster's shell while LocalOnly is on.</summary>
         public static bool ShouldShow(bool enabled, bool localOnly, bool casterIsLocal)
         {
             // With LocalOnly on, the local caster's own shell is the one hidden; everyone else's
@@ -277,7 +277,7 @@ namespace FennoTia.Spells
         }
 
         /// <summary>
-        /// §16.10: a shown shell is announced again once every
+        /// A shown shell is announced again once every
         /// <see cref="ReannounceInterval"/> seconds.
         /// </summary>
         public static bool ShouldReannounce(float sinceLast)
@@ -294,7 +294,7 @@ namespace FennoTia.Spells
             return ShellAction.Announce;
         }
 
-        // §16.11: the shader has to be both supported here and the one we asked for.
+        // The shader has to be both supported here and the one we asked for.
         public static bool ShaderUsable(string shaderName, bool supported)
         {
             // This is an exact name match. A shader loaded under another name fails, and so does a
@@ -302,7 +302,7 @@ namespace FennoTia.Spells
             return supported && shaderName == ShaderName;
         }
 
-        /// <summary>Slot pairing count: only as many as both ends carry (§16.5).</summary>
+        /// <summary>Slot pairing count: only as many as both ends carry.</summary>
         public static int SlotCount(int materialCount, int subMeshCount)
         {
             // Zero or negative on either side gives 0, which Include treats as nothing to draw.
@@ -430,7 +430,7 @@ namespace FennoTia.Spells
         // The silver armour built over the body on each rebuild.
         SilverArmorVisual _silver;
 
-        // Memo of the rebuild signature (§26). Building and comparing are both pure, so
+        // Memo of the rebuild signature. Building and comparing are both pure, so
         // this changes nothing about when the shell refreshes; it only stops the work
         // being redone on frames where nothing the look depends on has moved.
         bool _haveSig;
@@ -509,12 +509,12 @@ namespace FennoTia.Spells
             if (SignatureChanged()) Rebuild();
             if (_links.Count == 0)
             {
-                // No shell on this frame → no hood is hidden (§24).
+                // No shell on this frame → no hood is hidden.
                 SetHidesHelmet(false);
                 return;
             }
 
-            // The race's teardown decision (§24.4, §25.3).
+            // The race's teardown decision.
             SetHidesHelmet(MageArmorHelmRules.HidesWornHelmet(
                 MageArmorShell.HelmMode,
                 _vis.m_currentHelmetItemHash != 0,
@@ -632,7 +632,7 @@ namespace FennoTia.Spells
         }
 
         /// <summary>
-        /// Applies the hood-hiding decision (§26). Syncing runs only on a <b>change</b>,
+        /// Applies the hood-hiding decision. Syncing runs only on a <b>change</b>,
         /// so the race looks driver refreshes the helmet once per switch.
         /// </summary>
         void SetHidesHelmet(bool hide)
@@ -712,7 +712,7 @@ namespace FennoTia.Spells
             // The silver pieces are shown and hidden with the body.
             foreach (Renderer sr in _silver.Renderers)
                 _links.Add(new Link { Shell = sr, Source = body });
-            // The half-helm's copy belongs to the same cover (§25.3).
+            // The half-helm's copy belongs to the same cover.
             foreach (Renderer hr in _silver.HelmRenderers)
             {
                 if (hr == null) continue;
@@ -736,9 +736,9 @@ namespace FennoTia.Spells
             if (_links.Count > 0) _player.UpdateLodgroup();
         }
 
-        // §16.5: keep only what the decision table in MageArmorShellRules.Include
+        // Keep only what the decision table in MageArmorShellRules.Include
         // allows, and keep watching the rest: a renderer that is off, or awake but
-        // not active, gets switched on later and would otherwise be missed (§16.18).
+        // not active, gets switched on later and would otherwise be missed.
         void Consider(Renderer r, ShellSource kind)
         {
             if (r == null) return;
@@ -776,8 +776,8 @@ namespace FennoTia.Spells
             return c;
         }
 
-        // Mirrors one renderer onto a new GameObject, so the original is never touched
-        // (§16.14): no material pushed onto the game's own renderer.
+        // Mirrors one renderer onto a new GameObject, so the original is never touched:
+        // no material pushed onto the game's own renderer.
         static Renderer MakeShell(Renderer src, Material mat)
         {
             // Named before its transform is set, so a half-built copy can still be recognised.
@@ -845,7 +845,7 @@ namespace FennoTia.Spells
             foreach (Link l in _links)
             {
                 if (l.Shell == null) continue;
-                // Off first, in case the object outlives us by a frame (§16.7).
+                // Off first, in case the object outlives us by a frame.
                 l.Shell.enabled = false;
                 UnityEngine.Object.Destroy(l.Shell.gameObject);
             }

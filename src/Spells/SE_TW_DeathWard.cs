@@ -9,7 +9,7 @@ namespace FennoTia.Spells
         protected override void OnLevelSet()
         {
             _dead = false;
-            // Stretched at cast time, so a night ends on time (§19).
+            // Stretched at cast time, so a night ends on time.
             m_ttl = MageArmorRules.DurationSeconds(8f, MageArmor.DayLengthSec);
             // The expiry is kept on the world clock. It is 0 when the clock cannot be read, which
             // leaves the base timer running alone.
