@@ -91,12 +91,12 @@ namespace FennoTia.Spells
             if (view == null || !view.IsValid()) return;
             // The sender id is compared with the owner of the caster's ZDO, so only the client
             // controlling that caster can request for them.
-            view.Register<ZDOID, float>(RequestRpc, (_, casterId, window) =>
+            view.Register<ZDOID, float>(RequestRpc, (sender, casterId, window) =>
             {
                 // Only the stone's owner answers, which yields a single offer per request.
                 if (!view.IsOwner()) return;
                 var player = ZNetScene.instance.FindInstance(casterId)?.GetComponent<Player>();
-                if (player == null || player.m_nview.GetZDO().GetOwner() != _ || player.IsDead() || Downed.IsDowned(player)) return;
+                if (player == null || player.m_nview.GetZDO().GetOwner() != sender || player.IsDead() || Downed.IsDowned(player)) return;
                 if (player.GetPlayerID() == stone.GetOwner() || Vector3.Distance(player.transform.position, stone.transform.position) > SpellData.Find("revivify").Range) return;
                 ClassId classId = CharacterApi.ClassOf(player);
                 // Passes for a Cleric of level 5 or more, or a Paladin of level 9 or more;

@@ -204,8 +204,8 @@ namespace FennoTia.Spells
                 var materials = new Material[sources.Length];
                 for (int i = 0; i < sources.Length; i++)
                 {
-                    var source3 = sources[i];
-                    var texture = source3 != null && source3.HasProperty("_MainTex") ? source3.GetTexture("_MainTex") : null;
+                    var sourceMaterial = sources[i];
+                    var texture = sourceMaterial != null && sourceMaterial.HasProperty("_MainTex") ? sourceMaterial.GetTexture("_MainTex") : null;
                     materials[i] = MakeMaterial(texture, null, texture != null);
                 }
                 created.sharedMaterials = materials;

@@ -243,8 +243,8 @@ namespace FennoTia.Spells
             if (FxTools.TraceOn) FxTools.OnFx(kind, prefab, pos);
             // Without a graphics device there is nothing to show; only darkness zones, stops and
             // walls still matter there.
-            bool glLimited = SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
-            if (glLimited && kind != "dark" && kind != "stop" && kind != "mountain_wall") return;
+            bool headless = SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
+            if (headless && kind != "dark" && kind != "stop" && kind != "mountain_wall") return;
             // Caster-scoped: two players casting Clean Cutting at once get their own marker, and
             // one player's ending does not cancel the other's.
             string full = key.Length > 0 ? (caster.IsNone() ? "" : caster.ToString()) + "/" + key : "";
@@ -349,7 +349,7 @@ namespace FennoTia.Spells
             if (kind == "placed_light")
             {
                 // Takes no duration: it stays until it is stopped or placed again.
-                if (glLimited) return;
+                if (headless) return;
                 Remove(full);
                 var orb0 = MakeLightOrb(new Color(1f, 0.96f, 0.82f), radius);
                 orb0.transform.position = pos;
@@ -463,7 +463,7 @@ namespace FennoTia.Spells
                 Dark.RemoveAll(d => d.Key == key);
                 Remove("dark/" + key);
                 if (duration > 0f) Dark.Add(new DarkZone { Pos = pos, Radius = radius, Expire = Time.time + duration, Key = key });
-                if (glLimited) return;
+                if (headless) return;
                 GameObject g = SpawnLocal("vfx_Smoked", pos + Vector3.up * 0.5f, Quaternion.identity, Mathf.Max(1f, radius / 2f));
                 if (g != null) Active["dark/" + key] = new LocalVis { Key = "dark/" + key, Go = g, Expire = Time.time + Mathf.Max(1f, duration), Follow = ZDOID.None, Target = pos };
             }
