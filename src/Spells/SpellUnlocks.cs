@@ -9,8 +9,8 @@ namespace FennoTia.Spells
     // Unlocks are data, not training: reaching the level is enough.
     public static class SpellUnlocks
     {
-        // The approved catalog.
-        internal static readonly SpellUnlock[] Approved = new SpellUnlock[]
+        // The built-in catalog.
+        internal static readonly SpellUnlock[] Catalog = new SpellUnlock[]
         {
             new SpellUnlock { SpellId = "fire_bolt", AtSpellLevel = 2, Key = "ignite",
                 Text = "Adds burning damage." },
@@ -98,9 +98,9 @@ namespace FennoTia.Spells
         }
 
         /// <summary>
-        /// This is a copy of Approved, so SetTable never changes the catalog array.
+        /// This is a copy of Catalog, so SetTable never changes the catalog array.
         /// </summary>
-        private static readonly List<SpellUnlock> Table = new List<SpellUnlock>(Approved);
+        private static readonly List<SpellUnlock> Table = new List<SpellUnlock>(Catalog);
         private static readonly List<SpellUnlock> None = new List<SpellUnlock>();
 
         public static IReadOnlyList<SpellUnlock> For(string spellId)
@@ -143,7 +143,7 @@ namespace FennoTia.Spells
         internal static List<string> SetTable(IEnumerable<SpellUnlock> unlocks, Func<string, int?> spellLevelOf)
         {
             // The table is replaced even when validation reports problems. A null list leaves no
-            // unlocks at all, not the approved catalog.
+            // unlocks at all, not the built-in catalog.
             Table.Clear();
             if (unlocks != null) Table.AddRange(unlocks);
             // This forces the next lookup to rebuild the cache from the new table.
