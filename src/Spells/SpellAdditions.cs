@@ -59,7 +59,6 @@ namespace FennoTia.Spells
                     SpellFx.Stop(key, 0f);
                 PlacedLights.Clear();
                 LightPositions.Clear();
-                LightPositions.Clear();
             }
             // Own lights go to everyone, then every peer is asked to send theirs back to this
             // client.
