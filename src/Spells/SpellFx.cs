@@ -245,8 +245,8 @@ namespace FennoTia.Spells
             // walls still matter there.
             bool headless = SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null;
             if (headless && kind != "dark" && kind != "stop" && kind != "mountain_wall") return;
-            // Caster-scoped: two players casting Clean Cutting at once get their own marker, and
-            // one player's ending does not cancel the other's.
+            // Caster-scoped: two casters showing the same key at once get their own visual, and
+            // one caster's ending does not cancel the other's.
             string full = key.Length > 0 ? (caster.IsNone() ? "" : caster.ToString()) + "/" + key : "";
             if (kind == "danger")
             {
