@@ -1,7 +1,5 @@
-using System.Collections.Generic;
 using HarmonyLib;
 using UnityEngine;
-using FennoTia.Core;
 
 namespace FennoTia.Spells
 {
