@@ -73,7 +73,7 @@ namespace FennoTia.Spells
             if (stone == null) { fail = "Aim at a fallen ally's tombstone."; return false; }
             ZDO zdo = stone.GetComponent<ZNetView>().GetZDO();
             if (stone.GetOwner() == ctx.P.GetPlayerID()) { fail = "Revivify needs a fallen ally."; return false; }
-            if (!InWindow(ZNet.instance.GetTime().Ticks, zdo.GetLong(ZDOVars.s_timeOfDeath, 0), Step4Config.Get("RevivifyWindowSeconds")))
+            if (!InWindow(ZNet.instance.GetTime().Ticks, zdo.GetLong(ZDOVars.s_timeOfDeath, 0), SpellTuning.Get("RevivifyWindowSeconds")))
             { fail = "This tombstone is outside Revivify's return window."; return false; }
             return true;
         }
@@ -82,7 +82,7 @@ namespace FennoTia.Spells
             if (!Check(ctx, out fail)) return false;
             // The stone's owner repeats every check in its handler, so this client-side Check only
             // gives early feedback.
-            Aimed(ctx).GetComponent<ZNetView>().InvokeRPC(RequestRpc, ctx.P.GetZDOID(), Step4Config.Get("RevivifyWindowSeconds"));
+            Aimed(ctx).GetComponent<ZNetView>().InvokeRPC(RequestRpc, ctx.P.GetZDOID(), SpellTuning.Get("RevivifyWindowSeconds"));
             return true;
         }
         internal static void RegisterStone(TombStone stone)
@@ -91,12 +91,12 @@ namespace FennoTia.Spells
             if (view == null || !view.IsValid()) return;
             // The sender id is compared with the owner of the caster's ZDO, so only the client
             // controlling that caster can request for them.
-            view.Register<ZDOID, float>(RequestRpc, (_, casterId, window) =>
+            view.Register<ZDOID, float>(RequestRpc, (sender, casterId, window) =>
             {
                 // Only the stone's owner answers, which yields a single offer per request.
                 if (!view.IsOwner()) return;
                 var player = ZNetScene.instance.FindInstance(casterId)?.GetComponent<Player>();
-                if (player == null || player.m_nview.GetZDO().GetOwner() != _ || player.IsDead() || Downed.IsDowned(player)) return;
+                if (player == null || player.m_nview.GetZDO().GetOwner() != sender || player.IsDead() || Downed.IsDowned(player)) return;
                 if (player.GetPlayerID() == stone.GetOwner() || Vector3.Distance(player.transform.position, stone.transform.position) > SpellData.Find("revivify").Range) return;
                 ClassId classId = CharacterApi.ClassOf(player);
                 // Passes for a Cleric of level 5 or more, or a Paladin of level 9 or more;
@@ -105,7 +105,7 @@ namespace FennoTia.Spells
                     if (classId != ClassId.Paladin || CharacterApi.LevelOf(player) < 9) return;
                 // Taking the minimum means the requester's window can shorten the local setting
                 // but never stretch it.
-                float duration = Mathf.Min(window, Step4Config.Get("RevivifyWindowSeconds"));
+                float duration = Mathf.Min(window, SpellTuning.Get("RevivifyWindowSeconds"));
                 if (!InWindow(ZNet.instance.GetTime().Ticks, view.GetZDO().GetLong(ZDOVars.s_timeOfDeath, 0), duration)) return;
                 // Broadcast to every peer; ReceiveOffer keeps it only on the client whose player
                 // owns the stone.
