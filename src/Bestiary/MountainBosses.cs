@@ -127,11 +127,11 @@ namespace FennoTia.Bestiary
                 _icePulse = Time.time + 1; Vector3 ip = zdo.GetVec3("TW_icePos", transform.position); float ir = zdo.GetFloat("TW_iceRadius", 4); SpellFx.Danger("boss_ice", ip, ir, 1.5f, _c.GetZDOID(), "ice");
                 foreach (Character v in Character.GetAllCharacters()) if (v != null && !v.IsDead() && BaseAI.IsEnemy(_c, v) && Vector3.Distance(v.transform.position, ip) < ir + v.GetRadius()) SpellStatus.Apply(v, SpellStatus.H_Slowed, 1.5f, 0, 40);
             }
-            // The rain effect for kind value 3 plays once, in the last 450 ms. TW_rainAt stops it
+            // The rain effect for the Frost kind plays once, in the last 450 ms. TW_rainAt stops it
             // repeating. TW_actionAt is cleared before Resolve so a new action can queue. Until
             // then the marker is sent again every 0.5 s with the time left, for example 1.8 s at
             // 1800 ms.
-            if (at > 0) { if (at - now <= 450 && now < at && zdo.GetInt("TW_actionKind") == 3 && zdo.GetLong("TW_rainAt") != at) { zdo.Set("TW_rainAt", at); SpellFx.Rain("ice", zdo.GetVec3("TW_actionPos", transform.position), zdo.GetFloat("TW_actionRadius", 4)); } if (now >= at) { zdo.Set("TW_actionAt", 0L); SpellFx.Stop("boss_action", _c.GetZDOID()); Resolve(zdo.GetVec3("TW_actionPos", transform.position), zdo.GetFloat("TW_actionRadius", 4), zdo.GetFloat("TW_actionPower", 30), (MountainAttack)zdo.GetInt("TW_actionKind", 3)); } else if (Time.time >= _replay) { _replay = Time.time + .5f; SpellFx.Danger("boss_action", zdo.GetVec3("TW_actionPos", transform.position), zdo.GetFloat("TW_actionRadius", 4), (at - now) / 1000f, _c.GetZDOID()); } }
+            if (at > 0) { if (at - now <= 450 && now < at && zdo.GetInt("TW_actionKind") == (int)MountainAttack.Frost && zdo.GetLong("TW_rainAt") != at) { zdo.Set("TW_rainAt", at); SpellFx.Rain("ice", zdo.GetVec3("TW_actionPos", transform.position), zdo.GetFloat("TW_actionRadius", 4)); } if (now >= at) { zdo.Set("TW_actionAt", 0L); SpellFx.Stop("boss_action", _c.GetZDOID()); Resolve(zdo.GetVec3("TW_actionPos", transform.position), zdo.GetFloat("TW_actionRadius", 4), zdo.GetFloat("TW_actionPower", 30), (MountainAttack)zdo.GetInt("TW_actionKind", (int)MountainAttack.Frost)); } else if (Time.time >= _replay) { _replay = Time.time + .5f; SpellFx.Danger("boss_action", zdo.GetVec3("TW_actionPos", transform.position), zdo.GetFloat("TW_actionRadius", 4), (at - now) / 1000f, _c.GetZDOID()); } }
             if (cfg == null) return;
             // A boss with no target, at 99.5% health or more and out of combat for 60 s, resets
             // its phase and timers.
@@ -173,8 +173,8 @@ namespace FennoTia.Bestiary
             foreach (Character c in Character.GetAllCharacters()) if (c != null && !c.IsDead() && SwampUtil.MasterOf(c) == _c.GetZDOID()) have++;
             // Minions give no XP, drop nothing and end after 120 s. The last one spawned is
             // returned, or null.
-            Character first = null; for (int i = 0; i < count && have < 4; i++, have++) { GameObject g = SwampUtil.SpawnNear(prefab, transform, 4f, 8f); if (g == null) continue; first = g.GetComponent<Character>(); ZDO z = SwampUtil.Zdo(g.transform); if (z != null) { z.Set("TW_master", _c.GetZDOID()); z.Set(SwampUtil.XpKey, 0f); z.Set("TW_bossMinion", true); z.Set("TW_bossMinionEnd", After(120)); } CharacterDrop drop = g.GetComponent<CharacterDrop>(); if (drop != null) drop.m_drops = new List<CharacterDrop.Drop>(); }
-            return first;
+            Character last = null; for (int i = 0; i < count && have < 4; i++, have++) { GameObject g = SwampUtil.SpawnNear(prefab, transform, 4f, 8f); if (g == null) continue; last = g.GetComponent<Character>(); ZDO z = SwampUtil.Zdo(g.transform); if (z != null) { z.Set("TW_master", _c.GetZDOID()); z.Set(SwampUtil.XpKey, 0f); z.Set("TW_bossMinion", true); z.Set("TW_bossMinionEnd", After(120)); } CharacterDrop drop = g.GetComponent<CharacterDrop>(); if (drop != null) drop.m_drops = new List<CharacterDrop.Drop>(); }
+            return last;
         }
         private void Resolve(Vector3 point, float radius, float power, MountainAttack kind)
         {
