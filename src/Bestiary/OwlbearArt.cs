@@ -46,7 +46,7 @@ internal static class OwlbearArt
         loaded = true;
         try
         {
-            byte[]? data = OwlbearAssets.ReadResource("Icewindheim.Owlbear.OwlbearHead.twm");
+            byte[]? data = OwlbearAssets.ReadResource(OwlbearAssets.MeshResource);
             if (data == null)
             {
                 Error = "embedded resource missing: Icewindheim.Owlbear.OwlbearHead.twm";
@@ -67,13 +67,13 @@ internal static class OwlbearArt
                 sb.Append(part.Name).Append(": ").Append(part.VertexCount).Append(" verts, ").Append(part.Indices.Length / 3).Append(" tris");
                 sb.Append(part.Weights != null ? ", skinned; " : ", rigid; ");
 
-                if (part.Name == "OwlbearHead")
+                if (part.Name == OwlbearAssets.HeadMeshName)
                 {
                     Head = mesh;
                     continue;
                 }
 
-                if (part.Name == "OwlbearMantle")
+                if (part.Name == OwlbearAssets.MantleMeshName)
                 {
                     MantleTemplate = mesh;
                     continue;
@@ -103,7 +103,7 @@ internal static class OwlbearArt
                 return false;
             }
 
-            byte[]? png = OwlbearAssets.ReadResource("Icewindheim.Owlbear.OwlbearHead_Atlas.png");
+            byte[]? png = OwlbearAssets.ReadResource(OwlbearAssets.AtlasResource);
             if (png == null)
             {
                 Error = "embedded resource missing: Icewindheim.Owlbear.OwlbearHead_Atlas.png";

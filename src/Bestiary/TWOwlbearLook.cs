@@ -304,8 +304,7 @@ namespace FennoTia.Bestiary
 
         private float RootLossy()
         {
-            float r = Mathf.Max(0.0001f, transform.lossyScale.x);
-            return r;
+            return Mathf.Max(0.0001f, transform.lossyScale.x);
         }
 
         private void SetupAccents(int layer)
