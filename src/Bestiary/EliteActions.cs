@@ -10,7 +10,7 @@ using UnityEngine;
 namespace FennoTia.Bestiary
 {
     /// <summary>
-    /// Quick Escape. After a landed melee hit the attacker may push itself
+    /// Nimble Escape. After a landed melee hit the attacker may push itself
     /// back, away from its target.
     /// </summary>
     public sealed class TWNimbleEscape : MonoBehaviour, ITWHitLanded

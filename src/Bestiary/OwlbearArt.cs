@@ -8,7 +8,7 @@ using UnityEngine.Rendering;
 
 namespace FennoTia.Bestiary;
 
-/// <summary>The Owlbear's looks as embedded assets: a skinned head for the Boar body, plus the mantle mesh,
+/// <summary>The Owlbear's looks as embedded assets: a skinned head for the bear body, plus the mantle mesh,
 /// the shoulder accents and the shared texture atlas. Loaded once, reporting any failure in <see cref="Error"/>.</summary>
 internal static class OwlbearArt
 {

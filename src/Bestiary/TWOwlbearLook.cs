@@ -694,7 +694,7 @@ namespace FennoTia.Bestiary
         }
 
         /// <summary>
-        /// `tw_owlbear look`: the built asset, the config in force, and the state of the nearest living bear.
+        /// `tw_bestiary owlhead info`: the built asset, the config in force, and the state of the nearest living bear.
         /// </summary>
         internal static string Info(Vector3 from)
         {
@@ -734,7 +734,7 @@ namespace FennoTia.Bestiary
             return string.Join(", ", System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(accents, a => a.BoneName + (a.Bone == null ? " (bone missing)" : a.Bound ? " (bound)" : " (waiting)"))));
         }
         /// <summary>
-        /// `tw_owlbear refresh`: replaces the look on every living bear within the radius with a fresh one,
+        /// `tw_bestiary owlhead refresh`: replaces the look on every living bear within the radius with a fresh one,
         /// which reads the config again and binds anew. Returns how many were replaced.
         /// </summary>
         internal static int Refresh(Vector3 from, float radius)
