@@ -217,7 +217,7 @@ internal static class CreatureMeshExport
                 // ix increments only for meshes that baked with vertices. It keeps file names
                 // distinct when two renderers share a name. The stem is fixed per prefab, so a
                 // rerun overwrites the earlier files.
-                string objFile = stem + "_" + (ix++) + "_" + Safe(smr.name) + ".obj";
+                string objFile = stem + "_" + (ix++) + "_" + SafeFileName(smr.name) + ".obj";
                 File.WriteAllText(Path.Combine(dir, objFile),
                     ObjExport.Obj(stem + "_" + smr.name, verts, normals, uvs, faces));
                 written.Add(objFile);
@@ -328,7 +328,7 @@ internal static class CreatureMeshExport
 
         if (!texFiles.TryGetValue(tex, out string file))
         {
-            file = stem + "_tex_" + Safe(tex.name) + ".png";
+            file = stem + "_tex_" + SafeFileName(tex.name) + ".png";
             StringBuilder why = new StringBuilder();
             try
             {
@@ -363,7 +363,7 @@ internal static class CreatureMeshExport
     /// Every character other than letters, digits, '_' and '-' becomes '_'. A null or empty name
     /// gives "mesh".
     /// </summary>
-    private static string Safe(string s)
+    private static string SafeFileName(string s)
     {
         StringBuilder b = new StringBuilder();
         foreach (char c in s ?? "")
