@@ -39,8 +39,8 @@ internal sealed class CreatureDef
     public DropSpec[] Drops;
     /// <summary>Drops this creature adds on top of its base prefab's own.</summary>
     public DropSpec[] ExtraDrops;
-    /// <summary>This creature's count is governed by its leader group's pool rather than its own tier
-    /// percentage.</summary>
+    /// <summary>This creature leads its group: a natural spawn of it brings companions along
+    /// (TWLeaderGroup).</summary>
     public bool LeaderGroup;
 
     public ConfigEntry<bool> Enabled;
@@ -51,7 +51,7 @@ internal sealed class CreatureDef
     /// <summary>Scales the damage the creature deals; 1 is vanilla.</summary>
     public float DamageScale = 1f;
 
-    /// <summary>Scales how hard incoming hits push the creature; 1 is vanilla.</summary>
+    /// <summary>Scales how hard the creature's hits push their target; 1 is vanilla.</summary>
     public float PushScale = 1f;
 
     /// <summary>Visual scale, applied to the prefab's transform (so the hit box scales too).</summary>
