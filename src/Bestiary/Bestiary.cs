@@ -39,8 +39,8 @@ internal sealed class CreatureDef
     public DropSpec[] Drops;
     /// <summary>Drops this creature adds on top of its base prefab's own.</summary>
     public DropSpec[] ExtraDrops;
-    /// <summary>This creature's count is governed by its leader group's pool rather than its own tier
-    /// percentage.</summary>
+    /// <summary>This creature leads its group: a natural spawn of it brings companions along
+    /// (TWLeaderGroup).</summary>
     public bool LeaderGroup;
 
     public ConfigEntry<bool> Enabled;
@@ -51,7 +51,7 @@ internal sealed class CreatureDef
     /// <summary>Scales the damage the creature deals; 1 is vanilla.</summary>
     public float DamageScale = 1f;
 
-    /// <summary>Scales how hard incoming hits push the creature; 1 is vanilla.</summary>
+    /// <summary>Scales how hard the creature's hits push their target; 1 is vanilla.</summary>
     public float PushScale = 1f;
 
     /// <summary>Visual scale, applied to the prefab's transform (so the hit box scales too).</summary>
@@ -217,7 +217,7 @@ internal static class CreatureMeshExport
                 // ix increments only for meshes that baked with vertices. It keeps file names
                 // distinct when two renderers share a name. The stem is fixed per prefab, so a
                 // rerun overwrites the earlier files.
-                string objFile = stem + "_" + (ix++) + "_" + Safe(smr.name) + ".obj";
+                string objFile = stem + "_" + (ix++) + "_" + SafeFileName(smr.name) + ".obj";
                 File.WriteAllText(Path.Combine(dir, objFile),
                     ObjExport.Obj(stem + "_" + smr.name, verts, normals, uvs, faces));
                 written.Add(objFile);
@@ -328,7 +328,7 @@ internal static class CreatureMeshExport
 
         if (!texFiles.TryGetValue(tex, out string file))
         {
-            file = stem + "_tex_" + Safe(tex.name) + ".png";
+            file = stem + "_tex_" + SafeFileName(tex.name) + ".png";
             StringBuilder why = new StringBuilder();
             try
             {
@@ -363,7 +363,7 @@ internal static class CreatureMeshExport
     /// Every character other than letters, digits, '_' and '-' becomes '_'. A null or empty name
     /// gives "mesh".
     /// </summary>
-    private static string Safe(string s)
+    private static string SafeFileName(string s)
     {
         StringBuilder b = new StringBuilder();
         foreach (char c in s ?? "")
