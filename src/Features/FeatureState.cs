@@ -40,13 +40,13 @@ namespace FennoTia.Features
         public static float Tier(int featureLevel) => Scaling.TierScale(Level, featureLevel);
 
         /// <summary>The fighting style picked, when the feature is held.</summary>
-        public static FStyle Style
+        public static FightingStyle Style
         {
             get
             {
                 CharacterRecord r = R;
-                if (r == null || !Sync(Has.FightingStyle)) return FStyle.None;
-                return Enum.TryParse(CharacterApi.GetChoice(r, ClassData.KeyFightingStyle), out FStyle s) ? s : FStyle.None;
+                if (r == null || !Sync(Has.FightingStyle)) return FightingStyle.None;
+                return Enum.TryParse(CharacterApi.GetChoice(r, ClassData.KeyFightingStyle), out FightingStyle s) ? s : FightingStyle.None;
             }
         }
 

@@ -65,9 +65,9 @@ internal static class Passives {
         if(effects.HaveStatusEffect(FeatureStatus.H_Surge)) mult *= FeatureCfg.SurgeDamage.Value;
         if(FeatureState.ExtraAttack) mult *= FeatureCfg.ExtraAttackMult.Value; if(!melee && FeatureState.ArcheryMastery) mult *= FeatureCfg.ArcheryMastery.Value;
         switch(FeatureState.Style) {
-            case FStyle.Archery: if(!melee) mult *= FeatureCfg.StyleArchery.Value; break;
-            case FStyle.GreatWeapon: if(melee) { var weapon = attacker.GetCurrentWeapon(); if(weapon != null && (weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft)) mult *= FeatureCfg.StyleGreatWeapon.Value; } break;
-            case FStyle.Dueling: if(melee) { var weapon = attacker.GetCurrentWeapon(); var left = attacker.LeftItem; if(weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon && (left == null || left.m_shared.m_itemType != ItemDrop.ItemData.ItemType.OneHandedWeapon)) mult *= FeatureCfg.StyleDueling.Value; } break;
+            case FightingStyle.Archery: if(!melee) mult *= FeatureCfg.StyleArchery.Value; break;
+            case FightingStyle.GreatWeapon: if(melee) { var weapon = attacker.GetCurrentWeapon(); if(weapon != null && (weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon || weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft)) mult *= FeatureCfg.StyleGreatWeapon.Value; } break;
+            case FightingStyle.Dueling: if(melee) { var weapon = attacker.GetCurrentWeapon(); var left = attacker.LeftItem; if(weapon != null && weapon.m_shared.m_itemType == ItemDrop.ItemData.ItemType.OneHandedWeapon && (left == null || left.m_shared.m_itemType != ItemDrop.ItemData.ItemType.OneHandedWeapon)) mult *= FeatureCfg.StyleDueling.Value; } break;
         }
         if(!Mathf.Approximately(mult, 1f)) DamagePipeline.Scale(hit, mult);
     }
@@ -122,7 +122,7 @@ internal static class Passives {
         var effects = player.GetSEMan(); float mult = AbilityRules.BarbarianDefense(player) ? 1f - AbilityRules.UnarmoredReduction.Value : 1f;
         if(effects.HaveStatusEffect(FeatureStatus.H_Rage)) { float v = FeatureCfg.RageIncoming.Value; hit.m_damage.m_blunt *= v; hit.m_damage.m_slash *= v; hit.m_damage.m_pierce *= v; }
         if(effects.HaveStatusEffect(FeatureStatus.H_Reckless)) mult *= FeatureCfg.RecklessTaken.Value;
-        if(FeatureState.Style == FStyle.Defense && FeatureState.WearingArmor) mult *= FeatureCfg.StyleDefense.Value;
+        if(FeatureState.Style == FightingStyle.Defense && FeatureState.WearingArmor) mult *= FeatureCfg.StyleDefense.Value;
         if(FeatureState.DangerSense && hit.HaveAttacker()) { var attacker = hit.GetAttacker(); if(attacker != null && Vector3.Distance(attacker.transform.position, player.transform.position) > FeatureCfg.DangerSenseRange.Value) mult *= FeatureCfg.DangerSenseMult.Value; }
         var aura = FeatureStatus.Get<SE_TWF_Aura>(player, FeatureStatus.H_Aura); if(aura != null) mult *= 1f - aura.Reduction;
         if(!Mathf.Approximately(mult, 1f)) hit.m_damage.Modify(mult);

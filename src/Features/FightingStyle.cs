@@ -3,7 +3,7 @@ namespace FennoTia.Features
     /// <summary>The fighting style picked with the fighting_style choice. The names match
     /// ClassData.ChoiceOptions["fighting_style"], so the stored choice parses straight into it.
     /// None: no style held or none picked.</summary>
-    internal enum FStyle
+    internal enum FightingStyle
     {
         None,
         Defense,
