@@ -1,7 +1,7 @@
 namespace FennoTia.Features
 {
     /// <summary>Druid Wild Growth: grows the healthy plants nearby and ripens picked bushes, for
-    /// spell points (Wild.Cast).</summary>
+    /// spell points (WildGrowth.Cast).</summary>
     internal sealed class WildGrowthFeature : ActiveBase
     {
         public override string Id => "wild_growth";
@@ -13,7 +13,7 @@ namespace FennoTia.Features
         public override bool TryActivate(Player p, out string fail)
         {
             if (!Begin(p, out fail)) return false;
-            bool ok = Wild.Cast(p, out fail);
+            bool ok = WildGrowth.Cast(p, out fail);
             if (ok) Cool(Anti);
             return ok;
         }

@@ -9,7 +9,7 @@ namespace FennoTia.Features
     /// Druid feature, Wild Growth. Spend spell points to grow the healthy plants
     /// nearby and make picked bushes ripe again; nothing new is planted.
     /// </summary>
-    internal static class Wild
+    internal static class WildGrowth
     {
         public static float RadiusFor(Player p, int slotLevel)
         {
