@@ -25,7 +25,7 @@ namespace FennoTia.Features
             if (FeatureStatus.Apply(p, FeatureStatus.H_Surge, FeatureCfg.SurgeSeconds.Value) == null) { fail = "Action Surge is unavailable."; return false; }
             CharacterApi.TrySpendFeature(Id, max);
             FeatureUi.Toast("Action Surge!");
-            Cool(Anti);
+            Cool(RepeatLock);
             return true;
         }
     }

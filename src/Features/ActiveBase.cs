@@ -12,7 +12,7 @@ namespace FennoTia.Features
     internal abstract class ActiveBase
     {
         /// <summary>Short lock after a use, so one key press cannot trigger a tile twice.</summary>
-        protected const float Anti = 0.35f;
+        protected const float RepeatLock = 0.35f;
 
         private float _readyAt;
 
@@ -59,7 +59,7 @@ namespace FennoTia.Features
             if (Time.time < _readyAt)
             {
                 float left = _readyAt - Time.time;
-                fail = left > Anti ? Name + " is ready in " + Mathf.CeilToInt(left) + " s." : "";
+                fail = left > RepeatLock ? Name + " is ready in " + Mathf.CeilToInt(left) + " s." : "";
                 return false;
             }
             return true;

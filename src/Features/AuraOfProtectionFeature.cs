@@ -25,7 +25,7 @@ namespace FennoTia.Features
                 if (FeatureStatus.Apply(p, FeatureStatus.H_Aura, 0f) == null) { fail = "Aura of Protection is unavailable."; return false; }
                 FeatureUi.Toast("Aura of Protection");
             }
-            Cool(Anti);
+            Cool(RepeatLock);
             return true;
         }
     }

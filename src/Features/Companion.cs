@@ -258,7 +258,7 @@ namespace FennoTia.Features
         {
             if (!Begin(p, out fail)) return false;
             bool ok = Familiar.Summon(p, out fail);
-            if (ok) Cool(Anti);
+            if (ok) Cool(RepeatLock);
             return ok;
         }
     }
@@ -337,7 +337,7 @@ namespace FennoTia.Features
             // The count shown is from the first Collect, not the number of creatures the waves end
             // up hitting.
             FeatureUi.Toast("Breath Weapon (" + first + (first == 1 ? " target)" : " targets)"));
-            Cool(Anti);
+            Cool(RepeatLock);
             return true;
         }
 

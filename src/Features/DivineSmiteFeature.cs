@@ -24,7 +24,7 @@ namespace FennoTia.Features
             if (FeatureStatus.Apply(p, FeatureStatus.H_Smite, FeatureCfg.SmiteSeconds.Value) == null) { fail = "Divine Smite is unavailable."; return false; }
             SpellPoints.TrySpend(p, cost);
             FeatureUi.Toast("Divine Smite!");
-            Cool(Anti);
+            Cool(RepeatLock);
             return true;
         }
     }

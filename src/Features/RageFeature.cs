@@ -26,7 +26,7 @@ namespace FennoTia.Features
             if (FeatureStatus.Apply(p, FeatureStatus.H_Rage, FeatureCfg.RageSeconds.Value) == null) { fail = "Rage is unavailable."; return false; }
             CharacterApi.TrySpendFeature(Id, max);
             FeatureUi.Toast("Rage!");
-            Cool(Anti);
+            Cool(RepeatLock);
             return true;
         }
     }

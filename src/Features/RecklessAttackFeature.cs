@@ -25,7 +25,7 @@ namespace FennoTia.Features
                 if (FeatureStatus.Apply(p, FeatureStatus.H_Reckless, FeatureCfg.RecklessSeconds.Value) == null) { fail = "Reckless Attack is unavailable."; return false; }
                 FeatureUi.Toast("Reckless Attack!");
             }
-            Cool(Anti);
+            Cool(RepeatLock);
             return true;
         }
     }

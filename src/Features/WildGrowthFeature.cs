@@ -14,7 +14,7 @@ namespace FennoTia.Features
         {
             if (!Begin(p, out fail)) return false;
             bool ok = WildGrowth.Cast(p, out fail);
-            if (ok) Cool(Anti);
+            if (ok) Cool(RepeatLock);
             return ok;
         }
     }

@@ -102,8 +102,8 @@ namespace FennoTia.Features
             if (!Begin(p, out fail)) return false;
             // Activating again while shaped reverts the form. Both this path and opening the
             // picker start the cooldown.
-            if (WildShape.Active(p)) { WildShape.Local?.Revert(); Cool(Anti); return true; }
-            UI.WildShapePicker.Open(); Cool(Anti); return true;
+            if (WildShape.Active(p)) { WildShape.Local?.Revert(); Cool(RepeatLock); return true; }
+            UI.WildShapePicker.Open(); Cool(RepeatLock); return true;
         }
     }
 }
