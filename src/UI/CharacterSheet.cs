@@ -74,8 +74,8 @@ namespace FennoTia.UI
                 return;
             _root = UiKit.NewRect("TW_CharacterSheet", GUIManager.CustomGUIFront.transform);
             UiKit.Pin(_root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), 0f, 0f, Width, Height);
-            UiKit.Stretch(UiKit.NewImage(_root, "Background", P.Panel).rectTransform, 0f, 0f, 0f, 0f);
-            UiKit.TopLeft(UiKit.NewText(_root, "Title", "Character Sheet", 22, P.Beige).rectTransform, 20f, 14f, 400f, 30f);
+            UiKit.Stretch(UiKit.NewImage(_root, "Background", Palette.Panel).rectTransform, 0f, 0f, 0f, 0f);
+            UiKit.TopLeft(UiKit.NewText(_root, "Title", "Character Sheet", 22, Palette.Beige).rectTransform, 20f, 14f, 400f, 30f);
             Button close = UiKit.NewButton(_root, "Close", 16, Close);
             UiKit.Pin(close.transform as RectTransform, new Vector2(1f, 1f), new Vector2(1f, 1f), -16f, -12f, 110f, 32f);
             _content = UiKit.NewRect("Content", _root);
@@ -380,7 +380,7 @@ namespace FennoTia.UI
             CharacterRecord r = CharacterApi.Local;
             if (r == null)
             {
-                AddText("No character is loaded yet.", 0f, 0f, ContentWidth, 30f, 16, P.Text);
+                AddText("No character is loaded yet.", 0f, 0f, ContentWidth, 30f, 16, Palette.Text);
                 return;
             }
             if (!r.Confirmed)
@@ -404,22 +404,22 @@ namespace FennoTia.UI
                 }
             }
             if (!string.IsNullOrEmpty(_message))
-                AddText(_message, 0f, 610f, ContentWidth, 30f, 15, _messageBad ? P.Bad : P.Good);
+                AddText(_message, 0f, 610f, ContentWidth, 30f, 15, _messageBad ? Palette.Bad : Palette.Good);
         }
 
         private static void DrawCreation(Draft d)
         {
-            AddText("Create your character", 0f, 0f, ContentWidth, 28f, 20, P.Beige);
+            AddText("Create your character", 0f, 0f, ContentWidth, 28f, 20, Palette.Beige);
             AddText("Choose a race and a class, spend " + RulesParams.PointBuyBudget + " points on your ability scores ("
                     + RulesParams.PointBuyMin + "-" + RulesParams.PointBuyMax + " each), make your choices, then confirm.",
-                0f, 28f, ContentWidth, 22f, 14, P.Grey);
+                0f, 28f, ContentWidth, 22f, 14, Palette.Grey);
 
             // Race
             RaceDef rd = RaceData.Get(d.Race);
             AddText(rd == null ? "Race: choose one."
                     : "Race: " + rd.Name + " - " + rd.Summary + " Traits: "
                       + string.Join(", ", (rd.TraitIds ?? new string[0]).Select(UiText.FeatureName)) + ".",
-                0f, 56f, ContentWidth, 40f, 15, P.Text);
+                0f, 56f, ContentWidth, 40f, 15, Palette.Text);
             List<RaceDef> races = RaceData.Defs.Values.OrderBy(x => x.Id).ToList();
             for (int i = 0; i < races.Count; i++)
             {
@@ -430,7 +430,7 @@ namespace FennoTia.UI
             // Class
             ClassDef cd = ClassData.Get(d.Class);
             if (cd == null)
-                AddText("Class: choose one.", 0f, 172f, ContentWidth, 60f, 15, P.Text);
+                AddText("Class: choose one.", 0f, 172f, ContentWidth, 60f, 15, Palette.Text);
             else
             {
                 List<string> first = cd.FeaturesByLevel.TryGetValue(1, out string[] ids)
@@ -439,7 +439,7 @@ namespace FennoTia.UI
                 AddText("Class: " + cd.Name + " - " + cd.Summary + "\nHit die d" + cd.HitDie + " | Armor: "
                         + UiText.ArmorText(cd.Armor) + " | " + UiText.CasterName(cd.Caster) + " | Level 1: "
                         + (first.Count > 0 ? string.Join(", ", first) : "-") + "\nSpells: " + SpellPickData.Describe(cd.Id),
-                    0f, 172f, ContentWidth, 62f, 14, P.Text);
+                    0f, 172f, ContentWidth, 62f, 14, Palette.Text);
             }
             List<ClassDef> classes = ClassData.Defs.Values.OrderBy(x => x.Id).ToList();
             for (int i = 0; i < classes.Count; i++)
@@ -451,7 +451,7 @@ namespace FennoTia.UI
             // Point buy
             int spent = DndMath.PointBuySpent(d.Stats);
             AddText("Ability scores: " + spent + " of " + RulesParams.PointBuyBudget + " points spent ("
-                    + (RulesParams.PointBuyBudget - spent) + " left)", 0f, 308f, ContentWidth, 24f, 16, P.Beige);
+                    + (RulesParams.PointBuyBudget - spent) + " left)", 0f, 308f, ContentWidth, 24f, 16, Palette.Beige);
             for (int i = 0; i < 4; i++)
             {
                 Stat stat = (Stat)i;
@@ -461,7 +461,7 @@ namespace FennoTia.UI
                 float y = 334f + i * 34f;
                 AddText(UiText.StatName(stat) + " " + d.Stats[i] + (bonus != 0 ? " " + UiText.Signed(bonus) + " race" : "")
                         + " = " + total + " (" + UiText.Signed(DndMath.Mod(total)) + ")" + (primary ? " *" : "") + "  "
-                        + UiText.StatBlurb(stat), 0f, y + 4f, 620f, 26f, 15, primary ? P.Gold : P.Text);
+                        + UiText.StatBlurb(stat), 0f, y + 4f, 620f, 26f, 15, primary ? Palette.Gold : Palette.Text);
                 int[] next = (int[])d.Stats.Clone();
                 next[i]++;
                 bool canRaise = d.Stats[i] < RulesParams.PointBuyMax && DndMath.PointBuySpent(next) <= RulesParams.PointBuyBudget;
@@ -478,7 +478,7 @@ namespace FennoTia.UI
                 d.Choices.TryGetValue(key, out string current);
                 AddText(UiText.Pretty(key) + ": "
                         + (string.IsNullOrEmpty(current) ? "none" : string.Join(", ", current.Split(',').Select(UiText.Pretty)))
-                        + (optional ? " (optional)" : ""), 0f, cy + 4f, 240f, 26f, 15, P.Text);
+                        + (optional ? " (optional)" : ""), 0f, cy + 4f, 240f, 26f, 15, Palette.Text);
                 float x = 250f;
                 foreach (string option in ClassData.AllowedValues(key))
                 {
@@ -504,7 +504,7 @@ namespace FennoTia.UI
             RaceDef rd = RaceData.Get(r.Race);
             string className = cd != null ? cd.Name : r.Class.ToString();
             string raceName = rd != null ? rd.Name : r.Race.ToString();
-            AddText("Level " + r.Level + " " + raceName + " " + className, 0f, 44f, ContentWidth, 28f, 20, P.Beige);
+            AddText("Level " + r.Level + " " + raceName + " " + className, 0f, 44f, ContentWidth, 28f, 20, Palette.Beige);
 
             int cap = CharacterApi.LevelCap();
             string boss = UiText.NextBossName();
@@ -514,12 +514,12 @@ namespace FennoTia.UI
             else
                 progress += ". Level cap " + cap + " reached" + (r.Level < UiText.ConfiguredMaxLevel() && boss != null
                     ? ": defeat " + boss + " to raise it." : ".");
-            AddText(progress, 0f, 74f, ContentWidth, 22f, 15, P.Text);
+            AddText(progress, 0f, 74f, ContentWidth, 22f, 15, Palette.Text);
 
             string line = "Proficiency " + UiText.Signed(DndMath.ProficiencyBonus(r.Level));
             if (cd != null)
                 line += " | Hit die d" + cd.HitDie + " | Armor: " + UiText.ArmorText(cd.Armor) + " | " + UiText.CasterName(cd.Caster);
-            AddText(line, 0f, 98f, ContentWidth, 22f, 15, P.Text);
+            AddText(line, 0f, 98f, ContentWidth, 22f, 15, Palette.Text);
             line = p != null
                 ? "Wearing: " + UiText.ArmorCategoryName(CharacterApi.WornArmorCategory(p))
                   + (CharacterApi.IsArmorProficient(p) ? " (proficient)" : " (not proficient: spells and stamina suffer)")
@@ -528,11 +528,11 @@ namespace FennoTia.UI
             if (maxPoints > 0)
                 line += (line.Length > 0 ? " | " : "") + "Spell points " + SpellPoints.Current(r) + "/" + maxPoints
                         + " | Spell save DC " + DndMath.SpellSaveDc(r.Level, CharacterApi.Mod(r, Stat.MAG));
-            AddText(line, 0f, 122f, ContentWidth, 22f, 15, P.Text);
+            AddText(line, 0f, 122f, ContentWidth, 22f, 15, Palette.Text);
 
             AddText("Ability scores" + (r.PendingAsi > 0
                     ? ": " + r.PendingAsi + " ability point" + (r.PendingAsi == 1 ? "" : "s") + " to spend" : ""),
-                0f, 154f, ContentWidth, 24f, 16, r.PendingAsi > 0 ? P.Gold : P.Beige);
+                0f, 154f, ContentWidth, 24f, 16, r.PendingAsi > 0 ? Palette.Gold : Palette.Beige);
             for (int i = 0; i < 4; i++)
             {
                 Stat stat = (Stat)i;
@@ -543,7 +543,7 @@ namespace FennoTia.UI
                 AddText(UiText.StatName(stat) + " " + score + " (" + UiText.Signed(DndMath.Mod(score)) + ")  base "
                         + (r.BaseStats != null && r.BaseStats.Length > i ? r.BaseStats[i] : 10)
                         + (bonus != 0 ? ", race " + UiText.Signed(bonus) : "") + (asi != 0 ? ", points " + UiText.Signed(asi) : "")
-                        + "  " + UiText.StatBlurb(stat), 0f, y + 4f, 700f, 26f, 15, P.Text);
+                        + "  " + UiText.StatBlurb(stat), 0f, y + 4f, 700f, 26f, 15, Palette.Text);
                 if (r.PendingAsi > 0)
                     AddButton("Raise " + UiText.StatName(stat), 720f, y, 150f, 30f, delegate { SpendPoint(stat); }, false,
                         score < RulesParams.ScoreCap);
@@ -555,23 +555,23 @@ namespace FennoTia.UI
                     if (r.Choices.TryGetValue(key, out string value) && !string.IsNullOrEmpty(value))
                     {
                         AddText(UiText.Pretty(key) + ": " + string.Join(", ", value.Split(',').Select(v => UiText.Pretty(v.Trim()))),
-                            0f, cy, ContentWidth, 22f, 15, P.Text);
+                            0f, cy, ContentWidth, 22f, 15, Palette.Text);
                         cy += 24f;
                     }
             if (rd != null)
             {
-                AddText(rd.Name + ": " + rd.Summary, 0f, cy + 6f, ContentWidth, 40f, 14, P.Grey);
+                AddText(rd.Name + ": " + rd.Summary, 0f, cy + 6f, ContentWidth, 40f, 14, Palette.Grey);
                 cy += 46f;
             }
             if (cd != null)
             {
-                AddText(cd.Name + ": " + cd.Summary, 0f, cy, ContentWidth, 40f, 14, P.Grey);
+                AddText(cd.Name + ": " + cd.Summary, 0f, cy, ContentWidth, 40f, 14, Palette.Grey);
                 cy += 46f;
             }
             SpellEngine.SpendablePicks(r, out int cantrips, out int spells);
             if (cantrips + spells > 0)
                 AddText("Spell picks waiting: " + SpellPickData.Describe(new PickCount(cantrips, spells)) + " (see Spells).",
-                    0f, cy, ContentWidth, 22f, 15, P.Gold);
+                    0f, cy, ContentWidth, 22f, 15, Palette.Gold);
         }
 
         private static void DrawSpells(CharacterRecord r)
@@ -584,15 +584,15 @@ namespace FennoTia.UI
                   + DndMath.SpellSaveDc(r.Level, CharacterApi.Mod(r, Stat.MAG))
                   + (highest > 0 ? " | Up to " + SpellPoints.Ordinal(highest) + "-level spells" : "")
                 : "Your class has no spell points.";
-            AddText(head, 0f, 44f, ContentWidth, 22f, 15, P.Text);
-            AddText(SpellPickData.Describe(r.Class), 0f, 66f, ContentWidth, 22f, 13, P.Grey);
+            AddText(head, 0f, 44f, ContentWidth, 22f, 15, Palette.Text);
+            AddText(SpellPickData.Describe(r.Class), 0f, 66f, ContentWidth, 22f, 13, Palette.Grey);
 
             // Left: the picks, then the known spells.
             float y = 96f;
             SpellEngine.SpendablePicks(r, out int cantrips, out int spells);
             if (cantrips + spells > 0)
             {
-                AddText("Learn: " + SpellPickData.Describe(new PickCount(cantrips, spells)) + " to pick", 0f, y, 440f, 22f, 16, P.Gold);
+                AddText("Learn: " + SpellPickData.Describe(new PickCount(cantrips, spells)) + " to pick", 0f, y, 440f, 22f, 16, Palette.Gold);
                 y += 26f;
                 List<SpellDef> offer = new List<SpellDef>();
                 if (cantrips > 0)
@@ -603,21 +603,21 @@ namespace FennoTia.UI
                 {
                     string id = s.Id;
                     AddButton("Learn " + s.Name, 0f, rowY, 220f, 28f, delegate { Learn(id); });
-                    AddText(UiText.SpellMeta(s), 228f, rowY + 5f, 212f, 24f, 12, P.Grey);
+                    AddText(UiText.SpellMeta(s), 228f, rowY + 5f, 212f, 24f, 12, Palette.Grey);
                 });
                 y += 8f;
             }
             List<SpellDef> known = SpellEngine.KnownTo(r).ToList();
-            AddText("Known spells (" + known.Count + ")", 0f, y, 440f, 22f, 16, P.Beige);
+            AddText("Known spells (" + known.Count + ")", 0f, y, 440f, 22f, 16, Palette.Beige);
             y += 26f;
             if (known.Count == 0)
-                AddText("None yet.", 0f, y, 440f, 22f, 14, P.Grey);
+                AddText("None yet.", 0f, y, 440f, 22f, 14, Palette.Grey);
             else
                 DrawPaged(known, ref _knownPage, 6, y, "Known", delegate(SpellDef s, float rowY)
                 {
                     string id = s.Id;
                     AddButton("About " + s.Name, 0f, rowY, 220f, 28f, delegate { ShowSpell(id); }, id == _detail);
-                    AddText(UiText.SpellMeta(s), 228f, rowY + 5f, 212f, 24f, 12, P.Grey);
+                    AddText(UiText.SpellMeta(s), 228f, rowY + 5f, 212f, 24f, 12, Palette.Grey);
                 });
 
             // Right: the chosen spell's text, then the spell bar.
@@ -625,12 +625,12 @@ namespace FennoTia.UI
             if (detail != null)
             {
                 string refusal = SpellEngine.PreviewFailure(p, r, detail);
-                AddText(SpellEngine.Tooltip(detail, r), 460f, 96f, 440f, 330f, 13, P.Text);
+                AddText(SpellEngine.Tooltip(detail, r), 460f, 96f, 440f, 330f, 13, Palette.Text);
                 AddText(refusal == null ? "Ready to cast." : "Now: " + refusal, 460f, 430f, 440f, 22f, 14,
-                    refusal == null ? P.Good : P.Bad);
+                    refusal == null ? Palette.Good : Palette.Bad);
             }
             AddText("Spell bar (keys " + UiInput.SlotKeyLabel(0) + "-" + UiInput.SlotKeyLabel(UiInput.BarSlots - 1)
-                    + "; click a slot to choose its spell)", 460f, 460f, 440f, 22f, 14, P.Beige);
+                    + "; click a slot to choose its spell)", 460f, 460f, 440f, 22f, 14, Palette.Beige);
             int slots = r.SpellBar != null ? r.SpellBar.Length : 0;
             for (int i = 0; i < slots; i++)
             {
@@ -653,14 +653,14 @@ namespace FennoTia.UI
             catch (Exception e) { TWLog.Debug("[UI] feature tiles unavailable: " + e.Message); }
 
             List<FeatureInfo> features = UiText.FeaturesFor(r).Where(f => f.Id != "asi").ToList();
-            AddText("Your features (level " + r.Level + "); a feature with a key is used with it.", 0f, 44f, ContentWidth, 22f, 15, P.Beige);
+            AddText("Your features (level " + r.Level + "); a feature with a key is used with it.", 0f, 44f, ContentWidth, 22f, 15, Palette.Beige);
             DrawPaged(features, ref _featurePage, 7, 72f, "Features", delegate(FeatureInfo f, float rowY)
             {
                 string name = f.Name
                               + (f.Level > 0 ? " (level " + f.Level + ")" : " (race)")
                               + (keys.TryGetValue(f.Id, out string key) ? "  [" + key + "]" : "");
-                AddText(name, 0f, rowY, ContentWidth, 22f, 16, P.Gold);
-                AddText(f.Description, 12f, rowY + 22f, ContentWidth - 12f, 44f, 13, P.Text);
+                AddText(name, 0f, rowY, ContentWidth, 22f, 16, Palette.Gold);
+                AddText(f.Description, 12f, rowY + 22f, ContentWidth - 12f, 44f, 13, Palette.Text);
             }, 70f);
         }
 
@@ -679,7 +679,7 @@ namespace FennoTia.UI
             {
                 string tag = what;
                 AddButton("< " + tag, 0f, y, 110f, 26f, delegate { PageOf(tag, -1); }, false, page > 0);
-                AddText((page + 1) + "/" + pages, 120f, y + 4f, 60f, 22f, 13, P.Grey);
+                AddText((page + 1) + "/" + pages, 120f, y + 4f, 60f, 22f, 13, Palette.Grey);
                 AddButton(tag + " >", 180f, y, 110f, 26f, delegate { PageOf(tag, 1); }, false, page < pages - 1);
                 y += 32f;
             }

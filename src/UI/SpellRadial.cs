@@ -42,18 +42,18 @@ namespace FennoTia.UI
             Vector2 centre = new Vector2(0.5f, 0.5f);
             _root = UiKit.NewRect("TW_SpellRadial", GUIManager.CustomGUIFront.transform);
             UiKit.Pin(_root, centre, centre, 0f, 0f, 640f, 640f);
-            UiKit.Pin(UiKit.NewImage(_root, "Hub", P.Panel).rectTransform, centre, centre, 0f, 0f, 260f, 260f);
+            UiKit.Pin(UiKit.NewImage(_root, "Hub", Palette.Panel).rectTransform, centre, centre, 0f, 0f, 260f, 260f);
 
             string current = slot >= 0 && slot < r.SpellBar.Length ? r.SpellBar[slot] : null;
             string title = slot >= 0
                 ? "Spell bar slot " + UiInput.SlotKeyLabel(slot) + ": " + (string.IsNullOrEmpty(current) ? "empty" : UiText.SpellName(current))
                 : "Cast a spell";
-            Text head = UiKit.NewText(_root, "Title", title, 18, P.Beige);
+            Text head = UiKit.NewText(_root, "Title", title, 18, Palette.Beige);
             head.alignment = TextAnchor.MiddleCenter;
             UiKit.Pin(head.rectTransform, centre, centre, 0f, 95f, 240f, 50f);
             if (spells.Count == 0)
             {
-                Text none = UiKit.NewText(_root, "None", "You know no spells you can cast.", 15, P.Grey);
+                Text none = UiKit.NewText(_root, "None", "You know no spells you can cast.", 15, Palette.Grey);
                 none.alignment = TextAnchor.MiddleCenter;
                 UiKit.Pin(none.rectTransform, centre, centre, 0f, 50f, 240f, 40f);
             }
@@ -72,7 +72,7 @@ namespace FennoTia.UI
                 // A spell that would be refused now shows grey in the casting radial; clicking it
                 // still says why.
                 if (slot < 0 && SpellEngine.PreviewFailure(Player.m_localPlayer, r, s) != null)
-                    b.GetComponentInChildren<Text>().color = P.Grey;
+                    b.GetComponentInChildren<Text>().color = Palette.Grey;
             }
 
             float y = 20f;

@@ -82,7 +82,7 @@ namespace FennoTia.UI
             _root = UiKit.NewRect("TW_Hud", GUIManager.CustomGUIBack.transform);
             UiKit.Pin(_root, new Vector2(0.5f, 0f), new Vector2(0.5f, 0f), 0f, 20f, width, 150f);
 
-            _points = UiKit.NewText(_root, "Points", "", 14, P.Beige);
+            _points = UiKit.NewText(_root, "Points", "", 14, Palette.Beige);
             UiKit.TopLeft(_points.rectTransform, 0f, 0f, width, 20f);
 
             // The feature tiles, above the bar.
@@ -95,9 +95,9 @@ namespace FennoTia.UI
             }
             for (int i = 0; i < features.Count; i++)
             {
-                Image box = UiKit.NewImage(_root, "Tile " + features[i].Id, P.Box);
+                Image box = UiKit.NewImage(_root, "Tile " + features[i].Id, Palette.Box);
                 UiKit.TopLeft(box.rectTransform, i * 200f, 24f, 194f, 36f);
-                Text text = UiKit.NewText(box.rectTransform, "Text", "", 13, P.Text);
+                Text text = UiKit.NewText(box.rectTransform, "Text", "", 13, Palette.Text);
                 text.alignment = TextAnchor.MiddleLeft;
                 // The tile's icon, when it has one, stands left of its text.
                 Sprite tileIcon = features[i].Icon;
@@ -117,7 +117,7 @@ namespace FennoTia.UI
                 int slot = i;
                 string id = r.SpellBar[i];
                 string name = string.IsNullOrEmpty(id) ? "empty" : UiText.SpellName(id);
-                Text cooldown = UiKit.NewText(_root, "Cooldown " + (i + 1), "", 13, P.Gold);
+                Text cooldown = UiKit.NewText(_root, "Cooldown " + (i + 1), "", 13, Palette.Gold);
                 cooldown.alignment = TextAnchor.LowerCenter;
                 UiKit.TopLeft(cooldown.rectTransform, i * SlotWidth, 64f, SlotWidth - 4f, 18f);
                 Button button = UiKit.NewButton(_root, UiInput.SlotKeyLabel(i) + ": " + name, 13,
@@ -148,14 +148,14 @@ namespace FennoTia.UI
                 if (string.IsNullOrEmpty(slot.SpellId))
                 {
                     Set(slot.Cooldown, "");
-                    slot.Label.color = P.Grey;
+                    slot.Label.color = Palette.Grey;
                     continue;
                 }
                 float left = SpellEngine.CooldownLeft(slot.SpellId);
                 Set(slot.Cooldown, left > 0.05f ? left.ToString("0.0") + "s" : "");
                 // Grey while a cast would be refused (no points, recovering, no focus, ...).
                 SpellDef def = SpellEngine.Get(slot.SpellId);
-                slot.Label.color = def != null && SpellEngine.PreviewFailure(p, r, def) == null ? P.Beige : P.Grey;
+                slot.Label.color = def != null && SpellEngine.PreviewFailure(p, r, def) == null ? Palette.Beige : Palette.Grey;
             }
 
             foreach (Tile tile in Tiles)
@@ -165,8 +165,8 @@ namespace FennoTia.UI
                 string uses = f.UsesText;
                 Set(tile.Text, UiInput.FeatureKeyLabel(f.Key) + "  " + f.Name + (string.IsNullOrEmpty(uses) ? "" : "  " + uses)
                                + (on ? "  (on)" : ""));
-                tile.Text.color = on ? P.Gold : P.Text;
-                tile.Box.color = on ? P.ButtonOn : P.Box;
+                tile.Text.color = on ? Palette.Gold : Palette.Text;
+                tile.Box.color = on ? Palette.ButtonOn : Palette.Box;
             }
         }
 

@@ -68,10 +68,10 @@ namespace FennoTia.UI
         public static Button NewButton(RectTransform parent, string label, int fontSize, UnityAction onClick)
         {
             RectTransform rt = NewRect("Button " + label, parent);
-            rt.gameObject.AddComponent<Image>().color = P.Button;
+            rt.gameObject.AddComponent<Image>().color = Palette.Button;
             Button button = rt.gameObject.AddComponent<Button>();
             button.onClick.AddListener(onClick);
-            Text text = NewText(rt, "Label", label, fontSize, P.Beige);
+            Text text = NewText(rt, "Label", label, fontSize, Palette.Beige);
             text.alignment = TextAnchor.MiddleCenter;
             Stretch(text.rectTransform, 4f, 2f, 4f, 2f);
             return button;
@@ -83,10 +83,10 @@ namespace FennoTia.UI
             button.interactable = interactable;
             Image bg = button.GetComponent<Image>();
             if (bg != null)
-                bg.color = !interactable ? P.ButtonOff : selected ? P.ButtonOn : P.Button;
+                bg.color = !interactable ? Palette.ButtonOff : selected ? Palette.ButtonOn : Palette.Button;
             Text text = button.GetComponentInChildren<Text>();
             if (text != null)
-                text.color = interactable ? P.Beige : P.Grey;
+                text.color = interactable ? Palette.Beige : Palette.Grey;
         }
 
         /// <summary>Removes every child at once: hidden now, destroyed at the end of the frame.</summary>

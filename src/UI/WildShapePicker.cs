@@ -26,7 +26,7 @@ namespace FennoTia.UI
                 135f + (float)(WildShape.Forms.Length * 53));
             UiKit.Stretch(UiKit.NewImage(_root, "Background", new Color(0.07f, 0.08f, 0.1f, 0.98f)).rectTransform,
                 0f, 0f, 0f, 0f);
-            UiKit.Pin(UiKit.NewText(_root, "Title", "Wild Shape — choose a discovered beast", 20, P.Beige)
+            UiKit.Pin(UiKit.NewText(_root, "Title", "Wild Shape — choose a discovered beast", 20, Palette.Beige)
                 .rectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f), 18f, -15f, 410f, 40f);
             for (int i = 0; i < WildShape.Forms.Length; i++)
             {

@@ -3,7 +3,7 @@ using UnityEngine;
 namespace FennoTia.UI
 {
     /// <summary>The UI palette: the colours every screen of the plug-in shares.</summary>
-    internal static class P
+    internal static class Palette
     {
         /// <summary>Titles and labels.</summary>
         public static readonly Color Beige = new Color(0.93f, 0.86f, 0.72f, 1f);
