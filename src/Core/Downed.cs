@@ -471,8 +471,7 @@ namespace FennoTia.Core
             var local = Player.m_localPlayer;
             // Nothing is shown to the downed player themselves or to enemies.
             if (local == null || local == __instance || BaseAI.IsEnemy(local, __instance)) return;
-            // This literal equals LeftKey, so both must change together.
-            __result = __instance.GetPlayerName() + " — Downed (" + Mathf.CeilToInt(__instance.m_nview.GetZDO().GetFloat("TWF_downed_left")) + " s)\n" +
+            __result = __instance.GetPlayerName() + " — Downed (" + Mathf.CeilToInt(__instance.m_nview.GetZDO().GetFloat(Downed.LeftKey)) + " s)\n" +
                 "[<color=yellow>$KEY_Use</color>] Hold to revive";
         }
     }
