@@ -101,7 +101,7 @@ namespace FennoTia.Core
             }
         }
 
-        // The 0.2.0 look work depends on assets embedded in the DLL, so verify that they are
+        // The owlbear look depends on assets embedded in the DLL, so verify that they are
         // actually present before reporting the look as on.
         private static void OwlbearAssetsCheck(Report r)
         {
@@ -150,7 +150,7 @@ namespace FennoTia.Core
 
         private static void Environment(Report r)
         {
-            r.Info($"Icewindheim {"0.2.0"}, Jotunn {"2.30.2"}, " +
+            r.Info($"Icewindheim {FennoTiaPlugin.PluginVersion}, Jotunn {Jotunn.Main.Version}, " +
                    $"Valheim {Version.CurrentVersion}");
             r.Check(ZNet.instance != null, "in a world (ZNet running)");
             if (ZNet.instance) r.Info($"server={ZNet.instance.IsServer()} dedicated={ZNet.instance.IsDedicated()} " +
@@ -171,7 +171,7 @@ namespace FennoTia.Core
             // own.
             var our = Harmony.GetAllPatchedMethods()
                 .Where(m => HarmonyLib.Harmony.GetPatchInfo(m) is HarmonyLib.Patches p
-                            && p.Owners.Contains("telrivik.icewindheim"))
+                            && p.Owners.Contains(FennoTiaPlugin.PluginGuid))
                 .ToList();
             r.Check(our.Count >= 40, $"{our.Count} game methods patched by Icewindheim");
             // Spot-check that the patches applied at load time still resolved to their targets.
