@@ -223,7 +223,7 @@ public static class SkillData
     }
 
     /// <summary>Target level for a seeded skill: the target, or the current level if already higher.</summary>
-    public static float SeededLevel(float current, int target) { return Math.Max(current, (float)target); }
+    public static float SeededLevel(float current, int target) { return Math.Max(current, target); }
 
     public static float XpMultiplier(bool core, bool proficient, float coreMult, float nonProfMult)
     { float m = 1f; if (core) m *= coreMult; if (!proficient) m *= nonProfMult; return m; }

@@ -208,7 +208,7 @@ namespace FennoTia.Core
         {
             // Math.Round rounds halves to even, so 2.5 shows as 2 and 3.5 as 4. Negative values
             // show as 0.
-            return Math.Max(0, (int)Math.Round((double)v)).ToString(CultureInfo.InvariantCulture);
+            return Math.Max(0, (int)Math.Round(v)).ToString(CultureInfo.InvariantCulture);
         }
 
         public static string Range(float power, float floor)

@@ -72,8 +72,7 @@ namespace FennoTia.Rules
             int bonus = Mathf.Max(0, c.GetLevel() - 1);
             // Example: CR 1 (100 XP) at level 3, with star bonus 0.5 and scale 1, gives round(100
             // * 2) = 200. Math.Round rounds a .5 result to the even integer.
-            int xp = (int)System.Math.Round(XpFor(cr) * (1.0 + Core.CoreConfig.XpStarBonus.Value * bonus) * Core.CoreConfig.XpScale.Value);
-            return xp;
+            return (int)System.Math.Round(XpFor(cr) * (1.0 + Core.CoreConfig.XpStarBonus.Value * bonus) * Core.CoreConfig.XpScale.Value);
         }
     }
 

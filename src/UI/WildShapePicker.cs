@@ -23,7 +23,7 @@ namespace FennoTia.UI
             _root = UiKit.NewRect("TW_WildShapePicker", GUIManager.CustomGUIFront.transform);
             // The height is 135 plus 53 per form; four forms give 347.
             UiKit.Pin(_root, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), 0f, 0f, 440f,
-                135f + (float)(WildShape.Forms.Length * 53));
+                135f + WildShape.Forms.Length * 53);
             UiKit.Stretch(UiKit.NewImage(_root, "Background", new Color(0.07f, 0.08f, 0.1f, 0.98f)).rectTransform,
                 0f, 0f, 0f, 0f);
             UiKit.Pin(UiKit.NewText(_root, "Title", "Wild Shape — choose a discovered beast", 20, Palette.Beige)
@@ -47,7 +47,7 @@ namespace FennoTia.UI
                         FeatureUi.Toast(err);
                 });
                 UiKit.Pin(button.transform as RectTransform, new Vector2(0f, 1f), new Vector2(0f, 1f),
-                    20f, (float)(-65 - i * 53), 400f, 43f);
+                    20f, -65 - i * 53, 400f, 43f);
                 button.interactable = WildShape.Eligible(CharacterApi.Local, form);
             }
             Button cancel = UiKit.NewButton(_root, "Cancel", 18, Close);
