@@ -39,8 +39,7 @@ internal static class SkillSeeding
                     parts.Add(SkillData.DisplayName(kv.Key) + " " + sk.m_level.ToString("0.#")
                         + "->" + target.ToString("0.#"));
                     sk.m_level = target;
-                    // fractional progress toward the next level is reset, the decided
-                    // "partial progress discarded" rule
+                    // Fractional progress toward the next level is discarded.
                     sk.m_accumulator = 0f;
                     raised++;
                 }

@@ -89,7 +89,8 @@ namespace FennoTia.Rules
             }
         }
 
-        // Parse GlobalArmorClassOverrides, e.g. "HelmetBronze=Heavy;tw_yourmod_chain=Medium".
+        // Parse the armour overrides (Core/ArmorOverrides and ArmorFit/Categories), e.g.
+        // "HelmetBronze=Heavy;tw_yourmod_chain=Medium".
         public static Dictionary<string, ArmorCategory> ParseOverrides(string text)
         {
             var map = new Dictionary<string, ArmorCategory>(StringComparer.OrdinalIgnoreCase);

@@ -66,7 +66,7 @@ public static class UiModule
     }
 
     // -----------------------------------------------------------------
-    // Chat command — opens the character sheet.
+    // Console command — opens the character sheet.
     // -----------------------------------------------------------------
     private sealed class SheetCommand : ConsoleCommand
     {
